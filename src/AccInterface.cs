@@ -195,7 +195,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             else {
                 // For the older formats the document number length comes from a general property.
                 // If that is 0 or less, KNE uses 12 and the older layout uses 6.
-                oTransfer.lOrderNumberLen=Main.GeneralProperties.glGetGeneralProperty(oClientInfo,"DATEVOrderNumberLen");
+                oTransfer.lOrderNumberLen=GeneralProperties.glGetGeneralProperty(oClientInfo,"DATEVOrderNumberLen");
                 if(oTransfer.lOrderNumberLen<=0) {
                     if(oTransfer.bKNE)
                         oTransfer.lOrderNumberLen=12;
@@ -272,7 +272,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             // Only format 2 needs the user, the date range and the fiscal-year start for its
             // header.
             if(xdoc.lFormatType==2) {
-                xdoc.sCurrentUser=Main.User.gsGetUserLoginName(oClientinfo);
+                xdoc.sCurrentUser=User.gsGetUserLoginName(oClientinfo);
                 xdoc.dtDateFrom=dt1;
                 xdoc.dtDateTo=dt2;
                 xdoc.dtFYBegin=mGetFYBegin(oClientinfo,dt1);
@@ -938,7 +938,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                 // The DatevTransferPaymentCondInField2 property puts the default payment
                 // condition's ExternalID in Belegfeld2 instead of the due date. Without a default
                 // condition, Belegfeld2 is left unset.
-                bool bUseDueDateField2=Main.GeneralProperties.gbGetGeneralProperty(oClientinfo,"DatevTransferPaymentCondInField2");
+                bool bUseDueDateField2=GeneralProperties.gbGetGeneralProperty(oClientinfo,"DatevTransferPaymentCondInField2");
 
                 if(bUseDueDateField2) {
                     Int32 lPaymCondID=0;
@@ -2113,7 +2113,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             Folder oFile=null;
  
             //Ausgabepfad
-            String sTmpPath = Main.GeneralProperties.gsGetGeneralProperty(oclientinfo,"DatevTempPath");
+            String sTmpPath = GeneralProperties.gsGetGeneralProperty(oclientinfo,"DatevTempPath");
 
             if(Extensions.bIsNotNullOrEmpty(sTmpPath)) {
                 if(StringFunctions.Right(sTmpPath,1)!="\\")
@@ -2223,7 +2223,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                 
             s= s + " " + s2;
 
-            s=s + " " + Main.User.gsGetUserDesc(oclientinfo);
+            s=s + " " + User.gsGetUserDesc(oclientinfo);
 
             String sDBGroups= "tdTransferAccountingFileGroups";
             Int32 lID=RecordID.glGetNextRecordID(oclientinfo, sDBGroups);

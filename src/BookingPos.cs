@@ -1,5 +1,6 @@
 using System;
 using dorrador.Sys.Data;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;
 
 namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv

@@ -1,7 +1,7 @@
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

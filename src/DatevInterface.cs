@@ -4,7 +4,7 @@ using static dorrador.Sys.Tools.StringFunctions;
 using static dorrador.Sys.Tools.BasicFunctions;
 using static dorrador.Sys.Tools.DataTypeFunctions;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
 using dorrador.Sys.FileObjects;

@@ -1,4 +1,4 @@
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using System.Globalization;
 using dorrador.Sys.Tools;
 
