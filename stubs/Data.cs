@@ -211,6 +211,10 @@ namespace dorrador.Sys.Data
                 {
                     object[] vntRow = new object[oReader.FieldCount];
                     oReader.GetValues(vntRow);
+                    // Memos are stored as UTF-8 blobs (see gbUpdateMemo).
+                    for (int i = 0; i < vntRow.Length; i++)
+                        if (vntRow[i] is byte[])
+                            vntRow[i] = System.Text.Encoding.UTF8.GetString((byte[])vntRow[i]);
                     mcolRows.Add(vntRow);
                 }
             }
@@ -376,10 +380,13 @@ namespace dorrador.Sys.Data
             return glDBExecutePQ(oClientInfo, "UPDATE " + sTable + " SET " + sSet + " WHERE " + sWhere, oParams);
         }
 
+        /// <summary>
+        /// The memo is bound as UTF-8 bytes: SQLite cuts a text parameter at its first NUL char.
+        /// </summary>
         public static bool gbUpdateMemo(ClientInfo oClientInfo, string sTable, string sField, string sValue, string sWhere)
         {
             QueryParams oParams = new QueryParams();
-            oParams.AddParamString("Memo", sValue);
+            oParams.mcolParams["Memo"] = System.Text.Encoding.UTF8.GetBytes(sValue);
             return glDBUpdatePQ(oClientInfo, sTable, sField + "=@Memo", sWhere, oParams) > 0;
         }
     }
