@@ -36,8 +36,6 @@ namespace dorrador.Sys.Data
     {
         private List<ErrorItem> mcolItems = new List<ErrorItem>();
 
-        public int lCount() { return mcolItems.Count; }
-
         public bool bAdd(string sText)
         {
             return bAdd(0, sText, "", wfEnumErrorTypes.Error);

@@ -168,13 +168,8 @@ namespace dorrador.Sys.Tools
 
         public static string Mid(string sValue, int lStart)
         {
-            return Mid(sValue, lStart, Len(sValue));
-        }
-
-        public static string Mid(string sValue, int lStart, int lLength)
-        {
             if (string.IsNullOrEmpty(sValue) || lStart > sValue.Length) return "";
-            return Left(sValue.Substring(Math.Max(lStart, 1) - 1), lLength);
+            return sValue.Substring(Math.Max(lStart, 1) - 1);
         }
 
         public static string Replace(string sValue, string sFind, object vntReplace, bool bIgnoreCase)
