@@ -50,13 +50,6 @@ namespace dorrador.Sys.Business
 
         protected OrderBase(string sPrefix) { msPrefix = sPrefix; }
 
-        private static void mLoad<T>(TypedCollection<T> colItems, List<DynamicObject> colMembers, Func<DynamicObject, T> oCreate)
-        {
-            colItems.mcolItems.Clear();
-            foreach (DynamicObject oRow in colMembers)
-                colItems.mcolItems.Add(oCreate(oRow));
-        }
-
         public bool gbLoad(ClientInfo oClientInfo, int lOrderID, bool bLock)
         {
             QueryParams oParams = new QueryParams("OrderID", lOrderID);
@@ -65,9 +58,9 @@ namespace dorrador.Sys.Business
                 return false;
             this.lOrderID = lOrderID;
             oMember = colOrder[0];
-            mLoad(Positions, DataMethods.mcolGetMembers(oClientInfo, "td" + msPrefix + "OrderPos", "OrderID=@OrderID", oParams, "rowid"), o => new TPos { oMember = o });
-            mLoad(Payments, DataMethods.mcolGetMembers(oClientInfo, "td" + msPrefix + "OrderPayments", "OrderID=@OrderID", oParams, "rowid"), o => new TPayment { oMember = o });
-            mLoad(Taxes, DataMethods.mcolGetMembers(oClientInfo, "td" + msPrefix + "OrderTaxes", "OrderID=@OrderID", oParams, "rowid"),
+            Positions.mLoad(DataMethods.mcolGetMembers(oClientInfo, "td" + msPrefix + "OrderPos", "OrderID=@OrderID", oParams, "rowid"), o => new TPos { oMember = o });
+            Payments.mLoad(DataMethods.mcolGetMembers(oClientInfo, "td" + msPrefix + "OrderPayments", "OrderID=@OrderID", oParams, "rowid"), o => new TPayment { oMember = o });
+            Taxes.mLoad(DataMethods.mcolGetMembers(oClientInfo, "td" + msPrefix + "OrderTaxes", "OrderID=@OrderID", oParams, "rowid"),
                 o => new TTax { lTaxKey = o.get_lProp("TaxKey", 0), cTaxBase = o.get_cProp("TaxBase", 0), cTaxValue = o.get_cProp("TaxValue", 0) });
             return true;
         }
@@ -122,12 +115,6 @@ namespace dorrador.BusinessTasks.Accounting.Main
         public int lDebitor;
         public int lCreditor;
 
-        private static void mLoad<T>(TypedCollection<T> colItems, List<DynamicObject> colMembers) where T : MemberItem, new()
-        {
-            foreach (DynamicObject oRow in colMembers)
-                colItems.mcolItems.Add(new T { oMember = oRow });
-        }
-
         /// <summary>
         /// The account of the given type on the debit side, else on the credit side, else 0.
         /// </summary>
@@ -151,9 +138,9 @@ namespace dorrador.BusinessTasks.Accounting.Main
             lDebitor = mlPartner(wfAccountTypes.wfCustomer);
             lCreditor = mlPartner(wfAccountTypes.wfSupplier);
             QueryParams oParams = new QueryParams("PosID", lPosID);
-            mLoad(oSplits, DataMethods.mcolGetMembers(oClientInfo, "tdBookingSessionPosSplits", "SessionPosID=@PosID", oParams, "rowid"));
-            mLoad(oCostAccs, DataMethods.mcolGetMembers(oClientInfo, "tdBookingSessionPosCostAcc", "SessionPosID=@PosID", oParams, "rowid"));
-            mLoad(oOpenItems, DataMethods.mcolGetMembers(oClientInfo, "tdBookingSessionPosOpenItems", "SessionPosID=@PosID", oParams, "rowid"));
+            oSplits.mLoad(DataMethods.mcolGetMembers(oClientInfo, "tdBookingSessionPosSplits", "SessionPosID=@PosID", oParams, "rowid"), o => new SessionPosSplit { oMember = o });
+            oCostAccs.mLoad(DataMethods.mcolGetMembers(oClientInfo, "tdBookingSessionPosCostAcc", "SessionPosID=@PosID", oParams, "rowid"), o => new SessionPosCostAcc { oMember = o });
+            oOpenItems.mLoad(DataMethods.mcolGetMembers(oClientInfo, "tdBookingSessionPosOpenItems", "SessionPosID=@PosID", oParams, "rowid"), o => new SessionPosOpenItem { oMember = o });
             return true;
         }
 

@@ -119,7 +119,15 @@ namespace dorrador.Sys.Tools
     /// </summary>
     public class TypedCollection<T> : IEnumerable<T>
     {
-        internal List<T> mcolItems = new List<T>();
+        private List<T> mcolItems = new List<T>();
+
+        /// <summary>
+        /// Replaces the items by one per loaded row.
+        /// </summary>
+        internal void mLoad(List<DynamicObject> colMembers, Func<DynamicObject, T> oCreate)
+        {
+            mcolItems = colMembers.Select(oCreate).ToList();
+        }
 
         public int lCount() { return mcolItems.Count; }
 
