@@ -146,11 +146,12 @@ namespace DtvExample
         public static List<string> gcolWriteFiles(ClientInfo oClientInfo, int lLastGroup, string sFolder)
         {
             List<string> colFiles = new List<string>();
-            Recordset rsFiles = DataMethods.grsGetDBRecordset(oClientInfo, "g.FileGroupShortDesc,f.FileName,f.FileContent",
-                "tdTransferAccountingFiles f INNER JOIN tdTransferAccountingFileGroups g ON f.FileGroupID=g.FileGroupID",
-                "g.FileGroupID>" + lLastGroup, "", "f.FileID");
+            Recordset rsFiles = DataMethods.grsGetDBRecordset(oClientInfo, "g.FileGroupID,g.FileGroupShortDesc,f.FileName,f.FileContent",
+                "tdTransferAccountingFiles f INNER JOIN tdTransferAccountingFileGroups g ON f.FileGroupID=g.FileGroupID", "", "", "f.FileID");
             for (; !rsFiles.EOF; rsFiles.MoveNext())
             {
+                if (rsFiles["FileGroupID"].lValue <= lLastGroup)
+                    continue;
                 string sGroupFolder = Path.Combine(sFolder, rsFiles["FileGroupShortDesc"].sValue);
                 Directory.CreateDirectory(sGroupFolder);
                 string sFile = Path.Combine(sGroupFolder, rsFiles["FileName"].sValue);

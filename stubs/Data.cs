@@ -26,9 +26,7 @@ namespace dorrador.Sys.Data
 
     public class ErrorItem
     {
-        public int lNumber;
         public string sText;
-        public string sSource;
         public wfEnumErrorTypes lType;
     }
 
@@ -43,7 +41,7 @@ namespace dorrador.Sys.Data
 
         public bool bAdd(int lNumber, string sText, string sSource, wfEnumErrorTypes lType, int lExtra = 0)
         {
-            mcolItems.Add(new ErrorItem { lNumber = lNumber, sText = sText, sSource = sSource, lType = lType });
+            mcolItems.Add(new ErrorItem { sText = sText, lType = lType });
             return true;
         }
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using dorrador.Sys.Data;
 using Xunit;
 
 namespace TransferAccountingDtv.Tests
@@ -11,7 +12,7 @@ namespace TransferAccountingDtv.Tests
         private static TestDb goSessions(int lFormatType)
         {
             TestDb oDb = new TestDb("base", "sessions");
-            oDb.Exec("INSERT INTO tdTransferAccountingSettings VALUES (1,'FormatType','" + lFormatType + "')");
+            oDb.Exec("INSERT INTO tdTransferAccountingSettings VALUES (1,'FormatType',@FormatType)", new QueryParams("FormatType", lFormatType));
             return oDb;
         }
 

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 using dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv;
+using dorrador.Sys.Data;
 using Xunit;
 
 namespace TransferAccountingDtv.Tests
@@ -15,9 +17,11 @@ namespace TransferAccountingDtv.Tests
         private static TestDb goBookings(int lFormatType, params int[] lTransferIDs)
         {
             TestDb oDb = new TestDb("base", "bookings");
-            oDb.Exec("INSERT INTO tdTransferAccountingSettings VALUES (1,'FormatType','" + lFormatType + "')");
+            oDb.Exec("INSERT INTO tdTransferAccountingSettings VALUES (1,'FormatType',@FormatType)", new QueryParams("FormatType", lFormatType));
+            QueryParams oParams = new QueryParams();
+            oParams.AddParamString("TransferIDs", JsonSerializer.Serialize(lTransferIDs));
             if (lTransferIDs.Length > 0)
-                oDb.Exec("DELETE FROM tdTransferAccounting WHERE TransferID NOT IN (" + string.Join(",", lTransferIDs) + ")");
+                oDb.Exec("DELETE FROM tdTransferAccounting WHERE TransferID NOT IN (SELECT value FROM json_each(@TransferIDs))", oParams);
             return oDb;
         }
 
@@ -204,7 +208,7 @@ namespace TransferAccountingDtv.Tests
                 oDb.Exec(sBreak);
                 Assert.False(gbRunMarch(oDb));
                 Assert.Contains(sMessage, oDb.Errors);
-                Assert.Equal("", oDb.Value("ExternalID", "tdTransferAccounting", "TransferID=" + lTransferID));
+                Assert.Equal("", oDb.Value("ExternalID", "tdTransferAccounting"));
             }
         }
     }

@@ -1,5 +1,6 @@
 using System.Linq;
 using dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv;
+using dorrador.Sys.Data;
 using Xunit;
 
 namespace TransferAccountingDtv.Tests
@@ -9,7 +10,7 @@ namespace TransferAccountingDtv.Tests
         private static TestDb goMasterData(int lFormatType)
         {
             TestDb oDb = new TestDb("base", "masterdata");
-            oDb.Exec("INSERT INTO tdTransferAccountingSettings VALUES (1,'FormatType','" + lFormatType + "')");
+            oDb.Exec("INSERT INTO tdTransferAccountingSettings VALUES (1,'FormatType',@FormatType)", new QueryParams("FormatType", lFormatType));
             return oDb;
         }
 
@@ -141,14 +142,16 @@ namespace TransferAccountingDtv.Tests
         }
 
         [Theory]
-        [InlineData("'de 123456789'", "\"DE\"", "\"123456789\"")]
-        [InlineData("'at'", "\"AT\"", "\"\"")]
-        [InlineData("'A'", "\"\"", "\"\"")]
+        [InlineData("de 123456789", "\"DE\"", "\"123456789\"")]
+        [InlineData("at", "\"AT\"", "\"\"")]
+        [InlineData("A", "\"\"", "\"\"")]
         public void CustomerVatId_SplitsCountryPrefix(string sVatNumber, string sCountry, string sNumber)
         {
             using (TestDb oDb = goMasterData(2))
             {
-                oDb.Exec("UPDATE tdCustomers SET EUVATNumber=" + sVatNumber + " WHERE CustomerID=2");
+                QueryParams oParams = new QueryParams();
+                oParams.AddParamString("VatNumber", sVatNumber);
+                oDb.Exec("UPDATE tdCustomers SET EUVATNumber=@VatNumber WHERE CustomerID=2", oParams);
                 Assert.Equal(new[] { sCountry, sNumber }, gsCustomerRow(oDb, "2").Skip(8).Take(2));
             }
         }

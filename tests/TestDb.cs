@@ -35,7 +35,7 @@ namespace TransferAccountingDtv.Tests
             oClientInfo = HostRun.goCreateClientInfo(sDatabase);
         }
 
-        public void Exec(string sSQL) { DataMethods2.glDBExecute(oClientInfo, sSQL); }
+        public void Exec(string sSQL, QueryParams oParams = null) { DataMethods2.glDBExecutePQ(oClientInfo, sSQL, oParams); }
 
         public string Value(string sField, string sTable, string sWhere = "") { return DataMethods.gsGetDBValue(oClientInfo, sField, sTable, sWhere); }
 
@@ -51,7 +51,9 @@ namespace TransferAccountingDtv.Tests
         /// </summary>
         public string File(string sName)
         {
-            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "FileContent", "tdTransferAccountingFiles", "FileName=" + sName.gs2Sql(), "", "FileID DESC");
+            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "FileName,FileContent", "tdTransferAccountingFiles", "", "", "FileID DESC");
+            while (!rs.EOF && rs["FileName"].sValue != sName)
+                rs.MoveNext();
             Assert.False(rs.EOF, "keine Datei " + sName + ": " + string.Join(" | ", Errors));
             return rs["FileContent"].sValue;
         }
