@@ -129,7 +129,8 @@ namespace dorrador.BusinessTasks.Accounting.Main
 
         public bool bLoad(ClientInfo oClientInfo, int lPosID, bool bWithDetails)
         {
-            List<DynamicObject> colPos = DataMethods.mcolGetMembers(oClientInfo, "tdBookingSessionPos", "PosID=@PosID", new QueryParams("PosID", lPosID), "");
+            QueryParams oParams = new QueryParams("PosID", lPosID);
+            List<DynamicObject> colPos = DataMethods.mcolGetMembers(oClientInfo, "tdBookingSessionPos", "PosID=@PosID", oParams, "");
             if (colPos.Count == 0)
                 return false;
             oMember = colPos[0];
@@ -137,7 +138,6 @@ namespace dorrador.BusinessTasks.Accounting.Main
             bCreditSplit = oMember.get_bProp("CreditSplit", false);
             lDebitor = mlPartner(wfAccountTypes.wfCustomer);
             lCreditor = mlPartner(wfAccountTypes.wfSupplier);
-            QueryParams oParams = new QueryParams("PosID", lPosID);
             oSplits.mLoad(DataMethods.mcolGetMembers(oClientInfo, "tdBookingSessionPosSplits", "SessionPosID=@PosID", oParams, "rowid"), o => new SessionPosSplit { oMember = o });
             oCostAccs.mLoad(DataMethods.mcolGetMembers(oClientInfo, "tdBookingSessionPosCostAcc", "SessionPosID=@PosID", oParams, "rowid"), o => new SessionPosCostAcc { oMember = o });
             oOpenItems.mLoad(DataMethods.mcolGetMembers(oClientInfo, "tdBookingSessionPosOpenItems", "SessionPosID=@PosID", oParams, "rowid"), o => new SessionPosOpenItem { oMember = o });

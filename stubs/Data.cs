@@ -394,10 +394,7 @@ namespace dorrador.Sys.Data
             return "'" + (sValue ?? "").Replace("'", "''") + "'";
         }
 
-        public static string gsDate2Sql(DateTime dtValue)
-        {
-            return "'" + dtValue.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "'";
-        }
+        public static string gsDate2Sql(DateTime dtValue) { return Extensions.gs2Sql(dtValue, false); }
     }
 
     public static class Extensions
@@ -427,7 +424,7 @@ namespace dorrador.Sys.Data
 
         public static decimal gcRound(this decimal cValue, int lDecimals, ParserEquations.wfEnumParserResultType lType)
         {
-            return Math.Round(cValue, lDecimals, MidpointRounding.AwayFromZero);
+            return DataTypeFunctions.gcRound(cValue, lDecimals, DataTypeFunctions.wfEnumRoundMode.wfRoundEvenUp);
         }
 
         public static string gs2Sql(this string sValue) { return DataTools.gsStr2Sql(sValue); }

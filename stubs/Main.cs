@@ -16,16 +16,11 @@ namespace dorrador.Sys.Main
 
     public static class GeneralProperties
     {
-        private static QueryParams moName(string sName)
+        public static string gsGetGeneralProperty(ClientInfo oClientInfo, string sName)
         {
             QueryParams oParams = new QueryParams();
             oParams.AddParamString("Name", sName);
-            return oParams;
-        }
-
-        public static string gsGetGeneralProperty(ClientInfo oClientInfo, string sName)
-        {
-            return DataTypeFunctions.gsCStr(DataMethods.mvntGetDBValue(oClientInfo, "PropertyValue", "tdGeneralProperties", "PropertyName=@Name", moName(sName)));
+            return DataTypeFunctions.gsCStr(DataMethods.mvntGetDBValue(oClientInfo, "PropertyValue", "tdGeneralProperties", "PropertyName=@Name", oParams));
         }
 
         public static int glGetGeneralProperty(ClientInfo oClientInfo, string sName)
@@ -120,19 +115,12 @@ namespace dorrador.Sys.Main
 
     public static class Period
     {
-        private static QueryParams moPeriod(int lPeriod)
-        {
-            QueryParams oParams = new QueryParams();
-            oParams.AddParamInt("Period", lPeriod);
-            return oParams;
-        }
-
         /// <summary>
         /// The start (bStart) or end date of a period yyyyNNN, DateTime.MinValue when unknown.
         /// </summary>
         public static DateTime gdtPeriod2Date(ClientInfo oClientInfo, int lPeriod, bool bStart = true)
         {
-            return DataTypeFunctions.gdtCDate(DataMethods.mvntGetDBValue(oClientInfo, bStart ? "StartDate" : "EndDate", "tdPeriods", "Period=@Period", moPeriod(lPeriod)));
+            return DataTypeFunctions.gdtCDate(DataMethods.mvntGetDBValue(oClientInfo, bStart ? "StartDate" : "EndDate", "tdPeriods", "Period=@Period", new QueryParams("Period", lPeriod)));
         }
 
         /// <summary>

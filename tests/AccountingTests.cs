@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using dorrador.Sys.Data;
 using Xunit;
 
 namespace TransferAccountingDtv.Tests
@@ -12,7 +11,7 @@ namespace TransferAccountingDtv.Tests
         private static TestDb goSessions(int lFormatType)
         {
             TestDb oDb = new TestDb("base", "sessions");
-            oDb.Exec("INSERT INTO tdTransferAccountingSettings VALUES (1,'FormatType',@FormatType)", new QueryParams("FormatType", lFormatType));
+            oDb.SetFormatType(lFormatType);
             return oDb;
         }
 
@@ -107,7 +106,7 @@ namespace TransferAccountingDtv.Tests
         private static TestDb goBalances()
         {
             TestDb oDb = new TestDb("base", "balances");
-            oDb.Exec("INSERT INTO tdTransferAccountingSettings VALUES (1,'FormatType','2')");
+            oDb.SetFormatType(2);
             return oDb;
         }
 

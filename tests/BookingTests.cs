@@ -17,11 +17,13 @@ namespace TransferAccountingDtv.Tests
         private static TestDb goBookings(int lFormatType, params int[] lTransferIDs)
         {
             TestDb oDb = new TestDb("base", "bookings");
-            oDb.Exec("INSERT INTO tdTransferAccountingSettings VALUES (1,'FormatType',@FormatType)", new QueryParams("FormatType", lFormatType));
-            QueryParams oParams = new QueryParams();
-            oParams.AddParamString("TransferIDs", JsonSerializer.Serialize(lTransferIDs));
+            oDb.SetFormatType(lFormatType);
             if (lTransferIDs.Length > 0)
+            {
+                QueryParams oParams = new QueryParams();
+                oParams.AddParamString("TransferIDs", JsonSerializer.Serialize(lTransferIDs));
                 oDb.Exec("DELETE FROM tdTransferAccounting WHERE TransferID NOT IN (SELECT value FROM json_each(@TransferIDs))", oParams);
+            }
             return oDb;
         }
 
@@ -43,7 +45,7 @@ namespace TransferAccountingDtv.Tests
                 string sTypes = "";
                 Assert.True(new AccInterface().gbCheckTransferTypes(oDb.oClientInfo, ref sTypes));
                 Assert.Equal("1;2;5;6;8;9", sTypes);
-                oDb.Exec("INSERT INTO tdTransferAccountingSettings VALUES (1,'FormatType','2')");
+                oDb.SetFormatType(2);
                 Assert.True(new AccInterface().gbCheckTransferTypes(oDb.oClientInfo, ref sTypes));
                 Assert.Equal("1;2;5;6;8;9;12", sTypes);
             }

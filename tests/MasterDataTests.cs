@@ -10,7 +10,7 @@ namespace TransferAccountingDtv.Tests
         private static TestDb goMasterData(int lFormatType)
         {
             TestDb oDb = new TestDb("base", "masterdata");
-            oDb.Exec("INSERT INTO tdTransferAccountingSettings VALUES (1,'FormatType',@FormatType)", new QueryParams("FormatType", lFormatType));
+            oDb.SetFormatType(lFormatType);
             return oDb;
         }
 

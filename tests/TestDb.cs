@@ -37,6 +37,14 @@ namespace TransferAccountingDtv.Tests
 
         public void Exec(string sSQL, QueryParams oParams = null) { DataMethods2.glDBExecutePQ(oClientInfo, sSQL, oParams); }
 
+        /// <summary>
+        /// The division's FormatType setting: 1 KNE files, 2 EXTF files.
+        /// </summary>
+        public void SetFormatType(int lFormatType)
+        {
+            Exec("INSERT INTO tdTransferAccountingSettings VALUES (1,'FormatType',@FormatType)", new QueryParams("FormatType", lFormatType));
+        }
+
         public string Value(string sField, string sTable, string sWhere = "") { return DataMethods.gsGetDBValue(oClientInfo, sField, sTable, sWhere); }
 
         /// <summary>
