@@ -254,11 +254,13 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             }
 
             // -1 means there is no row for this year yet. The row is inserted with DiskNumber 1
-            // and the local value is then incremented and written back, so the first run of a year
-            // has its own start value.
+            // and the local value starts from 0, so the increment below gives the first run of a
+            // year disk number 1.
             lDisk=(int)DataMethods.glGetDBValue(oClientinfo,"DiskNumber","tdTransferAccountingDatevNumbers","FiscalYear=" + Year(dt1).ToString(),-1,PublicEnums.wfEnumDataSources.wfDBDataSource);
-            if(lDisk==-1) 
+            if(lDisk==-1) {
                 DataMethods2.glDBExecute(oClientinfo,"INSERT INTO tdTransferAccountingDatevNumbers(DiskNumber,FiscalYear) VALUES (1," + Year(dt1).ToString() + ")");
+                lDisk=0;
+            }
 
             // The disk number wraps from 999 back to 1. For example, a stored 999 becomes 1 on the
             // next run.
@@ -2661,6 +2663,8 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             oTransfer.oWrite.SetField("Text",oPos.sText,ref oTransfer.lErrCount);
             oTransfer.oWrite.SetField("Skonto",oPos.sCashDiscount,ref oTransfer.lErrCount);
             oTransfer.oWrite.SetField("Waehrungskennung",oPos.sCurrUnit,ref oTransfer.lErrCount);
+            if(Extensions.bIsNotNullOrEmpty(oPos.sCurrRate))
+                oTransfer.oWrite.SetField("Kurs",oPos.sCurrRate,ref oTransfer.lErrCount);
             
             lError=oTransfer.oWrite.WriteTempSet(ref oTransfer.lErrCount);
             if(lError!=0)
@@ -2758,10 +2762,12 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                 oPos.sCurrUnit=IIf(oPos.sCurrUnit == "EUR","1","2");
 
             sTmp=gsCurrUnitInternal(oclientinfo,lPeriod);
-            if(oTransfer.bKNE)
-                oPos.sCurrUnit=sTmp;
-            else
-                oPos.sCurrUnit=IIf(sTmp=="EUR","1","2");
+            if(!oTransfer.bTransferExternalCurr) {
+                if(oTransfer.bKNE)
+                    oPos.sCurrUnit=sTmp;
+                else
+                    oPos.sCurrUnit=IIf(sTmp=="EUR","1","2");
+            }
 
             Int32 lAccountID=0;
             if(!IsDBNull(rs.get_Fields("AccountID").Value))

@@ -387,9 +387,8 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                 !string.IsNullOrWhiteSpace(oPOPostalCode) &&
                 !string.IsNullOrWhiteSpace(oPOCity))
             {
-                // The address kind comes from property "PF" on the PO-box path and from "STR" on
-                // the street path.
-                this.oFields[14].Value = (string)oSet.get_sProp("PF", "");
+                // The address kind is "PF" on the PO-box path and "STR" on the street path.
+                this.oFields[14].Value = "PF";
                 this.oFields[16].Value = oPOBox;
                 this.oFields[17].Value = oPOPostalCode;
                 this.oFields[18].Value = oPOCity;
@@ -399,7 +398,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                 !string.IsNullOrWhiteSpace(oCity))
             {
                 // Street path, taken only when street, postal code and city are all non-blank.
-                this.oFields[14].Value = (string)oSet.get_sProp("STR", "");
+                this.oFields[14].Value = "STR";
                 this.oFields[15].Value = oStreet;
                 this.oFields[17].Value = oPostalCode;
                 this.oFields[18].Value = oCity;

@@ -105,11 +105,11 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 				ofsBookingSets.bAppend(sBookingFileSet);
 			}
 
-			// mlFileCounter is never advanced, so the master-data file reuses the ED number of the
-			// booking file. When both kinds are present, the second file overwrites the first on
-			// disk.
+			// After a booking file the master-data file takes the next ED number, so that both
+			// files are kept.
 			if (mcolBaseDataFileTempSets.Count() > 0) {
 				sBookingFileSet = string.Empty;
+				if (mcolBookingFileTempSets.Count() > 0) mlFileCounter++;
 				if (!mbCreateBaseDataFile(ref sBookingFileSet)) {
 					mClearWorkingFolder();
 					return 1;
@@ -286,6 +286,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 			int lCounter2;
 			bool bExists;
 			string sRemovedFieldNames = "";
+			lError = 0;
 			// A fresh, unregistered set of the same kind lists the mandatory fields. Empty fields
 			// that are not in that list are optional, so they are removed before the emptiness
 			// check below.
@@ -467,6 +468,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 				oFile.WriteLine(oAsciiFormat.Headline);
 
 				foreach(var dynItem in mcolBookingFileTempSets){
+					if (mbEmptyTempSet((DynamicObject)dynItem)) continue;
 					oFile.WriteLine(oAsciiFormat.sRowline((DynamicObject)dynItem));
 				}
 			}catch(Exception oException){
@@ -868,7 +870,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 
 		/// <summary>
 		/// The management file header is a 128-character record: 3 + 3 + 7 + 8 + 2 + 5 + 5 + 95
-		/// characters. The same file number appears twice, as both first and last file.
+		/// characters: the first file number 1 and the last file number.
 		/// </summary>
 		private string msGetManageFileHeader()
 		{
@@ -891,7 +893,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 			for (lHugeCounter = 0; lHugeCounter <= 1; lHugeCounter++) {
 				ofsManageFileString.bAppend(Chr(BasicFunctions.HexVal("&H20")));
 			}
-			ofsManageFileString.bAppend(StringFunctions.Format(mlFileCounter, "00000"));
+			ofsManageFileString.bAppend(StringFunctions.Format(1, "00000"));
 			ofsManageFileString.bAppend(StringFunctions.Format(mlFileCounter, "00000"));
 			for (lHugeCounter = 0; lHugeCounter <= 94; lHugeCounter++) {
 				ofsManageFileString.bAppend(Chr(BasicFunctions.HexVal("&H20")));
@@ -979,6 +981,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 			lLittleCounter += sFileVersion.Length;
 			foreach (var oBaseDataTempSetItem in mcolBaseDataFileTempSets) {
 				var oBaseDataTempSet = (DynamicObject)oBaseDataTempSetItem;
+				if (mbEmptyTempSet(oBaseDataTempSet)) continue;
 				sBlockString = msGetBaseDataBlock(oBaseDataTempSet);
 				if (string.IsNullOrEmpty(sBlockString)) {
 					ofsFileWriter.Close();
@@ -1004,7 +1007,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 			ofsManageFileString.bAppend("001");
 			ofsManageFileString.bAppend(Chr(BasicFunctions.HexVal("&H20")));
 			ofsManageFileString.bAppend(Chr(BasicFunctions.HexVal("&H31")));
-			DynamicObject oVersionSet = moGetDynManagData("Datev-OPOS-Versionssatz");
+			DynamicObject oVersionSet = moGetDynManagData("Datev-OPOS-Versionssatz", "Datev-FBOP-Versionssatz");
 
 			if (oVersionSet == null)
 				return false;
@@ -1029,7 +1032,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 		private string msGetBaseDataFileHeader(FastString ofsManageDataSet)
 		{
 			int lHugeCounter;
-			DynamicObject oVersionTempSet = moGetDynManagData("Datev-OPOS-Kurzvorlauf-KNE");
+			DynamicObject oVersionTempSet = moGetDynManagData("Datev-OPOS-Kurzvorlauf-KNE", "Datev-FBOP-Vollvorlauf-KNE");
 			if (oVersionTempSet == null)return "";
 			   FastString obsFirstFileLine = new FastString();
 			obsFirstFileLine.bAppend(Chr(BasicFunctions.HexVal("&H1D")));
@@ -1126,7 +1129,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 			}
 
 
-		private string msGetFileVersion(string sSetKind)
+		private string msGetFileVersion(params string[] sSetKind)
 		{
 			DynamicObject oManageFileHeaderTempSet = moGetDynManagData(sSetKind);
 			if (oManageFileHeaderTempSet != null) {
@@ -1140,7 +1143,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 		/// </summary>
 		private string msGetBaseDataFileVersion()
 		{
-			string sFileVersion = msGetFileVersion("Datev-OPOS-Versionssatz");
+			string sFileVersion = msGetFileVersion("Datev-OPOS-Versionssatz", "Datev-FBOP-Versionssatz");
 			if (string.IsNullOrEmpty(sFileVersion))
 				return string.Empty;
 			FastString obsBaseDataFileVersion = new FastString();

@@ -760,7 +760,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                     // 	no payment must be split
 
                     if( ( (oPos.bDebitSplit || oPos.bCreditSplit) || (oTransfer.bTransferCostData && oPos.oCostAccs.lCount() > 1) ) || 
-                          (lOpenItemType != (int)wfLedgerPosTypes.wfCredit) )
+                          ((lOpenItemType != (int)wfLedgerPosTypes.wfCredit) && (lOpenItemType != (int)wfLedgerPosTypes.wfDebit)) )
                     {
                         if( oTransfer.lSplitBookingsClearingAccount == 0 )
                         {

@@ -51,6 +51,18 @@ namespace TransferAccountingDtv.Tests
         }
 
         [Fact]
+        public void Sessions_DebitPositionWithSeveralOpenItemsBooksEachItemOnce()
+        {
+            using (TestDb oDb = goSessions(2))
+            {
+                oDb.Exec("INSERT INTO tdTransferAccountingSettings VALUES (1,'CreateSplittingBookings','-1'),(1,'SplitBookingsClearingAccount','5');" +
+                    "UPDATE tdBookingSessionPos SET OpenItemType=3 WHERE PosID=4; DELETE FROM tdBookingSessionPos WHERE PosID=5");
+                Assert.True(oDb.Run("sessions", "2"), string.Join(" | ", oDb.Errors));
+                Assert.Equal(new[] { "116,62;S;1200;10001;3;ZE-7;2,38;", "50;H;1200;10001;;RE-101;;" }, oDb.Rows(msBatch).Select(Key));
+            }
+        }
+
+        [Fact]
         public void Sessions_KneFileCarriesTheSameBookings()
         {
             using (TestDb oDb = goSessions(1))

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.Json;
 using dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv;
 using dorrador.Sys.Data;
+using dorrador.Sys.Tools;
 using Xunit;
 
 namespace TransferAccountingDtv.Tests
@@ -64,7 +65,7 @@ namespace TransferAccountingDtv.Tests
                     colRows.Select(Key));
                 Assert.Equal("\"Ausgangsrechnung RE-2026-001\"", colRows[0][13]);
                 Assert.Equal("\"050426\"", colRows[5][11]);
-                Assert.Equal("DTNR:0", oDb.Value("ExternalID", "tdTransferAccounting", "TransferID=1"));
+                Assert.Equal("DTNR:1", oDb.Value("ExternalID", "tdTransferAccounting", "TransferID=1"));
             }
         }
 
@@ -91,6 +92,14 @@ namespace TransferAccountingDtv.Tests
                 Assert.Equal("119;S;1200;10001;", Key(sRow));
                 Assert.Equal("\"RE-2026-001\"", sRow[10]);
                 Assert.Equal("\"Zahlungseingang\"", sRow[13]);
+            }
+            using (TestDb oDb = goBookings(2, 4))
+            {
+                oDb.Exec("INSERT INTO tdTransferAccountingSettings VALUES (1,'TransferExternalCurr','-1');" +
+                    "UPDATE tdOpenItemsDebtSub SET CurrUnitExternal='USD',Payed=130,PayedExternal=130,PayedInternal=119");
+                Assert.True(gbRunMarch(oDb), string.Join(" | ", oDb.Errors));
+                string[] sRow = oDb.Rows(msBatch).Single();
+                Assert.Equal(new[] { "130", "\"USD\"", "1,0924", "\"EUR\"" }, new[] { sRow[0], sRow[2], sRow[3], sRow[5] });
             }
         }
 
@@ -119,8 +128,8 @@ namespace TransferAccountingDtv.Tests
                 string sDay = "B" + System.DateTime.Today.ToString("ddMMyy");
                 Assert.Equal(sDay + ";" + sDay + "A", oDb.Value("GROUP_CONCAT(FileGroupShortDesc,';')", "tdTransferAccountingFileGroups"));
                 Assert.Equal("ED00001;EV01;ED00001;EV01", oDb.Value("GROUP_CONCAT(FileName,';')", "tdTransferAccountingFiles"));
-                Assert.Equal("1|2", oDb.Value("DiskNumber || '|' || TransferNumber", "tdTransferAccountingDatevNumbers", "FiscalYear=2026"));
-                Assert.Equal("DTNR:1", oDb.Value("ExternalID", "tdTransferAccounting", "TransferID=6"));
+                Assert.Equal("2|2", oDb.Value("DiskNumber || '|' || TransferNumber", "tdTransferAccountingDatevNumbers", "FiscalYear=2026"));
+                Assert.Equal("DTNR:2", oDb.Value("ExternalID", "tdTransferAccounting", "TransferID=6"));
             }
         }
 
@@ -134,7 +143,7 @@ namespace TransferAccountingDtv.Tests
                 string sManage = oDb.File("EV01");
 
                 Assert.Equal(0, sData.Length % 256);
-                Assert.Equal("\x1D\x18" + "1" + "000" + "11" + "AB" + "1234567" + "12345" + "000126" + "010326" + "310326" + "000" + "    SELF ID: 99999",
+                Assert.Equal("\x1D\x18" + "1" + "001" + "11" + "AB" + "1234567" + "12345" + "000126" + "010326" + "310326" + "000" + "    SELF ID: 99999",
                     sData.Substring(0, 61));
                 Assert.Equal('y', sData[79]);
                 Assert.Equal("\xB5" + "1,4,4,SELF\x1Cy", sData.Substring(80, 13));
@@ -143,9 +152,36 @@ namespace TransferAccountingDtv.Tests
                 Assert.Contains("yx97826yz\0", sData);
 
                 Assert.Equal(256, sManage.Length);
-                Assert.StartsWith("000   0028167Datev eG  0000100001", sManage);
+                Assert.StartsWith("001   0028167Datev eG  0000100001", sManage);
                 Assert.Equal("V00001", sManage.Substring(128, 6));
                 Assert.Equal((sData.Length / 256).ToString("00000") + "001 11,4,4,SELF", sManage.Substring(128 + 51, 20));
+            }
+        }
+
+        [Fact]
+        public void KneBookingRun_WritesQueuedMasterDataToAFileOfItsOwn()
+        {
+            using (TestDb oDb = new TestDb("base", "bookings", "masterdata"))
+            {
+                oDb.SetFormatType(1);
+                AccInterface oInterface = new AccInterface();
+                object oTransfer = oInterface.goInitTransfer(oDb.oClientInfo, 1);
+                DynamicObject oProperties = new DynamicObject();
+                oProperties.set_Prop("TransferType", 1);
+                oProperties.set_Prop("DateFrom", new System.DateTime(2026, 3, 1));
+                oProperties.set_Prop("DateTo", new System.DateTime(2026, 3, 31));
+                string sExternalID = "";
+                Assert.True(oInterface.gbStartTransfer(oDb.oClientInfo, oTransfer, oProperties, true));
+                Assert.True(oInterface.gbProcessTransfer(oDb.oClientInfo, oTransfer, 1, ref sExternalID));
+                Assert.True(oInterface.gbTransferCustomer(oDb.oClientInfo, oTransfer, 2, ref sExternalID));
+                oInterface.gCloseTransfer(oDb.oClientInfo, oTransfer);
+
+                Assert.Empty(oDb.Errors);
+                Assert.StartsWith("+23800l3a1360", oDb.File("ED00001").Substring(93));
+                Assert.Contains("t102\x1E" + "10002\x1Cy", oDb.File("ED00002"));
+                string sManage = oDb.File("EV01");
+                Assert.Equal("0000100002", sManage.Substring(23, 10));
+                Assert.Equal(new[] { "V00001", "V00002" }, new[] { sManage.Substring(128, 6), sManage.Substring(256, 6) });
             }
         }
 

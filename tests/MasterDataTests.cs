@@ -70,7 +70,7 @@ namespace TransferAccountingDtv.Tests
                 Assert.True(oDb.Run("customers", "2"), string.Join(" | ", oDb.Errors));
                 string sData = oDb.File("ED00001");
                 Assert.Equal(0, sData.Length % 256);
-                Assert.Equal("\x1D\x18" + "1" + "000" + "13AB" + "1234567" + "12345" + "0189", sData.Substring(0, 26));
+                Assert.Equal("\x1D\x18" + "1" + "001" + "13AB" + "1234567" + "12345" + "0189", sData.Substring(0, 26));
                 Assert.Contains("t101\x1E" + "1\x1Cyt102\x1E" + "10002\x1Cy", sData);
                 Assert.Contains("t107\x1EK\x94ln\x1Cy", sData);
                 Assert.Contains("t103\x1E" + "BeispielKG 1\x1Cy", sData);
