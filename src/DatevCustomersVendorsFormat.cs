@@ -29,7 +29,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                 Name = "Kreditoren";
 
             // FormatId 16 identifies the customer/vendor layout and is fixed for this class.
-            FormatId = 16;
+            FormatId = (int)wfDataCategory.CustomersOrVendors;
         }
 
         /// <summary>
@@ -333,11 +333,11 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
         public override void SetValues(DynamicObject oSet)
         {
             // The account number is read from property "102".
-            this.oFields[0].Value = (string)oSet.get_sProp("102", "");
+            this.oFields[0].Value = oSet.get_sProp("102", "");
 
             // The address type decides which name columns are used. Company and person columns are
             // mutually exclusive in the output.
-            bool oIsPrivatePerson = (bool)oSet.get_bProp("IsPrivateAddress", false);
+            bool bIsPrivatePerson = oSet.get_bProp("IsPrivateAddress", false);
 
             //Set all properties that need to be null dependant of the address type
             this.oFields[1].Value = null;
@@ -346,33 +346,33 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
             this.oFields[4].Value = null;
             this.oFields[6].Value = null;
             // The salutation (index 10) is written for both address types.
-            this.oFields[10].Value = (string)oSet.get_sProp("AddrTitle", "");
+            this.oFields[10].Value = oSet.get_sProp("AddrTitle", "");
 
-            if (oIsPrivatePerson)
+            if (bIsPrivatePerson)
             {
                 // Private persons: name and first name go to indexes 3 and 4, and the title goes
                 // to index 11.
                 this.oFields[6].Value = "1"; //1 = Person
-                this.oFields[3].Value = (string)oSet.get_sProp("103", "");
-                this.oFields[4].Value = (string)oSet.get_sProp("Name2", "");
-                this.oFields[11].Value = (string)oSet.get_sProp("AddrContactTitle", "");
+                this.oFields[3].Value = oSet.get_sProp("103", "");
+                this.oFields[4].Value = oSet.get_sProp("Name2", "");
+                this.oFields[11].Value = oSet.get_sProp("AddrContactTitle", "");
             }
             else
             {
                 // Companies: the name goes to index 1 only. The title is cleared because it
                 // applies only to persons.
-                this.oFields[1].Value = (string)oSet.get_sProp("103", "");
+                this.oFields[1].Value = oSet.get_sProp("103", "");
                 this.oFields[11].Value = null;
             }
 
             //Adding right address description
-            string oPOBox = (string)oSet.get_sProp("POBox", "");
-            string oPOPostalCode = (string)oSet.get_sProp("POPostalCode", "");
-            string oPOCity = (string)oSet.get_sProp("POCity", "");
+            string sPOBox = oSet.get_sProp("POBox", "");
+            string sPOPostalCode = oSet.get_sProp("POPostalCode", "");
+            string sPOCity = oSet.get_sProp("POCity", "");
 
-            string oStreet = (string)oSet.get_sProp("108", "");
-            string oPostalCode = (string)oSet.get_sProp("106", "");
-            string oCity = (string)oSet.get_sProp("107", "");
+            string sStreet = oSet.get_sProp("108", "");
+            string sPostalCode = oSet.get_sProp("106", "");
+            string sCity = oSet.get_sProp("107", "");
 
             // Adressart, Straße and Postfach are cleared here. Postleitzahl and Ort are not,
             // because every branch below assigns them.
@@ -383,42 +383,42 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
             // The PO box is used only when the transfer prefers it and box, box postal code and
             // box city are all non-blank. Otherwise the street address is tried.
             if (oTransfer.bPOBoxPreferentially &&
-                !string.IsNullOrWhiteSpace(oPOBox) &&
-                !string.IsNullOrWhiteSpace(oPOPostalCode) &&
-                !string.IsNullOrWhiteSpace(oPOCity))
+                !string.IsNullOrWhiteSpace(sPOBox) &&
+                !string.IsNullOrWhiteSpace(sPOPostalCode) &&
+                !string.IsNullOrWhiteSpace(sPOCity))
             {
                 // The address kind is "PF" on the PO-box path and "STR" on the street path.
                 this.oFields[14].Value = "PF";
-                this.oFields[16].Value = oPOBox;
-                this.oFields[17].Value = oPOPostalCode;
-                this.oFields[18].Value = oPOCity;
+                this.oFields[16].Value = sPOBox;
+                this.oFields[17].Value = sPOPostalCode;
+                this.oFields[18].Value = sPOCity;
             }
-            else if (!string.IsNullOrWhiteSpace(oStreet) &&
-                !string.IsNullOrWhiteSpace(oPostalCode) &&
-                !string.IsNullOrWhiteSpace(oCity))
+            else if (!string.IsNullOrWhiteSpace(sStreet) &&
+                !string.IsNullOrWhiteSpace(sPostalCode) &&
+                !string.IsNullOrWhiteSpace(sCity))
             {
                 // Street path, taken only when street, postal code and city are all non-blank.
                 this.oFields[14].Value = "STR";
-                this.oFields[15].Value = oStreet;
-                this.oFields[17].Value = oPostalCode;
-                this.oFields[18].Value = oCity;
+                this.oFields[15].Value = sStreet;
+                this.oFields[17].Value = sPostalCode;
+                this.oFields[18].Value = sCity;
             }
             else
             {
                 //Fallback Normal Address
-                this.oFields[15].Value = oStreet;
-                this.oFields[17].Value = oPostalCode;
-                this.oFields[18].Value = oCity;
+                this.oFields[15].Value = sStreet;
+                this.oFields[17].Value = sPostalCode;
+                this.oFields[18].Value = sCity;
             }
 
 
             // Kurzbezeichnung has width 15.
-            this.oFields[7].Value = (string)oSet.get_sProp("Matchcode", "");
+            this.oFields[7].Value = oSet.get_sProp("Matchcode", "");
 
             //Country Code and VATNumber
-            string oVAT = (string)oSet.get_sProp("500", "");
+            string sVAT = oSet.get_sProp("500", "");
 
-            switch (oVAT.Length)
+            switch (sVAT.Length)
             {
                 // A value of length 0 or 1 cannot hold a country prefix, so both columns are
                 // exported empty.
@@ -430,120 +430,120 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                 // A two-character value is treated as the country prefix alone. For example, "at"
                 // gives "AT" with an empty number.
                 case 2:
-                    this.oFields[8].Value = oVAT.ToUpper();
+                    this.oFields[8].Value = sVAT.ToUpper();
                     this.oFields[9].Value = string.Empty;
                     break;
                 default:
                     // Only the prefix is upper-cased. The number part is kept as it was entered.
-                    this.oFields[8].Value = oVAT.Substring(0, 2).ToUpper();
-                    this.oFields[9].Value = oVAT.Substring(2);
+                    this.oFields[8].Value = sVAT.Substring(0, 2).ToUpper();
+                    this.oFields[9].Value = sVAT.Substring(2);
                     break;
             }
 
-            string oCountryCode = (string)oSet.get_sProp("702", "");
+            string sCountryCode = oSet.get_sProp("702", "");
 
             //Country Code
-            if (oCountryCode.Length > 2)
+            if (sCountryCode.Length > 2)
             {
-                this.oFields[19].Value = oCountryCode.Substring(0, 2);
+                this.oFields[19].Value = sCountryCode.Substring(0, 2);
             }
             else
             {
-                this.oFields[19].Value = oCountryCode;
+                this.oFields[19].Value = sCountryCode;
             }
 
             // Adresszusatz comes from property "203".
-            this.oFields[21].Value = (string)oSet.get_sProp("203", "");
+            this.oFields[21].Value = oSet.get_sProp("203", "");
 
             //try to get matching data from the shipment address
             oFields[22].Value = null;
             oFields[23].Value = null;
             oFields[24].Value = null;
 
-            int oDefaultDeliveryAddress = oSet.get_lProp("DefaultShipmentAddress", 0);
+            int lDefaultDeliveryAddress = oSet.get_lProp("DefaultShipmentAddress", 0);
 
             // An ID of 0 or below means there is no default shipment address, so the database
             // lookup is skipped.
-            if (oDefaultDeliveryAddress > 0)
+            if (lDefaultDeliveryAddress > 0)
             {
-                Recordset oDeliveryAddress = DataMethods.grsGetDBRecordset(oTransfer.oClientInfo, "AddrTitle,Matchcode,Name1,PostalCode,City,Street", "tdAddresses", "AddressID=" + oDefaultDeliveryAddress.ToString(), "", "", PublicEnums.wfEnumDataSources.eSearchDB);
+                Recordset oDeliveryAddress = DataMethods.grsGetDBRecordset(oTransfer.oClientInfo, "AddrTitle,Matchcode,Name1,PostalCode,City,Street", "tdAddresses", "AddressID=" + lDefaultDeliveryAddress.ToString(), "", "", PublicEnums.wfEnumDataSources.eSearchDB);
 
                 if (!oDeliveryAddress.EOF)
                 {
                     // Designation 1 combines name, postal code and city. For example, Name1 "A",
                     // PostalCode "12345" and City "B" give "A - 12345 B".
-                    string oName1 = oDeliveryAddress.get_Item("Name1").sValue + " - " + oDeliveryAddress.get_Item("PostalCode").sValue + " " + oDeliveryAddress.get_Item("City").sValue;
+                    string sName1 = oDeliveryAddress.get_Item("Name1").sValue + " - " + oDeliveryAddress.get_Item("PostalCode").sValue + " " + oDeliveryAddress.get_Item("City").sValue;
 
                     oFields[22].Value = oDeliveryAddress.get_Item("AddrTitle").sValue;
-                    oFields[23].Value = oName1;
+                    oFields[23].Value = sName1;
                     oFields[24].Value = oDeliveryAddress.get_Item("Street").sValue;
                 }
             }
 
             // Telephone, e-mail, internet and fax go to indexes 28, 32, 34 and 36. The remark
             // columns between them stay unset.
-            this.oFields[28].Value = (string)oSet.get_sProp("710", "");
-            this.oFields[32].Value = (string)oSet.get_sProp("712", "");
-            this.oFields[34].Value = (string)oSet.get_sProp("803", "");
-            this.oFields[36].Value = (string)oSet.get_sProp("711", "");
+            this.oFields[28].Value = oSet.get_sProp("710", "");
+            this.oFields[32].Value = oSet.get_sProp("712", "");
+            this.oFields[34].Value = oSet.get_sProp("803", "");
+            this.oFields[36].Value = oSet.get_sProp("711", "");
 
             // Bank connection 1 uses its own property keys. Banks 2 to 5 follow the numeric
             // pattern in the loop.
-            this.oFields[40].Value = (string)oSet.get_sProp("133", "");
-            this.oFields[41].Value = (string)oSet.get_sProp("130", "");
-            this.oFields[42].Value = (string)oSet.get_sProp("132", "");
-            this.oFields[43].Value = (string)oSet.get_sProp("811", "");
-            this.oFields[44].Value = (string)oSet.get_sProp("815", "");
-            this.oFields[46].Value = (string)oSet.get_sProp("816", "");
+            this.oFields[40].Value = oSet.get_sProp("133", "");
+            this.oFields[41].Value = oSet.get_sProp("130", "");
+            this.oFields[42].Value = oSet.get_sProp("132", "");
+            this.oFields[43].Value = oSet.get_sProp("811", "");
+            this.oFields[44].Value = oSet.get_sProp("815", "");
+            this.oFields[46].Value = oSet.get_sProp("816", "");
 
             // Mandate reference 1 belongs to bank connection 1, so its suffix starts at 0.
-            this.oFields[221].Value = (string)oSet.get_sProp("SEPAMandat0", "");
+            this.oFields[221].Value = oSet.get_sProp("SEPAMandat0", "");
 
             // Fills banks 2 to 5. For bank i the column is base + i * 11 and the property key is
             // base + i * 10. For example, when i = 2, index 62 (BLZ 3) reads key "832".
             for (int i = 1; i <= 4; i++)
             {
-                this.oFields[40 + (i * 11)].Value = (string)oSet.get_sProp((812 + i * 10).ToString(), "");
-                this.oFields[41 + (i * 11)].Value = (string)oSet.get_sProp((813 + i * 10).ToString(), "");
-                this.oFields[42 + (i * 11)].Value = (string)oSet.get_sProp((814 + i * 10).ToString(), "");
+                this.oFields[40 + (i * 11)].Value = oSet.get_sProp((812 + i * 10).ToString(), "");
+                this.oFields[41 + (i * 11)].Value = oSet.get_sProp((813 + i * 10).ToString(), "");
+                this.oFields[42 + (i * 11)].Value = oSet.get_sProp((814 + i * 10).ToString(), "");
                 // The key order differs from the column order here: the country code reads 811 +
                 // 10i and the IBAN reads 815 + 10i.
-                this.oFields[43 + (i * 11)].Value = (string)oSet.get_sProp((811 + i * 10).ToString(), "");
-                this.oFields[44 + (i * 11)].Value = (string)oSet.get_sProp((815 + i * 10).ToString(), "");
-                this.oFields[46 + (i * 11)].Value = (string)oSet.get_sProp((816 + i * 10).ToString(), "");
+                this.oFields[43 + (i * 11)].Value = oSet.get_sProp((811 + i * 10).ToString(), "");
+                this.oFields[44 + (i * 11)].Value = oSet.get_sProp((815 + i * 10).ToString(), "");
+                this.oFields[46 + (i * 11)].Value = oSet.get_sProp((816 + i * 10).ToString(), "");
                 // Index 221 + i is mandate reference i + 1, aligned with bank connection i + 1.
-                this.oFields[221 + i].Value = (string)oSet.get_sProp("SEPAMandat" + i.ToString(), "");
+                this.oFields[221 + i].Value = oSet.get_sProp("SEPAMandat" + i.ToString(), "");
             }
 
             // When property "140" equals "6", index 48 (Kennz. Hauptbankverb. 1) is set to "1".
             // Otherwise it is exported empty.
-            bool oIsClient = ((string)oSet.get_sProp("140", "") == "6");
+            bool bIsClient = (oSet.get_sProp("140", "") == "6");
 
-            if (oIsClient)
+            if (bIsClient)
                 this.oFields[48].Value = "1";
             else
                 this.oFields[48].Value = null;
 
             // Indexes 98 to 102 are Kundennummer, Steuernummer, Sprache, Ansprechpartner and
             // Vertreter.
-            this.oFields[98].Value = (string)oSet.get_sProp("104", "");
-            this.oFields[99].Value = (string)oSet.get_sProp("TaxNumber", "");
-            this.oFields[100].Value = (decimal)oSet.get_cProp("703", 0);
-            this.oFields[101].Value = (string)oSet.get_sProp("Contact", "");
-            this.oFields[102].Value = (string)oSet.get_sProp("731", "");
+            this.oFields[98].Value = oSet.get_sProp("104", "");
+            this.oFields[99].Value = oSet.get_sProp("TaxNumber", "");
+            this.oFields[100].Value = oSet.get_cProp("703", 0);
+            this.oFields[101].Value = oSet.get_sProp("Contact", "");
+            this.oFields[102].Value = oSet.get_sProp("731", "");
 
-            decimal oCreditLimitMain = (decimal)oSet.get_cProp("CreditLimit", 0);
+            decimal cCreditLimitMain = oSet.get_cProp("CreditLimit", 0);
 
             // A credit limit of zero or below is exported empty rather than as 0. Math.Round uses
             // banker's rounding by default, so 1500.5 becomes 1500 and 1501.5 becomes 1502.
-            if (oCreditLimitMain > 0)
-                this.oFields[107].Value = Math.Round(oCreditLimitMain, 0);//always round ALWAYS!
+            if (cCreditLimitMain > 0)
+                this.oFields[107].Value = Math.Round(cCreditLimitMain, 0);//always round ALWAYS!
             else
                 this.oFields[107].Value = null;
 
             // The payment-condition code is written as a number. The same property is also the
             // lookup key below.
-            this.oFields[108].Value = (decimal)oSet.get_cProp("123", 0);
+            this.oFields[108].Value = oSet.get_cProp("123", 0);
 
             // Due days and discount stay empty unless a matching payment condition is found.
             this.oFields[109].Value = null;
@@ -553,7 +553,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
             // against ExternalID through gs2Sql.
             if (oSet.get_lProp("123", 0) != 0)
             {
-                Recordset oRsPaymentCondition = DataMethods.grsGetDBRecordset(oTransfer.oClientInfo, "*", "tdPaymentConditions", "ExternalID=" + ((string)oSet.get_sProp("123", "")).gs2Sql(), "", "", PublicEnums.wfEnumDataSources.eSearchDB);
+                Recordset oRsPaymentCondition = DataMethods.grsGetDBRecordset(oTransfer.oClientInfo, "*", "tdPaymentConditions", "ExternalID=" + oSet.get_sProp("123", "").gs2Sql(), "", "", PublicEnums.wfEnumDataSources.eSearchDB);
 
                 if (!oRsPaymentCondition.EOF)
                 {

@@ -24,7 +24,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
     public override void InitFormatDescription()
     {
       this.Name = "Buchungsstapel";
-      this.FormatId = 21;
+      this.FormatId = (int)wfDataCategory.EntryBatch;
     }
 
     /// <summary>
@@ -203,13 +203,13 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
     /// </summary>
     public override void SetValues(DynamicObject oSet)
     {
-      // lFactor is the upper bound for a tax rate in percent. A rate above 100 is not written to
-      // the rate field.
-      int lFactor = 100;
+      // lMaxTaxRate is the upper bound for a tax rate in percent. A rate above 100 is not written
+      // to the rate field.
+      int lMaxTaxRate = 100;
       int lFaktorUST2 = 10;   // In Datev wird der USt-Satz ohne Tausendertrennzeichen angegeben. Deswegen muss der Satz mit 10 multipliziert werden.
       // The amount arrives in hundredths, e.g. 12345 becomes 123.45.
-      decimal cAmount = oSet.get_cProp("Umsatz", (decimal)0);
-      cAmount /= (decimal)100;
+      decimal cAmount = oSet.get_cProp("Umsatz", 0);
+      cAmount /= 100;
       string sCreditDebitSign = oSet.get_sProp("CreditDebitSign", "");
 
       // A missing sign defaults to debit, so the flip below always has a defined starting value.
@@ -256,13 +256,6 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
       // A rate of zero or less means no foreign currency. Currency, rate and base currency are
       // then all cleared together.
       decimal cExchangeRate = oSet.get_cProp("Kurs", 0);
-      string s1;
-      DateTime d1;
-      decimal cSkonto;
-      string s2, s3;
-      int lTaxKey;
-      string sTaxEUCountry;
-      DynamicObject oCallers;
 
       if (cExchangeRate > 0)
       {
@@ -283,23 +276,23 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
       this.oFields[6].Value = oSet.get_sProp("Konto", "");
       this.oFields[7].Value = oSet.get_sProp("Gegenkonto", "");
 
-      s1 = oSet.get_sProp("BU-Schluessel", "");
+      string sTaxKey = oSet.get_sProp("BU-Schluessel", "");
 
       // A tax key of "0" is written as an empty field, not as the digit.
-      if (s1 == "0")
+      if (sTaxKey == "0")
         this.oFields[8].Value = null;
       else
-        this.oFields[8].Value = s1;
+        this.oFields[8].Value = sTaxKey;
 
       // With no booking date this is default(DateTime), year 1. That year is also used below for
       // the threshold lookups and the tax code.
-      d1 = oSet.get_dtProp("BookingDate", new DateTime());
-      this.oFields[9].Value = d1;
+      DateTime dtBookingDate = oSet.get_dtProp("BookingDate", new DateTime());
+      this.oFields[9].Value = dtBookingDate;
 
       this.oFields[10].Value = oSet.get_sProp("Belegfeld1", "");
       this.oFields[11].Value = oSet.get_sProp("Belegfeld2", "");
 
-      cSkonto = oSet.get_cProp("Skonto", 0);
+      decimal cSkonto = oSet.get_cProp("Skonto", 0);
 
       // Discount is exported unsigned and in hundredths. A zero discount leaves the field empty
       // instead of writing 0.
@@ -308,7 +301,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
         if (cSkonto < 0)
           cSkonto *= -1;
 
-        this.oFields[12].Value = cSkonto / (decimal)100;
+        this.oFields[12].Value = cSkonto / 100;
       }
       else
         this.oFields[12].Value = null;
@@ -317,14 +310,14 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
       // start with a separator character.
       this.oFields[13].Value = oSet.get_sProp("Text", "").TrimStart(',', ';');
 
-      s2 = oSet.get_sProp("DATEVInvoiceLink", "");
+      string sInvoiceLink = oSet.get_sProp("DATEVInvoiceLink", "");
 
       // A non-empty link is wrapped as BEDI followed by the value in double quotes. An empty link
       // leaves the field empty.
-      if (string.IsNullOrEmpty(s2))
+      if (string.IsNullOrEmpty(sInvoiceLink))
         this.oFields[19].Value = null;
       else
-        this.oFields[19].Value = "BEDI \"" + s2 + "\"";
+        this.oFields[19].Value = "BEDI \"" + sInvoiceLink + "\"";
 
       this.oFields[36].Value = oSet.get_sProp("Kost1", "");
       this.oFields[37].Value = oSet.get_sProp("Kost2", "");
@@ -336,44 +329,44 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
       else
         this.oFields[38].Value = null;
 
-      // s3 is the EU country plus VAT id. Its first two characters serve below as the country when
-      // none is given.
-      s3 = oSet.get_sProp("EG-ID", "");
-      this.oFields[39].Value = s3;
+      // sEUID is the EU country plus VAT id. Its first two characters serve below as the country
+      // when none is given.
+      string sEUID = oSet.get_sProp("EG-ID", "");
+      this.oFields[39].Value = sEUID;
       // Indices 40, 42 and 43 are cleared first so that a row without a tax key does not inherit
       // the previous row's tax values.
       this.oFields[40].Value = null;
       this.oFields[42].Value = null;
       this.oFields[43].Value = null;
 
-      lTaxKey = oSet.get_lProp("TaxKey", 0);
-      sTaxEUCountry = oSet.get_sProp("TaxEUCountry", "");
+      int lTaxKey = oSet.get_lProp("TaxKey", 0);
+      string sTaxEUCountry = oSet.get_sProp("TaxEUCountry", "");
 
       if (lTaxKey > 0)
       {
         decimal? cRate = null;
 
         // The Length > 1 check keeps Substring(0, 2) from throwing on a one-character id.
-        if (string.IsNullOrEmpty(sTaxEUCountry) && s3.Length > 1)
-          sTaxEUCountry = s3.Substring(0, 2);
+        if (string.IsNullOrEmpty(sTaxEUCountry) && sEUID.Length > 1)
+          sTaxEUCountry = sEUID.Substring(0, 2);
 
         if (!string.IsNullOrEmpty(sTaxEUCountry))
         {
           // The EU rate is written only when a threshold is marked exceeded for the booking year.
           // This can be a general entry with country '99' or an entry for this specific country.
-          if (DataMethods.gbDBExists(this.oClientInfo, "1", "tdTaxEUThresholds", "ThresholdExeeded=-1 AND EUCountry='99' AND TaxYear=" + d1.Year, wfEnumDataSources.DataBaseConnection) ||
-            DataMethods.gbDBExists(this.oClientInfo, "1", "tdTaxEUCountries INNER JOIN tdTaxEUThresholds ON CountryID=EUCountry", "ThresholdExeeded=-1 and EUCountry=" + Extensions.gs2Sql(sTaxEUCountry) + " and TaxYear=" + d1.Year, wfEnumDataSources.DataBaseConnection))
+          if (DataMethods.gbDBExists(this.oClientInfo, "1", "tdTaxEUThresholds", "ThresholdExeeded=-1 AND EUCountry='99' AND TaxYear=" + dtBookingDate.Year, wfEnumDataSources.DataBaseConnection) ||
+            DataMethods.gbDBExists(this.oClientInfo, "1", "tdTaxEUCountries INNER JOIN tdTaxEUThresholds ON CountryID=EUCountry", "ThresholdExeeded=-1 and EUCountry=" + Extensions.gs2Sql(sTaxEUCountry) + " and TaxYear=" + dtBookingDate.Year, wfEnumDataSources.DataBaseConnection))
           {
             cRate = Tax.gcGetTaxRate2(this.oClientInfo, lTaxKey);
             this.oFields[40].Value = DataTypeFunctions.gcCCur(cRate);
           }
         }
 
-        decimal cTaxCode = Tax.glGetTaxKeyTaxCode3(this.oClientInfo, this.oTransfer.lAppType, lTaxKey, d1);
+        decimal cTaxCode = Tax.glGetTaxKeyTaxCode3(this.oClientInfo, this.oTransfer.lAppType, lTaxKey, dtBookingDate);
 
         // A tax code of zero or less leaves both fields 42 and 43 empty. The rate is then looked
         // up only if the EU branch did not already fetch it.
-        if (cTaxCode > (decimal)0)
+        if (cTaxCode > 0)
         {
           this.oFields[42].Value = cTaxCode;
 
@@ -382,7 +375,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 
           // The rate is sent without a decimal separator, so it is multiplied by 10, e.g. 19
           // becomes 190. Rates that are zero, negative or over 100 are skipped.
-          if (cRate > 0 && cRate <= lFactor)
+          if (cRate > 0 && cRate <= lMaxTaxRate)
             this.oFields[43].Value = DataTypeFunctions.gcCCur(cRate * lFaktorUST2);
         }
       }
@@ -400,10 +393,10 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 
         // The tax key string is converted to a number for field 96. The value "0" leaves it empty,
         // matching the handling of field 8.
-        if (s1 == "0")
+        if (sTaxKey == "0")
           this.oFields[96].Value = null;
         else
-          this.oFields[96].Value = DataTypeFunctions.gcCCur(s1);
+          this.oFields[96].Value = DataTypeFunctions.gcCCur(sTaxKey);
       }
       else
       {
@@ -415,9 +408,9 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
       // Field 113 must match the header's Locking value, which is set from the same bWithoutLock
       // option in InitHeader.
       if (this.oTransfer.bWithoutLock)
-        this.oFields[113].Value = (decimal)0;
+        this.oFields[113].Value = 0m;
       else
-        this.oFields[113].Value = (decimal)1;
+        this.oFields[113].Value = 1m;
 
       if (this.oTransfer.bWithoutPerformanceDate)
         this.oFields[114].Value = null;
@@ -425,7 +418,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
         this.oFields[114].Value = oSet.get_dtProp("DeliveryDate", new DateTime());
 
       // Field 115 always receives the voucher date.
-      this.oFields[115].Value = d1;
+      this.oFields[115].Value = dtBookingDate;
 
       if (this.oHeader.VersionNumber == 700)
       {
@@ -434,7 +427,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 
         // The country field is filled only when no EU VAT id was given and the transfer allows a
         // country. It may still be empty if no tax EU country was found.
-        if (string.IsNullOrEmpty(s3) && !this.oTransfer.bNoEUCountry)
+        if (string.IsNullOrEmpty(sEUID) && !this.oTransfer.bNoEUCountry)
           this.oFields[119].Value = sTaxEUCountry;
         else
           this.oFields[119].Value = null;
@@ -442,7 +435,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 
       // The after event runs once all fields are set. Subscribers see both this instance and the
       // source row and can override values.
-      oCallers = new DynamicObject();
+      DynamicObject oCallers = new DynamicObject();
       oCallers.set_Prop("Batch", this);
       oCallers.set_Prop("Set", oSet);
       SysEvents.gbRaiseAfterEventObject(this.oClientInfo, "TransferAccountingDatev", "SetBatchValues", "", oCallers);

@@ -16,7 +16,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
     public override void InitFormatDescription()
     {
       this.Name = "Sachkontenbeschriftungen";
-      this.FormatId = 20;
+      this.FormatId = (int)wfDataCategory.LedgerAccountLabels;
     }
 
     /// <summary>
