@@ -71,9 +71,9 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 			} else {
 				// The active set stays active while the check fails, so the caller can correct
 				// fields and call again.
-				int l  = CheckTempSet(ref lError);
-				if (l != 0) {
-					return l;
+				int lResult = CheckTempSet(ref lError);
+				if (lResult != 0) {
+					return lResult;
 				} else {
 					moActiveTempSet = null;
 					return 0;
@@ -126,10 +126,10 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 			string sFileName = msDestFolderName + "EV01";
 			// The content is concatenated with Write and no line breaks, so record lengths alone
 			// mark where each record ends.
-			FileWriter g = FileSystem.CreateTextFileANSI(sFileName,true);
-			g.Write(sBookingFileSet);
-			g.Write(ofsBookingSets.sString);
-			g.Close();
+			FileWriter oFile = FileSystem.CreateTextFileANSI(sFileName,true);
+			oFile.Write(sBookingFileSet);
+			oFile.Write(ofsBookingSets.sString);
+			oFile.Close();
 			return 0;
 		}
 
@@ -248,13 +248,11 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 			// every reset would register an extra record for output.
 			oNewTempSet = moCreateTempSet(moActiveTempSet.get_sProp("SetKind" , ""), true);
 
-			int stop_6 = moActiveTempSet.lPropertyCount - 1;
-			for (lCounter = 0; lCounter <= stop_6; lCounter++) {
+			for (lCounter = 0; lCounter <= moActiveTempSet.lPropertyCount - 1; lCounter++) {
 				if (moActiveTempSet.get_oProperty(lCounter).sName != "SetKind") {
 					bExists = false;
 
-					int stop_7 = oNewTempSet.lPropertyCount - 1;
-					for (lCounter2 = 0; lCounter2 <= stop_7; lCounter2++) {
+					for (lCounter2 = 0; lCounter2 <= oNewTempSet.lPropertyCount - 1; lCounter2++) {
 						if (moActiveTempSet.get_oProperty(lCounter).sName == oNewTempSet.get_oProperty(lCounter2).sName) {
 							bExists = true;
 							break;
@@ -292,15 +290,13 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 			// check below.
 			oNewTempSet = moCreateTempSet(moActiveTempSet.get_sProp("SetKind" , ""), true);
 
-			int stop_8 = moActiveTempSet.lPropertyCount - 1;
-			for (lCounter = 0; lCounter <= stop_8; lCounter++) {
+			for (lCounter = 0; lCounter <= moActiveTempSet.lPropertyCount - 1; lCounter++) {
 				// This compares against "SettKind", so the SetKind property is not excluded by
 				// this test. It is skipped only because its value is never empty.
 				if (moActiveTempSet.get_oProperty(lCounter).sName != "SettKind" && string.IsNullOrEmpty(gsCStr(moActiveTempSet.get_oProperty(lCounter).vntValue))) {
 					bExists = false;
 
-					int stop_9 = oNewTempSet.lPropertyCount - 1;
-					for (lCounter2 = 0; lCounter2 <= stop_9; lCounter2++) {
+					for (lCounter2 = 0; lCounter2 <= oNewTempSet.lPropertyCount - 1; lCounter2++) {
 						if (moActiveTempSet.get_oProperty(lCounter).sName == oNewTempSet.get_oProperty(lCounter2).sName) {
 							bExists = true;
 							break;
@@ -322,8 +318,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 
 			// Every field that remains, mandatory or filled optional, must be non-empty. Each
 			// empty one adds its own error, so the caller sees all of them at once.
-			int stop_10 = moActiveTempSet.lPropertyCount - 1;
-			for (lCounter = 0; lCounter <= stop_10; lCounter++) {
+			for (lCounter = 0; lCounter <= moActiveTempSet.lPropertyCount - 1; lCounter++) {
 				if (string.IsNullOrEmpty(gsCStr(moActiveTempSet.get_oProperty(lCounter).vntValue))) {
 					moClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(moClientInfo, "Feld") + " " + moActiveTempSet.get_oProperty(lCounter).sName + " " + Dictionary.gsTranslate(moClientInfo, "darf nicht leer sein"), "", wfEnumErrorTypes.Error);
 					lError = 1;
@@ -375,13 +370,13 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 						oTarget.set_Prop("Datum-bis" , "");
 						oTarget.set_Prop("PN-Seite" , "");
 						if (!(bEmpty)) {
-							mcolManageFileTempSets.Add ((object) oTarget, "", -1, -1);
+							mcolManageFileTempSets.Add (oTarget, "", -1, -1);
 						}
 					break;
 					case "Datev-FBOP-Versionssatz":
 						oTarget.set_Prop("Versionskennzeichen" , "");
 						if (!(bEmpty)) {
-							mcolManageFileTempSets.Add ((object) oTarget, "", -1, -1);
+							mcolManageFileTempSets.Add (oTarget, "", -1, -1);
 						}
 					break;
 					case "Datev-FBOP-Buchungssatz-KNE":
@@ -391,14 +386,14 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 						oTarget.set_Prop("Konto" , "");
 						oTarget.set_Prop("Waehrungskennung" , "");
 						if (!(bEmpty)) {
-							mcolBookingFileTempSets.Add ((object) oTarget, "", -1, -1);
+							mcolBookingFileTempSets.Add (oTarget, "", -1, -1);
 						}
 					break;
 					case "Datev-Stammsatz-KNE":
 						oTarget.set_Prop("Kennziffer" , "");
 						oTarget.set_Prop("Wert" , "");
 						if (!(bEmpty)) {
-							mcolBaseDataFileTempSets.Add ((object) oTarget, "", -1, -1);
+							mcolBaseDataFileTempSets.Add (oTarget, "", -1, -1);
 						}
 					break;
 				}
@@ -427,20 +422,20 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 						oTarget.set_Prop("Mandant" , "");
 						oTarget.set_Prop("Abrechnungsnummer" , "");
 						if (!(bEmpty)) {
-							mcolManageFileTempSets.Add((object) oTarget, "", -1, -1);
+							mcolManageFileTempSets.Add(oTarget, "", -1, -1);
 						}
 					break;
 					case "Datev-OPOS-Versionssatz":
 						oTarget.set_Prop("Versionskennzeichen" , "");
 						if (!(bEmpty)) {
-							mcolManageFileTempSets.Add((object) oTarget, "", -1, -1);
+							mcolManageFileTempSets.Add(oTarget, "", -1, -1);
 						}
 					break;
 					case "Datev-Stammsatz-KNE":
 						oTarget.set_Prop("Kennziffer" , "");
 						oTarget.set_Prop("Wert" , "");
 						if (!(bEmpty)) {
-							mcolBaseDataFileTempSets.Add((object) oTarget, "", -1, -1);
+							mcolBaseDataFileTempSets.Add(oTarget, "", -1, -1);
 						}
 					break;
 				}
@@ -567,7 +562,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 			ofsManageFileString.bAppend(Chr(BasicFunctions.HexVal("&H31")));
 			DynamicObject oVersionSet = moGetDynManagData("Datev-FBOP-Versionssatz");
 			if (oVersionSet == null)return false;
-			   ofsManageFileString.bAppend(Convert.ToString(oVersionSet.get_sProp("Versionskennzeichen" , "")));
+			   ofsManageFileString.bAppend(oVersionSet.get_sProp("Versionskennzeichen" , ""));
 			// The four spaces sit in the place where the booking header would hold a password,
 			// followed by 53 spaces of filler that complete the record length.
 			for (lHugeCounter = 0; lHugeCounter <= 3; lHugeCounter++) ofsManageFileString.bAppend(Chr(BasicFunctions.HexVal("&H20")));
@@ -589,11 +584,11 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 		/// Returns the first queued management record whose kind matches any of the given names.
 		/// The order of the collection decides when several records match.
 		/// </summary>
-		private DynamicObject moGetDynManagData(params  string[] oSet)
+		private DynamicObject moGetDynManagData(params  string[] sSetKinds)
 		{
 			foreach (DynamicObject oTempSetItem in mcolManageFileTempSets) {
-				foreach (var sName in oSet) {
-					if ((oTempSetItem).get_sProp("SetKind" , "") == sName){
+				foreach (var sName in sSetKinds) {
+					if (oTempSetItem.get_sProp("SetKind" , "") == sName){
 						return oTempSetItem;
 					}
 				}
@@ -634,8 +629,8 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 				moClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(moClientInfo, "DFV-Kennzeichen hat ungültige Länge. Erwartet werden 2 Stellen."), "", wfEnumErrorTypes.Error);
 				return "";
 			} else {}
-				obsFirstFileLine.bAppend(StringFunctions.Right(oVersionTempSet.get_sProp("DFV-Kennzeichen" , ""), 2).ToString());
-				ofsManageDataSet.bAppend(StringFunctions.Right(oVersionTempSet.get_sProp("DFV-Kennzeichen" , ""), 2).ToString());
+				obsFirstFileLine.bAppend(StringFunctions.Right(oVersionTempSet.get_sProp("DFV-Kennzeichen" , ""), 2));
+				ofsManageDataSet.bAppend(StringFunctions.Right(oVersionTempSet.get_sProp("DFV-Kennzeichen" , ""), 2));
 				if (oVersionTempSet.get_sProp("Berater" , "").Length > 7) {
 					moClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(moClientInfo, "Beraternummer hat ungültige Länge. Erwartet werden maximal 7 Stellen."), "", wfEnumErrorTypes.Error);
 					return "";
@@ -759,7 +754,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 		{
 			string sAmount;
 			FastString obsBlockString = new FastString();
-			sAmount = Convert.ToString(oBookingTempSet.get_sProp("Umsatz" , ""));
+			sAmount = oBookingTempSet.get_sProp("Umsatz" , "");
 			if (string.IsNullOrEmpty(sAmount)) {
 				moClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(moClientInfo, "Umsatz in Buchungszeile ist leer"), "", wfEnumErrorTypes.Error);
 				return "";
@@ -823,12 +818,12 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 							obsBlockString.bAppend(oBookingTempSet.get_sProp("Konto" , ""));
 							if (!string.IsNullOrEmpty(oBookingTempSet.get_sProp("Kost1" , ""))) {
 								obsBlockString.bAppend(Chr(BasicFunctions.HexVal("&HBB")));
-								obsBlockString.bAppend(StringFunctions.Left(oBookingTempSet.get_sProp("Kost1" , ""), 8).ToString());
+								obsBlockString.bAppend(StringFunctions.Left(oBookingTempSet.get_sProp("Kost1" , ""), 8));
 								obsBlockString.bAppend(Chr(BasicFunctions.HexVal("&H1C")));
 							}
 							if (!string.IsNullOrEmpty(oBookingTempSet.get_sProp("Kost2" , ""))) {
 								obsBlockString.bAppend(Chr(BasicFunctions.HexVal("&HBC")));
-								obsBlockString.bAppend(StringFunctions.Left(oBookingTempSet.get_sProp("Kost2" , ""), 8).ToString());
+								obsBlockString.bAppend(StringFunctions.Left(oBookingTempSet.get_sProp("Kost2" , ""), 8));
 								obsBlockString.bAppend(Chr(BasicFunctions.HexVal("&H1C")));
 							}
 							if (!string.IsNullOrEmpty(oBookingTempSet.get_sProp("Skonto" , ""))) {
@@ -847,7 +842,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 							}
 							if (!string.IsNullOrEmpty(oBookingTempSet.get_sProp("Waehrungskennung" , ""))) {
 								obsBlockString.bAppend(Chr(BasicFunctions.HexVal("&HB3")));
-								obsBlockString.bAppend(Convert.ToString(oBookingTempSet.get_sProp("Waehrungskennung" , "")));
+								obsBlockString.bAppend(oBookingTempSet.get_sProp("Waehrungskennung" , ""));
 								obsBlockString.bAppend(Chr(BasicFunctions.HexVal("&H1C")));
 							}
 							if (!string.IsNullOrEmpty(oBookingTempSet.get_sProp("Kurs" , ""))) {
@@ -956,7 +951,6 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 			int lLittleCounter;
 			int lPageCounter = 0;
 			FastString ofsManageFileString = new FastString();
-			decimal cBookingSum = default(decimal);
 			ofsManageFileString.bAppend("V");
 			ofsManageFileString.bAppend(StringFunctions.Format(mlFileCounter, "00000"));
 			sTempFilename = msDestFolderName + "ED" + StringFunctions.Format(mlFileCounter, "00000");
@@ -1011,7 +1005,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 
 			if (oVersionSet == null)
 				return false;
-			ofsManageFileString.bAppend(Convert.ToString(oVersionSet.get_sProp("Versionskennzeichen" , "")));
+			ofsManageFileString.bAppend(oVersionSet.get_sProp("Versionskennzeichen" , ""));
 			for (lHugeCounter = 0; lHugeCounter <= 3; lHugeCounter++) ofsManageFileString.bAppend(Chr(BasicFunctions.HexVal("&H20")));
 			for (lHugeCounter = 0; lHugeCounter <= 52; lHugeCounter++) ofsManageFileString.bAppend(Chr(BasicFunctions.HexVal("&H20")));
 			sManageDataSet = ofsManageFileString.sString;
@@ -1051,8 +1045,8 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 				moClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(moClientInfo, "DFV-Kennzeichen hat ungültige Länge. Erwartet werden 2 Stellen."), "", wfEnumErrorTypes.Error);
 				return "";
 			} else {}
-				obsFirstFileLine.bAppend(StringFunctions.Right(oVersionTempSet.get_sProp("DFV-Kennzeichen" , ""), 2).ToString());
-				ofsManageDataSet.bAppend(StringFunctions.Right(oVersionTempSet.get_sProp("DFV-Kennzeichen" , ""), 2).ToString());
+				obsFirstFileLine.bAppend(StringFunctions.Right(oVersionTempSet.get_sProp("DFV-Kennzeichen" , ""), 2));
+				ofsManageDataSet.bAppend(StringFunctions.Right(oVersionTempSet.get_sProp("DFV-Kennzeichen" , ""), 2));
 				if (oVersionTempSet.get_sProp("Berater" , "").Length > 7) {
 					moClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(moClientInfo, "Beraternummer hat ungültige Länge. Erwartet werden maximal 7 Stellen."), "", wfEnumErrorTypes.Error);
 					return "";
@@ -1188,8 +1182,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 		private void mClearWorkingFolder()
 		{
 			int lCounter;
-			int stop_27 = mlFileCounter;
-			for (lCounter = 1; lCounter <= stop_27; lCounter++) {
+			for (lCounter = 1; lCounter <= mlFileCounter; lCounter++) {
 				FileSystem.DeleteFile(msDestFolderName + "ED" + StringFunctions.Format(lCounter, "00000"),false);
 			}
 			FileSystem.DeleteFile(msDestFolderName + "EV01",false);
@@ -1216,8 +1209,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 			} else {
 				lMaxLength = lMaxLength - 1;
 			}
-			int stop_28 = lMaxLength;
-			for (lCounter = 0; lCounter <= stop_28; lCounter++) {
+			for (lCounter = 0; lCounter <= lMaxLength; lCounter++) {
 				var cChar = sString[lCounter];
 				if (mbIsCorrectSign(cChar, bUmlaut)) {
 					sResult += cChar.ToString();
@@ -1242,9 +1234,9 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 		/// Accepts ASCII letters, digits, space and "$%&amp;()*+-./@". When bUmlaut is true it also
 		/// accepts the Latin-1 codes of ä, ö, ü, Ä, Ö, Ü and ß.
 		/// </summary>
-		private bool mbIsCorrectSign(char sString, bool bUmlaut)
+		private bool mbIsCorrectSign(char cChar, bool bUmlaut)
 		{
-			var iAsc = StringFunctions.Asc(sString);
+			var iAsc = StringFunctions.Asc(cChar);
 			//(A-Z,a-z,0-9,$,%,&,*,+,-,/,( ,),@, ,.)
 			if (iAsc >= 48 && iAsc <= 57) {
 				return true;
@@ -1308,31 +1300,30 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 			int lCounter;
 			int iLength = StringFunctions.Len(sString);
 			char cActual;
-			int stop_29 = iLength - 1;
-			for (lCounter = 0; lCounter <= stop_29; lCounter++) {
+			for (lCounter = 0; lCounter <= iLength - 1; lCounter++) {
 				cActual = sString[lCounter];
 				iAscii = StringFunctions.Asc(cActual);
 				switch (iAscii) {
 					case 228:
-						oFile.WriteByte(Convert.ToByte((byte) 132));
+						oFile.WriteByte(132);
 					break;
 					case 246:
-						oFile.WriteByte(Convert.ToByte((byte) 148));
+						oFile.WriteByte(148);
 					break;
 					case 252:
-						oFile.WriteByte(Convert.ToByte((byte) 129));
+						oFile.WriteByte(129);
 					break;
 					case 196:
-						oFile.WriteByte(Convert.ToByte((byte) 142));
+						oFile.WriteByte(142);
 					break;
 					case 214:
-						oFile.WriteByte(Convert.ToByte((byte) 153));
+						oFile.WriteByte(153);
 					break;
 					case 220:
-						oFile.WriteByte(Convert.ToByte((byte) 154));
+						oFile.WriteByte(154);
 					break;
 					case 223:
-						oFile.WriteByte(Convert.ToByte((byte) 225));
+						oFile.WriteByte(225);
 					break;
 					default:
 						oFile.WriteByte(Convert.ToByte(iAscii));
@@ -1349,8 +1340,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 		{
 			int lCounter;
 			bool bEmpty = true;
-			int stop_30 = oTempSet.lPropertyCount - 1;
-			for (lCounter = 0; lCounter <= stop_30; lCounter++) {
+			for (lCounter = 0; lCounter <= oTempSet.lPropertyCount - 1; lCounter++) {
 				if (oTempSet.get_oProperty(lCounter).sName != "SetKind") {
 					if (!string.IsNullOrEmpty(gsCStr(oTempSet.get_oProperty(lCounter).vntValue))) {
 						bEmpty = false;
