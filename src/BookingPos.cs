@@ -58,9 +58,9 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 
             if (bDebitSplit)
             {
-                string sAceNumber = "";
+                string sUnusedEUID = "";
 
-                sAccount = FMSTransfer.msAccount(oClientInfo, oTransfer, lAccountID, 1, ref bAutomaticDebit, ref sAceNumber);
+                sAccount = FMSTransfer.msAccount(oClientInfo, oTransfer, lAccountID, 1, ref bAutomaticDebit, ref sUnusedEUID);
                 sAccount2 = FMSTransfer.msAccount(oClientInfo, oTransfer, lCreditAccount, lCreditAccountType, ref bAutomaticCredit, ref sEUID);
                 
                 // The EU ID is taken from the credit account here because the debit side uses a
@@ -69,11 +69,11 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
             }
             else if (bCreditSplit)
             {
-                string sAceNumber = "";
+                string sUnusedEUID = "";
 
                 sAccount = FMSTransfer.msAccount(oClientInfo, oTransfer, lDebitAccount, lDebitAccountType, ref bAutomaticDebit, ref sEUID);
                 if (sEUID.bIsNotNullOrEmpty()) this.sEUID = sEUID;
-                sAccount2 = FMSTransfer.msAccount(oClientInfo, oTransfer, lAccountID, 1, ref bAutomaticCredit, ref sAceNumber);
+                sAccount2 = FMSTransfer.msAccount(oClientInfo, oTransfer, lAccountID, 1, ref bAutomaticCredit, ref sUnusedEUID);
             }
             else
             {

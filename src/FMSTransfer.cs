@@ -109,10 +109,9 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
             // collected; a single failure still rolls back the whole batch.
             for (int i = 0; i <= lUB; i++)
             {
-                // mbTransferSession returns true on success, so a false result marks an error.
-                bool bSessionErrors = mbTransferSession(oClientInfo, oTransfer, DataTypeFunctions.glCInt(sItemArray[i]), lBatchID);
+                bool bSessionOk = mbTransferSession(oClientInfo, oTransfer, DataTypeFunctions.glCInt(sItemArray[i]), lBatchID);
 
-                if (!bSessionErrors)
+                if (!bSessionOk)
                     bErr = true;
             }
 
@@ -187,9 +186,9 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 
             while( !oPositions.EOF )
             {
-                bool bErr1 = mbTransferSessionPos( oClientInfo, oTransfer, oPositions["PosID"].lValue, lBatchID);
+                bool bPosOk = mbTransferSessionPos( oClientInfo, oTransfer, oPositions["PosID"].lValue, lBatchID);
 
-                if (!bErr1)
+                if (!bPosOk)
                     bErr = true;
 
                 oPositions.MoveNext();
@@ -509,8 +508,8 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                     // assign accounts + cost data to different booking records
 
                     decimal cValue;
-                    decimal cValue2;
-                    decimal cValue3;
+                    decimal cTaxValue;
+                    decimal cGrossValue;
 
                     bool bFirstPos = true;
 
@@ -541,10 +540,10 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                                 cValue = oCostRst["CreditAmountInternal"].cValue;
                         }
 
-                        cValue2 = Tax.gcGetTaxValue2(oClientInfo, lTaxKey, cValue, true);
-                        cValue3 = cValue + cValue2;
+                        cTaxValue = Tax.gcGetTaxValue2(oClientInfo, lTaxKey, cValue, true);
+                        cGrossValue = cValue + cTaxValue;
 
-                        oNewPos.mSetTurnover(cValue3, oTransfer);
+                        oNewPos.mSetTurnover(cGrossValue, oTransfer);
 
                         //Wenn der erste Datensatz verfügbar ist, den Skontoprozentsatz setzen
                         if (bFirstPos)
@@ -610,24 +609,24 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                         // only with open items, so booking amount will be ignored
                         foreach(SessionPosOpenItem oSessionPosOpenItem in oPos.oOpenItems)
                         {
-                            decimal cValue2;
-                            decimal cValue3;
+                            decimal cCashDiscount;
+                            decimal cPayedAmount;
 
                             // payments cannot be calculated from open items and will be ignored
                             if (oTransfer.bTransferExternalCurr)
                             {
-                                cValue2 = oSessionPosOpenItem.oMember.get_cProp("CashDiscount", 0.0m);
-                                cValue3 = oSessionPosOpenItem.oMember.get_cProp("PayedAmount", 0.0m);
+                                cCashDiscount = oSessionPosOpenItem.oMember.get_cProp("CashDiscount", 0.0m);
+                                cPayedAmount = oSessionPosOpenItem.oMember.get_cProp("PayedAmount", 0.0m);
                             }
                             else
                             {
-                                cValue2 = oSessionPosOpenItem.oMember.get_cProp("CashDiscountInternal", 0.0m);
-                                cValue3 = oSessionPosOpenItem.oMember.get_cProp("PayedAmountInternal", 0.0m);
+                                cCashDiscount = oSessionPosOpenItem.oMember.get_cProp("CashDiscountInternal", 0.0m);
+                                cPayedAmount = oSessionPosOpenItem.oMember.get_cProp("PayedAmountInternal", 0.0m);
                             }
 
                             // Open items with no payment are skipped. The booking amount itself is
                             // not used in this branch.
-                            if( cValue3 == 0.0m )
+                            if( cPayedAmount == 0.0m )
                                 continue;
 
                             Recordset oCostRst = null;
@@ -635,7 +634,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                             // Cash-discount journal rows are only read when the item has a
                             // discount, so that a discount with journal rows can be split by tax
                             // key below.
-                            if( cValue2 != 0.0m )
+                            if( cCashDiscount != 0.0m )
                                 oCostRst = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdBookingJournalPos", "SessionPosID=" + lPosID.ToString() + " AND JournalPosType=" + ((int)wfLedgerPosTypes.wfCashDiscount).ToString() + 
                                     " AND OpenItemID=" + oSessionPosOpenItem.oMember.get_lProp("OpenItemPosID", 0).ToString() );
 
@@ -647,12 +646,12 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                                 // that the record turnover carries the opposite sign.
                                 if( lOpenItemType == (int)wfLedgerPosTypes.wfDebit )
                                 {
-                                    cValue2 = -cValue2;
-                                    cValue3 = -cValue3;
+                                    cCashDiscount = -cCashDiscount;
+                                    cPayedAmount = -cPayedAmount;
                                 }
 
-                                oNewPos.sCashDiscount = StringFunctions.Format(cValue2 * 100, "0");
-                                oNewPos.mSetTurnover(cValue3, oTransfer);
+                                oNewPos.sCashDiscount = StringFunctions.Format(cCashDiscount * 100, "0");
+                                oNewPos.mSetTurnover(cPayedAmount, oTransfer);
                                 oNewPos.sOrderNumber = Tools.msTransformOrderNumber(oClientInfo, oSessionPosOpenItem.oMember.get_sProp("OpenItemNumber", ""), oTransfer.lOrderNumberLen);
 
                                 oRetVal.Add( oNewPos );
@@ -701,9 +700,9 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                                     // Splits one cash-discount journal row's share of the payment
                                     // in proportion to the open item's discount total: with
                                     // discount 20, this row 5 and payment 400, the record turnover
-                                    // is 5 * 400 / 20 = 100. cValue2 is non-zero here, because
+                                    // is 5 * 400 / 20 = 100. cCashDiscount is non-zero here, because
                                     // journal rows are only read when the discount is non-zero.
-                                    decimal cPayAmount = (cValue * cValue3) / cValue2;
+                                    decimal cPayAmount = (cValue * cPayedAmount) / cCashDiscount;
 
                                     // Rows whose share works out to zero produce no record.
                                     if( cPayAmount != 0.0m )
@@ -825,11 +824,11 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 
                         foreach( SessionPosOpenItem oSessionOpenItem in oPos.oOpenItems )
                         {
-                            decimal           cAmount;
+                            decimal           cCashDiscount;
 
                             if (oTransfer.bTransferExternalCurr)
                             {
-                                cAmount = oSessionOpenItem.oMember.get_cProp("CashDiscount", 0.0m);
+                                cCashDiscount = oSessionOpenItem.oMember.get_cProp("CashDiscount", 0.0m);
                                 cValue = oSessionOpenItem.oMember.get_cProp("PayedAmount", 0.0m);
                                 // When nothing has been paid, the invoiced amount is used, so
                                 // unpaid items are still split out.
@@ -838,7 +837,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                             }
                             else
                             {
-                                cAmount = oSessionOpenItem.oMember.get_cProp("CashDiscountInternal", 0.0m);
+                                cCashDiscount = oSessionOpenItem.oMember.get_cProp("CashDiscountInternal", 0.0m);
                                 cValue = oSessionOpenItem.oMember.get_cProp("PayedAmountInternal", 0.0m);
                                 if (cValue == 0.0m)
                                     cValue = oSessionOpenItem.oMember.get_cProp("InvoicedAmountInternal", 0.0m);
@@ -872,7 +871,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                                 }
                             }
 
-                            oTAPosClone.sCashDiscount = StringFunctions.Format(cAmount * 100, "0");
+                            oTAPosClone.sCashDiscount = StringFunctions.Format(cCashDiscount * 100, "0");
                             oTAPosClone.mSetTurnover(cValue, oTransfer);
 
                             oRetVal.Add( oTAPosClone );
@@ -901,14 +900,14 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 
                     //Methode zum Erstellen der Buchungsstapel-Positionendatei
 
-                    bool isCalculated1 = false;
-                    bool isCalculated2 = false;
+                    bool bAutomatic = false;
+                    bool bContraAutomatic = false;
 
-                    string sVATNumber2 = "";
-                    string sVATNumber3 = "";
+                    string sEUVATNumber = "";
+                    string sContraEUVATNumber = "";
 
-                    oTAPos.sAccount = msAccount(oClientInfo, oTransfer, oCurrWinLossRst["AccountID"].lValue, oCurrWinLossRst["AccountType"].lValue, ref isCalculated1, ref sVATNumber2);
-                    oTAPos.sAccount2 = msAccount(oClientInfo, oTransfer, oCurrWinLossRst["ContraAccountID"].lValue, oCurrWinLossRst["ContraAccountType"].lValue, ref isCalculated2, ref sVATNumber3);
+                    oTAPos.sAccount = msAccount(oClientInfo, oTransfer, oCurrWinLossRst["AccountID"].lValue, oCurrWinLossRst["AccountType"].lValue, ref bAutomatic, ref sEUVATNumber);
+                    oTAPos.sAccount2 = msAccount(oClientInfo, oTransfer, oCurrWinLossRst["ContraAccountID"].lValue, oCurrWinLossRst["ContraAccountType"].lValue, ref bContraAutomatic, ref sContraEUVATNumber);
 
                     if (!String.IsNullOrEmpty(sVATNumber))
                         oTAPos.sEUID = sVATNumber;
@@ -916,9 +915,9 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                     if (!String.IsNullOrEmpty(sTaxEUCountry))
                         oTAPos.sTaxEUCountry = sTaxEUCountry;
 
-                    String sIndicator;
-                    decimal cValueInt1 = oCurrWinLossRst["DebitAmountInternal"].cValue;
-                    decimal cValueInt2 = oCurrWinLossRst["CreditAmountInternal"].cValue;
+                    String sSaveAccount;
+                    decimal cDebitAmountInternal = oCurrWinLossRst["DebitAmountInternal"].cValue;
+                    decimal cCreditAmountInternal = oCurrWinLossRst["CreditAmountInternal"].cValue;
                     decimal cTurnover;
 
                     cTurnover = 0.0m;
@@ -926,37 +925,37 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                     // Amounts are written as positive values. A negative debit or a positive
                     // credit is shown by swapping the account and the contra account instead, so
                     // the sign is carried by the direction.
-                    if (cValueInt1 > 0.0m)
+                    if (cDebitAmountInternal > 0.0m)
                     {
                         //'DBaben
-                        cTurnover = cValueInt1;
+                        cTurnover = cDebitAmountInternal;
                     }
                     else
                     {
-                        if (cValueInt1 < 0.0m)
+                        if (cDebitAmountInternal < 0.0m)
                         {
                             //DBhaben
-                            cTurnover = -cValueInt1;
-                            sIndicator = oTAPos.sAccount;
+                            cTurnover = -cDebitAmountInternal;
+                            sSaveAccount = oTAPos.sAccount;
                             oTAPos.sAccount = oTAPos.sAccount2;
-                            oTAPos.sAccount2 = sIndicator;
+                            oTAPos.sAccount2 = sSaveAccount;
                         }
                         else
                         {
-                            if (cValueInt2 > 0.0m)
+                            if (cCreditAmountInternal > 0.0m)
                             {
                                 //CRhaben
-                                cTurnover = cValueInt2;
-                                sIndicator = oTAPos.sAccount;
+                                cTurnover = cCreditAmountInternal;
+                                sSaveAccount = oTAPos.sAccount;
                                 oTAPos.sAccount = oTAPos.sAccount2;
-                                oTAPos.sAccount2 = sIndicator;
+                                oTAPos.sAccount2 = sSaveAccount;
                             }
                             else
                             {
-                                if (cValueInt2 < 0.0m)
+                                if (cCreditAmountInternal < 0.0m)
                                 {
                                     //CR Soll
-                                    cTurnover = -cValueInt2;
+                                    cTurnover = -cCreditAmountInternal;
                                 }
                             }
                         }
@@ -1021,26 +1020,26 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                     BookingPos oTAPos = new BookingPos();
                     oTAPos.sDATEVInvoice = sDATEVInvoice;
 
-                    bool isCalculated = false;
-                    bool isContraCalculated = false;
-                    string VATNumberStr = String.Empty;
+                    bool bAutomatic = false;
+                    bool bContraAutomatic = false;
+                    string sEUVATNumber = String.Empty;
 
-                    oTAPos.sAccount = msAccount(oClientInfo, oTransfer, oChargeOff["AccountID"].lValue, oChargeOff["AccountType"].lValue, ref isCalculated, ref VATNumberStr);
+                    oTAPos.sAccount = msAccount(oClientInfo, oTransfer, oChargeOff["AccountID"].lValue, oChargeOff["AccountType"].lValue, ref bAutomatic, ref sEUVATNumber);
 
                     // If the account and the contra account both carry an EU VAT number, the
                     // contra's overwrites the account's, and the position's own VAT number, when
                     // present, overrides both.
-                    if (VATNumberStr != null && VATNumberStr != "")
+                    if (sEUVATNumber != null && sEUVATNumber != "")
                     {
-                        oTAPos.sEUID = VATNumberStr;
+                        oTAPos.sEUID = sEUVATNumber;
 
                     }
 
-                    oTAPos.sAccount2 = msAccount(oClientInfo, oTransfer, oChargeOff["ContraAccountID"].lValue, oChargeOff["ContraAccountType"].lValue, ref isContraCalculated, ref VATNumberStr);
+                    oTAPos.sAccount2 = msAccount(oClientInfo, oTransfer, oChargeOff["ContraAccountID"].lValue, oChargeOff["ContraAccountType"].lValue, ref bContraAutomatic, ref sEUVATNumber);
 
-                    if (VATNumberStr != null && VATNumberStr != "")
+                    if (sEUVATNumber != null && sEUVATNumber != "")
                     {
-                        oTAPos.sEUID = VATNumberStr;
+                        oTAPos.sEUID = sEUVATNumber;
                     }
 
                     if (!String.IsNullOrEmpty(sVATNumber))
@@ -1053,40 +1052,40 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 
                     cTurnover = 0.0m;
 
-                    decimal cValueInt1 = oChargeOff["DebitAmountInternal"].cValue;
-                    decimal cValueInt2 = oChargeOff["CreditAmountInternal"].cValue;
+                    decimal cDebitAmountInternal = oChargeOff["DebitAmountInternal"].cValue;
+                    decimal cCreditAmountInternal = oChargeOff["CreditAmountInternal"].cValue;
 
-                    if (cValueInt1 > 0.0m)
+                    if (cDebitAmountInternal > 0.0m)
                     {
                         //'DBaben
-                        cTurnover = cValueInt1;
+                        cTurnover = cDebitAmountInternal;
                     }
                     else
                     {
-                        if (cValueInt1 < 0.0m)
+                        if (cDebitAmountInternal < 0.0m)
                         {
                             //DBhaben
-                            cTurnover = -cValueInt1;
-                            String sIndicator = oTAPos.sAccount;
+                            cTurnover = -cDebitAmountInternal;
+                            String sSaveAccount = oTAPos.sAccount;
                             oTAPos.sAccount = oTAPos.sAccount2;
-                            oTAPos.sAccount2 = sIndicator;
+                            oTAPos.sAccount2 = sSaveAccount;
                         }
                         else
                         {
-                            if (cValueInt2 > 0.0m)
+                            if (cCreditAmountInternal > 0.0m)
                             {
                                 //CRhaben
-                                cTurnover = cValueInt2;
-                                String sIndicator = oTAPos.sAccount;
+                                cTurnover = cCreditAmountInternal;
+                                String sSaveAccount = oTAPos.sAccount;
                                 oTAPos.sAccount = oTAPos.sAccount2;
-                                oTAPos.sAccount2 = sIndicator;
+                                oTAPos.sAccount2 = sSaveAccount;
                             }
                             else
                             {
-                                if (cValueInt2 < 0.0m)
+                                if (cCreditAmountInternal < 0.0m)
                                 {
                                     //CR Soll
-                                    cTurnover = -cValueInt2;
+                                    cTurnover = -cCreditAmountInternal;
                                 }
                             }
                         }
@@ -1144,13 +1143,13 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 
                     //Methode zum Erstellen der Buchungsstapel-Positionendatei
 
-                    bool isCalculated1 = false;
-                    bool isCalculated2 = false;
-                    String sVATNumber2 = null;
-                    String sVATNumber3 = null;
+                    bool bAutomatic = false;
+                    bool bContraAutomatic = false;
+                    String sEUVATNumber = null;
+                    String sContraEUVATNumber = null;
 
-                    oTAPos.sAccount = msAccount(oClientInfo, oTransfer, oDownPaymentDetailRst["AccountID"].lValue, oDownPaymentDetailRst["AccountType"].lValue, ref isCalculated1, ref sVATNumber2);
-                    oTAPos.sAccount2 = msAccount(oClientInfo, oTransfer, oDownPaymentDetailRst["ContraAccountID"].lValue, oDownPaymentDetailRst["ContraAccountType"].lValue, ref isCalculated2, ref sVATNumber3);
+                    oTAPos.sAccount = msAccount(oClientInfo, oTransfer, oDownPaymentDetailRst["AccountID"].lValue, oDownPaymentDetailRst["AccountType"].lValue, ref bAutomatic, ref sEUVATNumber);
+                    oTAPos.sAccount2 = msAccount(oClientInfo, oTransfer, oDownPaymentDetailRst["ContraAccountID"].lValue, oDownPaymentDetailRst["ContraAccountType"].lValue, ref bContraAutomatic, ref sContraEUVATNumber);
 
                     if (!String.IsNullOrEmpty(sVATNumber))
                         oTAPos.sEUID = sVATNumber;
@@ -1158,44 +1157,44 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                     if (!String.IsNullOrEmpty(sTaxEUCountry))
                         oTAPos.sTaxEUCountry = sTaxEUCountry;
 
-                    String sIndicator;
-                    decimal cValueInt1 = oDownPaymentDetailRst["DebitAmountInternal"].cValue;
-                    decimal cValueInt2 = oDownPaymentDetailRst["CreditAmountInternal"].cValue;
+                    String sSaveAccount;
+                    decimal cDebitAmountInternal = oDownPaymentDetailRst["DebitAmountInternal"].cValue;
+                    decimal cCreditAmountInternal = oDownPaymentDetailRst["CreditAmountInternal"].cValue;
                     decimal cTurnover;
 
                     cTurnover = 0.0m;
 
-                    if (cValueInt1 > 0.0m)
+                    if (cDebitAmountInternal > 0.0m)
                     {
                         //'DBaben
-                        cTurnover = cValueInt1;
+                        cTurnover = cDebitAmountInternal;
                     }
                     else
                     {
-                        if (cValueInt1 < 0.0m)
+                        if (cDebitAmountInternal < 0.0m)
                         {
                             //DBhaben
-                            cTurnover = -cValueInt1;
-                            sIndicator = oTAPos.sAccount;
+                            cTurnover = -cDebitAmountInternal;
+                            sSaveAccount = oTAPos.sAccount;
                             oTAPos.sAccount = oTAPos.sAccount2;
-                            oTAPos.sAccount2 = sIndicator;
+                            oTAPos.sAccount2 = sSaveAccount;
                         }
                         else
                         {
-                            if (cValueInt2 > 0.0m)
+                            if (cCreditAmountInternal > 0.0m)
                             {
                                 //CRhaben
-                                cTurnover = cValueInt2;
-                                sIndicator = oTAPos.sAccount;
+                                cTurnover = cCreditAmountInternal;
+                                sSaveAccount = oTAPos.sAccount;
                                 oTAPos.sAccount = oTAPos.sAccount2;
-                                oTAPos.sAccount2 = sIndicator;
+                                oTAPos.sAccount2 = sSaveAccount;
                             }
                             else
                             {
-                                if (cValueInt2 < 0.0m)
+                                if (cCreditAmountInternal < 0.0m)
                                 {
                                     //CR Soll
-                                    cTurnover = -cValueInt2;
+                                    cTurnover = -cCreditAmountInternal;
                                 }
                             }
                         }
@@ -1204,7 +1203,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                     // If neither account is automatic, the tax key is cleared. Otherwise 40 is
                     // set, either as the KNE tax key or as a prefix on the contra account, so
                     // 1234567 becomes "4034567".
-                    if( !(isCalculated1 || isCalculated2) )
+                    if( !(bAutomatic || bContraAutomatic) )
                     {
                         oTAPos.sTaxKey = "0";
                     }
