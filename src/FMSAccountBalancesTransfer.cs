@@ -51,15 +51,15 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                 oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Datev-Übergaben können nicht jahresübergreifend vorgenommen werden."), "", PublicEnums.wfEnumErrorTypes.Error);
                 return 0;
             }
-            DateTime dBalanceDate = Period.gdtPeriod2Date(oClientInfo, lToPeriod, false);
+            DateTime dtBalanceDate = Period.gdtPeriod2Date(oClientInfo, lToPeriod, false);
             oProperties.set_Prop("TransferType", 13);
             oProperties.set_Prop("DateFrom", Period.gdtPeriod2Date(oClientInfo, lFromPeriod, true));
-            oProperties.set_Prop("DateTo", dBalanceDate);
+            oProperties.set_Prop("DateTo", dtBalanceDate);
 
             AccInterface oInterface = new AccInterface();
-            clsTransfer Transfer = (clsTransfer)oInterface.goInitTransfer(oClientInfo, oClientInfo.oClientProperties.lDivisionNr);
+            clsTransfer oTransfer = (clsTransfer)oInterface.goInitTransfer(oClientInfo, oClientInfo.oClientProperties.lDivisionNr);
             // #0002988: Dynamische Länge der Gegenkonto
-            sContraAccount = StringFunctions.Left(sContraAccount + @"000000000", Transfer.lTransformLength - 1);
+            sContraAccount = StringFunctions.Left(sContraAccount + @"000000000", oTransfer.lTransformLength - 1);
             // A padded value that is non-numeric or evaluates to zero is rejected before the
             // transfer is started.
             if (!DataTypeFunctions.IsNumeric(sContraAccount) || DataTypeFunctions.glCInt(sContraAccount) == 0)
@@ -67,7 +67,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                 oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Ungültige Gegenkonto:") + " " + sContraAccount);
                 return 0;
             }
-            bool bStart = oInterface.gbStartTransfer(oClientInfo, Transfer, oProperties, true);
+            bool bStart = oInterface.gbStartTransfer(oClientInfo, oTransfer, oProperties, true);
             if (!bStart) return 0;
             // #1072190: Vortragswerte auch summieren
 
@@ -98,12 +98,12 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
             else
             {
                 int lErrorNumber = 0;
-                if (Transfer.bKNE) lErrorNumber = Transfer.oWrite.CreateTempSet("Datev-FBOP-Buchungssatz-KNE");
-                else lErrorNumber = Transfer.oWrite.CreateTempSet("Datev-FBOP-Buchungssatz");
+                if (oTransfer.bKNE) lErrorNumber = oTransfer.oWrite.CreateTempSet("Datev-FBOP-Buchungssatz-KNE");
+                else lErrorNumber = oTransfer.oWrite.CreateTempSet("Datev-FBOP-Buchungssatz");
                 if (lErrorNumber != 0)
                 {
-                    Transfer.oWrite.FreeTempSet();
-                    return 0; ;
+                    oTransfer.oWrite.FreeTempSet();
+                    return 0;
                 }
                 string sCurrency = Currencies.gsCurrUnitInternal(oClientInfo);
                 string sText = Dictionary.gsTranslate(oClientInfo, "Saldo");
@@ -120,11 +120,11 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                     }
                     // Same padding rule as the contra account, so both sides of a record have the
                     // same length.
-                    sAccount = StringFunctions.Left(sAccount + @"000000000", Transfer.lTransformLength - 1);
+                    sAccount = StringFunctions.Left(sAccount + @"000000000", oTransfer.lTransformLength - 1);
                     if (!DataTypeFunctions.IsNumeric(sAccount) || DataTypeFunctions.glCInt(sAccount) == 0)
                     {
                         oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Ungültige Konto:") + " " + sAccount);
-                        Transfer.oWrite.FreeTempSet();
+                        oTransfer.oWrite.FreeTempSet();
                         // A single invalid account aborts the whole export and releases the temp
                         // set; records already written are not closed.
                         return 0;
@@ -158,26 +158,26 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                             oBookedPos.sAccount = sAccount;
                             oBookedPos.sAccount2 = sContraAccount;
                         }
-                        Transfer.oWrite.ResetTempSet();
-                        Transfer.oWrite.SetField("Konto", oBookedPos.sAccount, ref Transfer.lErrCount);
-                        Transfer.oWrite.SetField("Gegenkonto", oBookedPos.sAccount2, ref Transfer.lErrCount);
-                        Transfer.oWrite.SetField("Umsatz", oBookedPos.sTurnover, ref Transfer.lErrCount);
-                        Transfer.oWrite.SetField("Datum", dBalanceDate, ref Transfer.lErrCount);
-                        Transfer.oWrite.SetField("BookingDate", dBalanceDate, ref Transfer.lErrCount);
-                        Transfer.oWrite.SetField("Waehrungskennung", sCurrency, ref Transfer.lErrCount);
+                        oTransfer.oWrite.ResetTempSet();
+                        oTransfer.oWrite.SetField("Konto", oBookedPos.sAccount, ref oTransfer.lErrCount);
+                        oTransfer.oWrite.SetField("Gegenkonto", oBookedPos.sAccount2, ref oTransfer.lErrCount);
+                        oTransfer.oWrite.SetField("Umsatz", oBookedPos.sTurnover, ref oTransfer.lErrCount);
+                        oTransfer.oWrite.SetField("Datum", dtBalanceDate, ref oTransfer.lErrCount);
+                        oTransfer.oWrite.SetField("BookingDate", dtBalanceDate, ref oTransfer.lErrCount);
+                        oTransfer.oWrite.SetField("Waehrungskennung", sCurrency, ref oTransfer.lErrCount);
                         // "$1" in the text is replaced by the plain account number, not the padded
                         // value.
-                        Transfer.oWrite.SetField("Text", sText.Replace("$1", sAccountNo), ref Transfer.lErrCount);
-                        lErrorNumber = Transfer.oWrite.WriteTempSet(ref Transfer.lErrCount);
+                        oTransfer.oWrite.SetField("Text", sText.Replace("$1", sAccountNo), ref oTransfer.lErrCount);
+                        lErrorNumber = oTransfer.oWrite.WriteTempSet(ref oTransfer.lErrCount);
                         if (lErrorNumber != 0)
                         {
-                            Transfer.oWrite.FreeTempSet();
+                            oTransfer.oWrite.FreeTempSet();
                             return 0;
                         }
                     }
                     rsBalances.MoveNext();
                 }
-                oInterface.gCloseTransfer(oClientInfo, Transfer);
+                oInterface.gCloseTransfer(oClientInfo, oTransfer);
                 // Errors raised while writing or closing are read back from the session cache, so
                 // a completed loop can still return 0.
                 if (oClientInfo.oSessionCache.glGetValue("AccTrans", "Datev", "Err", 0) != 0)
