@@ -93,31 +93,31 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
         /// call only.
         /// </summary>
         public override void gCloseTransfer(ClientInfo oClientinfo,Object oTransfer) {
-            clsTransfer xdoc=null;
+            clsTransfer oTrns=null;
 
             if(oTransfer==null)
                 return;
 
-            xdoc=(clsTransfer)oTransfer;
+            oTrns=(clsTransfer)oTransfer;
         
-            // The writer's Close receives xdoc and may need the current client info, so it is
+            // The writer's Close receives oTrns and may need the current client info, so it is
             // refreshed here.
-            xdoc.oClientInfo=oClientinfo;
+            oTrns.oClientInfo=oClientinfo;
             oClientinfo.oSessionCache.gbSetValue("AccTrans","Datev","Err",0);
 
-            if(xdoc.oWrite!=null) {
+            if(oTrns.oWrite!=null) {
                 // The closing record must be written before Close. Each step stops at the first
                 // non-zero error code, and mbError has already logged it and set the session flag.
-                if(mbError(oClientinfo,xdoc.oWrite.CreateTempSet("Datev-Mandantenende")))
+                if(mbError(oClientinfo,oTrns.oWrite.CreateTempSet("Datev-Mandantenende")))
                     return;
-                if(mbError(oClientinfo,xdoc.oWrite.WriteTempSet(ref xdoc.lErrCount)))
+                if(mbError(oClientinfo,oTrns.oWrite.WriteTempSet(ref oTrns.lErrCount)))
                     return;
-                if(mbError(oClientinfo,xdoc.oWrite.Close(xdoc)))
+                if(mbError(oClientinfo,oTrns.oWrite.Close(oTrns)))
                     return;
                 
                 // mbStoreFiles reads every file in sFilePath and then deletes the folder, so it
                 // must run after Close has flushed the files.
-                if(!mbStoreFiles(oClientinfo, xdoc)) {
+                if(!mbStoreFiles(oClientinfo, oTrns)) {
                     oClientinfo.oErrors.bAdd(0, gsTranslate(oClientinfo,"Fehler beim Sichern der Ausgabedateien."),"",PublicEnums.wfEnumErrorTypes.wfAppErrors);
                     oClientinfo.oSessionCache.gbSetValue("AccTrans","Datev","Err",-1);
                     return;
@@ -218,18 +218,18 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             Int32 lError,lCount,lDisk;
             DateTime dt1,dt2;
             Int32 lNr;
-            clsTransfer xdoc=(clsTransfer)oTransfer;
+            clsTransfer oTrns=(clsTransfer)oTransfer;
 
             String sDFVNR, sBerater, sMandant, sPasswort;
 
             lCount=oProperties.get_lProp("TransferType",0);
-            xdoc.lTransferType=lCount;
-            xdoc.lBatchID=oProperties.get_lProp("BatchID",0);
+            oTrns.lTransferType=lCount;
+            oTrns.lBatchID=oProperties.get_lProp("BatchID",0);
 
             // An empty path means msGetFilePath has already logged why the folder could not be
             // created.
-            xdoc.sFilePath=msGetFilePath(oClientinfo,xdoc,oProperties);
-            if(Extensions.bIsNullOrEmpty(xdoc.sFilePath))
+            oTrns.sFilePath=msGetFilePath(oClientinfo,oTrns,oProperties);
+            if(Extensions.bIsNullOrEmpty(oTrns.sFilePath))
                 return false;
 
             // Booking runs take their range from the DateFrom and DateTo properties. Master data
@@ -269,60 +269,60 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                 lDisk=1; 
             DataMethods2.glDBUpdate(oClientinfo,"tdTransferAccountingDatevNumbers","DiskNumber=" + lDisk.ToString(),"FiscalYear=" + Year(dt1).ToString());
             
-            xdoc.lDiskNumber=lDisk;
+            oTrns.lDiskNumber=lDisk;
 
             // Only format 2 needs the user, the date range and the fiscal-year start for its
             // header.
-            if(xdoc.lFormatType==2) {
-                xdoc.sCurrentUser=User.gsGetUserLoginName(oClientinfo);
-                xdoc.dtDateFrom=dt1;
-                xdoc.dtDateTo=dt2;
-                xdoc.dtFYBegin=mGetFYBegin(oClientinfo,dt1);
+            if(oTrns.lFormatType==2) {
+                oTrns.sCurrentUser=User.gsGetUserLoginName(oClientinfo);
+                oTrns.dtDateFrom=dt1;
+                oTrns.dtDateTo=dt2;
+                oTrns.dtFYBegin=mGetFYBegin(oClientinfo,dt1);
             }
 
             //FBOP-Datei
             if(lCount==1 || lCount==2 || lCount==13)  {
-                if(xdoc.bKNE)
-                    lError=xdoc.oWrite.Open("Datev-FBOP-BW-KNE","",xdoc.sFilePath,2,99999);
+                if(oTrns.bKNE)
+                    lError=oTrns.oWrite.Open("Datev-FBOP-BW-KNE","",oTrns.sFilePath,2,99999);
                 else
-                    lError=xdoc.oWrite.Open("Datev-FBOP-BW-OBE","",xdoc.sFilePath,2,99999);
+                    lError=oTrns.oWrite.Open("Datev-FBOP-BW-OBE","",oTrns.sFilePath,2,99999);
 
                 if(lError!=0)
                     return false;
 
                 //Vorlaufsatz
-                if(xdoc.bKNE)
-                    lError=xdoc.oWrite.CreateTempSet("Datev-FBOP-Vollvorlauf-KNE");
+                if(oTrns.bKNE)
+                    lError=oTrns.oWrite.CreateTempSet("Datev-FBOP-Vollvorlauf-KNE");
                 else
-                    lError=xdoc.oWrite.CreateTempSet("Datev-FBOP-Vollvorlauf-OBE");
+                    lError=oTrns.oWrite.CreateTempSet("Datev-FBOP-Vollvorlauf-OBE");
                 if(lError!=0)
                     return false;
             
-                lError= xdoc.oWrite.SetField("Datentraegernummer",gsCStr(lDisk),ref xdoc.lErrCount);
+                lError= oTrns.oWrite.SetField("Datentraegernummer",gsCStr(lDisk),ref oTrns.lErrCount);
                 if(lError!=0)
                     return false;
 
                 // DFVNR, AdvisorNr and ClientNumber are required for the booking header, and the
                 // run stops if any of them is empty. The password field is written only when one
                 // is set.
-                sDFVNR=DataMethods.gsGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='DFVNR' AND DivisionNr=" + xdoc.lDivisionNr.ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
-                sBerater=DataMethods.gsGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='AdvisorNr' AND DivisionNr=" + xdoc.lDivisionNr.ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
-                sMandant=DataMethods.gsGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='ClientNumber' AND DivisionNr=" + xdoc.lDivisionNr.ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
-                sPasswort=DataMethods.gsGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='Password' AND DivisionNr=" + xdoc.lDivisionNr.ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
+                sDFVNR=DataMethods.gsGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='DFVNR' AND DivisionNr=" + oTrns.lDivisionNr.ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
+                sBerater=DataMethods.gsGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='AdvisorNr' AND DivisionNr=" + oTrns.lDivisionNr.ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
+                sMandant=DataMethods.gsGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='ClientNumber' AND DivisionNr=" + oTrns.lDivisionNr.ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
+                sPasswort=DataMethods.gsGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='Password' AND DivisionNr=" + oTrns.lDivisionNr.ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
                 if((Extensions.bIsNullOrEmpty(sDFVNR)  || Extensions.bIsNullOrEmpty(sBerater) || Extensions.bIsNullOrEmpty(sMandant))) {
                     oClientinfo.oErrors.bAdd(0, gsTranslate(oClientinfo, "Unvollständige Grundlagen-Konfiguration (DFVNR,Berater,Mandant)."),"",PublicEnums.wfEnumErrorTypes.wfAppErrors);
 
                     return false;
                 }
 
-                xdoc.oWrite.SetField("DFV-Kennzeichen",sDFVNR, ref xdoc.lErrCount);
-                xdoc.oWrite.SetField("Berater",sBerater, ref xdoc.lErrCount);
-                xdoc.oWrite.SetField("Mandant",sMandant,ref xdoc.lErrCount);
+                oTrns.oWrite.SetField("DFV-Kennzeichen",sDFVNR, ref oTrns.lErrCount);
+                oTrns.oWrite.SetField("Berater",sBerater, ref oTrns.lErrCount);
+                oTrns.oWrite.SetField("Mandant",sMandant,ref oTrns.lErrCount);
                 if(Extensions.bIsNotNullOrEmpty(sPasswort))
-                    xdoc.oWrite.SetField("Passwort",sPasswort,ref xdoc.lErrCount);
-                xdoc.oWrite.SetField("PN-Seite",Format(DataMethods.glGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='PNPage' AND DivisionNr=" + xdoc.lDivisionNr.ToString(),0,PublicEnums.wfEnumDataSources.wfDBDataSource),"000"),ref xdoc.lErrCount);
-                xdoc.oWrite.SetField("Datum-von", Format(dt1,"ddmmyy"), ref xdoc.lErrCount);
-                xdoc.oWrite.SetField("Datum-bis", Format(dt2,"ddmmyy"), ref xdoc.lErrCount);
+                    oTrns.oWrite.SetField("Passwort",sPasswort,ref oTrns.lErrCount);
+                oTrns.oWrite.SetField("PN-Seite",Format(DataMethods.glGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='PNPage' AND DivisionNr=" + oTrns.lDivisionNr.ToString(),0,PublicEnums.wfEnumDataSources.wfDBDataSource),"000"),ref oTrns.lErrCount);
+                oTrns.oWrite.SetField("Datum-von", Format(dt1,"ddmmyy"), ref oTrns.lErrCount);
+                oTrns.oWrite.SetField("Datum-bis", Format(dt2,"ddmmyy"), ref oTrns.lErrCount);
                 // The transfer number is kept per fiscal year next to the disk number. Once the
                 // disk number is above 69 it is reset to 1. It is written as four digits plus the
                 // two-digit year of dt2, for example 0007 and 24.
@@ -331,23 +331,23 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                 if(lDisk>69)
                     lNr=1;
                 DataMethods2.glDBUpdate(oClientinfo,"tdTransferAccountingDatevNumbers","TransferNumber=" + lNr.ToString(),"FiscalYear=" + Year(dt1).ToString());
-                xdoc.oWrite.SetField("Abrechnungsnummer", Format(lNr,"0000") + Format(dt2,"yy"), ref xdoc.lErrCount);
+                oTrns.oWrite.SetField("Abrechnungsnummer", Format(lNr,"0000") + Format(dt2,"yy"), ref oTrns.lErrCount);
 
-                lError = xdoc.oWrite.WriteTempSet(ref xdoc.lErrCount);
+                lError = oTrns.oWrite.WriteTempSet(ref oTrns.lErrCount);
                 if(lError!=0)
                     return false;
 
                 // KNE files need a version record after the header. It carries the account length
                 // minus one twice, for example "1,7,7,SELF" for an AccountNumberLength of 8.
-                if(xdoc.bKNE) {
+                if(oTrns.bKNE) {
                     //Versionssatz
-                    lError= xdoc.oWrite.CreateTempSet("Datev-FBOP-Versionssatz"); 
+                    lError= oTrns.oWrite.CreateTempSet("Datev-FBOP-Versionssatz"); 
                     if(lError!=0)
                         return false;
-                    lError = xdoc.oWrite.SetField("Versionskennzeichen","1," + gsCStr(xdoc.lTransformLength-1) + "," + gsCStr(xdoc.lTransformLength-1) + ",SELF", ref xdoc.lErrCount);
+                    lError = oTrns.oWrite.SetField("Versionskennzeichen","1," + gsCStr(oTrns.lTransformLength-1) + "," + gsCStr(oTrns.lTransformLength-1) + ",SELF", ref oTrns.lErrCount);
                     if(lError!=0)
                         return false;
-                    lError=xdoc.oWrite.WriteTempSet(ref xdoc.lErrCount);
+                    lError=oTrns.oWrite.WriteTempSet(ref oTrns.lErrCount);
 
                     if(lError!=0)
                         return false;
@@ -357,51 +357,51 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
 
             //OPOS-Datei
             if((lCount>1 && lCount<7) || lCount==12)  {
-                if(xdoc.bKNE)
-                    lError=xdoc.oWrite.Open("Datev-OPOS-ST-KNE","",xdoc.sFilePath,2,99999);
+                if(oTrns.bKNE)
+                    lError=oTrns.oWrite.Open("Datev-OPOS-ST-KNE","",oTrns.sFilePath,2,99999);
                 else
-                    lError=xdoc.oWrite.Open("Datev-OPOS-ST-OBE","",xdoc.sFilePath,2,99999);
+                    lError=oTrns.oWrite.Open("Datev-OPOS-ST-OBE","",oTrns.sFilePath,2,99999);
 
                 if(lError!=0)
                     return false;
 
                 //Vorlaufsatz
-                if(xdoc.bKNE)
-                    lError=xdoc.oWrite.CreateTempSet("Datev-OPOS-Kurzvorlauf-KNE");
+                if(oTrns.bKNE)
+                    lError=oTrns.oWrite.CreateTempSet("Datev-OPOS-Kurzvorlauf-KNE");
                 else
-                    lError=xdoc.oWrite.CreateTempSet("Datev-OPOS-Kurzvorlauf-OBE");
+                    lError=oTrns.oWrite.CreateTempSet("Datev-OPOS-Kurzvorlauf-OBE");
                 if(lError!=0)
                     return false;
                 
-                lError= xdoc.oWrite.SetField("Datentraegernummer",gsCStr(lDisk),ref xdoc.lErrCount);
+                lError= oTrns.oWrite.SetField("Datentraegernummer",gsCStr(lDisk),ref oTrns.lErrCount);
                 if(lError!=0)
                     return false;
 
                 // Unlike the booking header, the master data header does not check DFVNR, Berater
                 // or Mandant for empty values. It writes whatever is stored.
-                sPasswort=DataMethods.gsGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='Password' AND DivisionNr=" + xdoc.lDivisionNr.ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
-                xdoc.oWrite.SetField("DFV-Kennzeichen",DataMethods.gsGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='DFVNR' AND DivisionNr=" + xdoc.lDivisionNr.ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource), ref xdoc.lErrCount);
-                xdoc.oWrite.SetField("Berater",DataMethods.gsGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='AdvisorNr' AND DivisionNr=" + xdoc.lDivisionNr.ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource), ref xdoc.lErrCount);
-                xdoc.oWrite.SetField("Mandant",DataMethods.gsGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='ClientNumber' AND DivisionNr=" + xdoc.lDivisionNr.ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource), ref xdoc.lErrCount);
+                sPasswort=DataMethods.gsGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='Password' AND DivisionNr=" + oTrns.lDivisionNr.ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
+                oTrns.oWrite.SetField("DFV-Kennzeichen",DataMethods.gsGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='DFVNR' AND DivisionNr=" + oTrns.lDivisionNr.ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource), ref oTrns.lErrCount);
+                oTrns.oWrite.SetField("Berater",DataMethods.gsGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='AdvisorNr' AND DivisionNr=" + oTrns.lDivisionNr.ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource), ref oTrns.lErrCount);
+                oTrns.oWrite.SetField("Mandant",DataMethods.gsGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='ClientNumber' AND DivisionNr=" + oTrns.lDivisionNr.ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource), ref oTrns.lErrCount);
                 if(Extensions.bIsNotNullOrEmpty(sPasswort))
-                    xdoc.oWrite.SetField("Passwort",sPasswort,ref xdoc.lErrCount);
+                    oTrns.oWrite.SetField("Passwort",sPasswort,ref oTrns.lErrCount);
                 // The master data header uses a fixed number prefix plus the two-digit year of the
                 // client's booking date, not the per-year counter.
-                xdoc.oWrite.SetField("Abrechnungsnummer","0189" + Format(oClientinfo.oClientProperties.dtBookingDate,"yy"), ref xdoc.lErrCount);
+                oTrns.oWrite.SetField("Abrechnungsnummer","0189" + Format(oClientinfo.oClientProperties.dtBookingDate,"yy"), ref oTrns.lErrCount);
 
-                lError = xdoc.oWrite.WriteTempSet(ref xdoc.lErrCount);
+                lError = oTrns.oWrite.WriteTempSet(ref oTrns.lErrCount);
                 if(lError!=0)
                     return false;
 
-                if(xdoc.bKNE) {
+                if(oTrns.bKNE) {
                     //Versionssatz
-                    lError= xdoc.oWrite.CreateTempSet("Datev-OPOS-Versionssatz");
+                    lError= oTrns.oWrite.CreateTempSet("Datev-OPOS-Versionssatz");
                     if(lError!=0)
                         return false;
-                    lError = xdoc.oWrite.SetField("Versionskennzeichen","1," + gsCStr(xdoc.lTransformLength-1) + "," + gsCStr(xdoc.lTransformLength-1) + ",SELF", ref xdoc.lErrCount);
+                    lError = oTrns.oWrite.SetField("Versionskennzeichen","1," + gsCStr(oTrns.lTransformLength-1) + "," + gsCStr(oTrns.lTransformLength-1) + ",SELF", ref oTrns.lErrCount);
                     if(lError!=0)
                         return false;
-                    lError=xdoc.oWrite.WriteTempSet(ref xdoc.lErrCount);
+                    lError=oTrns.oWrite.WriteTempSet(ref oTrns.lErrCount);
 
                     if(lError!=0)
                         return false;
@@ -445,7 +445,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             Recordset rs;
             Int32 lError;
             String s;
-            clsTransfer xdoc=(clsTransfer)oTransfer;
+            clsTransfer oTrns=(clsTransfer)oTransfer;
 
             DynamicObject oDynMember=new DynamicObject();
             oDynMember.set_Prop("AccountID",lAccountID);
@@ -461,10 +461,10 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                 }
             }
             
-            if(xdoc.bKNE)
-                lError=xdoc.oWrite.CreateTempSet("Datev-Stammsatz-KNE");
+            if(oTrns.bKNE)
+                lError=oTrns.oWrite.CreateTempSet("Datev-Stammsatz-KNE");
             else
-                lError=xdoc.oWrite.CreateTempSet("Datev-Stammsatz");
+                lError=oTrns.oWrite.CreateTempSet("Datev-Stammsatz");
             if(lError!=0) {
                 return false;
             }
@@ -483,11 +483,11 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             // The number is padded with zeros on the right and then cut to AccountNumberLength
             // minus one. For example, with a length of 5, "12" becomes "1200" and "123456" becomes
             // "1234".
-            s=Left(s +"000000000",xdoc.lTransformLength - 1);
+            s=Left(s +"000000000",oTrns.lTransformLength - 1);
 
-            mbWriteBaseDataItem(oClientInfo,xdoc,"101","1",1);
-            mbWriteBaseDataItem(oClientInfo,xdoc,"Account",s,8);
-            mbWriteBaseDataItem(oClientInfo,xdoc,"AccountDesc",rs.get_Item("AccountDesc").sValue,40);
+            mbWriteBaseDataItem(oClientInfo,oTrns,"101","1",1);
+            mbWriteBaseDataItem(oClientInfo,oTrns,"Account",s,8);
+            mbWriteBaseDataItem(oClientInfo,oTrns,"AccountDesc",rs.get_Item("AccountDesc").sValue,40);
 
             return true;
         }
@@ -503,7 +503,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             Recordset rsCustomer,rs;
             String s;
             Int32 lError;
-            clsTransfer xdoc=(clsTransfer)oTransfer;
+            clsTransfer oTrns=(clsTransfer)oTransfer;
 
             String sName, s2,s3;
 
@@ -521,16 +521,16 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             }
             }
 
-            s=Tools.gsTransformAccountNumber(oclientinfo,rsCustomer.get_Fields("CustomerNumber").sValue,xdoc.lTransformLength,xdoc.lTransformMethod,true,0,lCustomerID);
+            s=Tools.gsTransformAccountNumber(oclientinfo,rsCustomer.get_Fields("CustomerNumber").sValue,oTrns.lTransformLength,oTrns.lTransformMethod,true,0,lCustomerID);
             if(Extensions.bIsNullOrEmpty(s)) {
                 oclientinfo.oErrors.bAdd(0,Replace(gsTranslate(oclientinfo, "Fehler bei der Kontentransformation von Konto '$1'"),"$1",rsCustomer.get_Fields("CustomerNumber").sValue,true),"",PublicEnums.wfEnumErrorTypes.wfAppErrors);
                 return false;
             }
 
-            if(xdoc.bKNE)
-                lError=xdoc.oWrite.CreateTempSet("Datev-Stammsatz-KNE");
+            if(oTrns.bKNE)
+                lError=oTrns.oWrite.CreateTempSet("Datev-Stammsatz-KNE");
             else
-                lError=xdoc.oWrite.CreateTempSet("Datev-Stammsatz");
+                lError=oTrns.oWrite.CreateTempSet("Datev-Stammsatz");
             if(lError!=0) {
                 return false;
             }
@@ -544,50 +544,50 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                 s2="";
             }
 
-            mbWriteBaseDataItem(oclientinfo,xdoc,"101","1",1);                        //SachKontoNr
-            mbWriteBaseDataItem(oclientinfo,xdoc,"102",s,9);                          //DebitorNr
-            mbWriteBaseDataItem(oclientinfo,xdoc,"104",rsCustomer.get_Fields("CustomerNumber").sValue,15);              //Matchcode
-            mbWriteBaseDataItem(oclientinfo,xdoc,"106",rsCustomer.get_Fields("PostalCode").sValue,10);                //PLZ
-            mbWriteBaseDataItem(oclientinfo,xdoc,"107",rsCustomer.get_Fields("City").sValue,30);                    //Ort
-            mbWriteBaseDataItem(oclientinfo,xdoc,"108",rsCustomer.get_Fields("Street").sValue,36);                  //Strasse
-            mbWriteBaseDataItem(oclientinfo,xdoc,"109","1",1);                        //Währungskennung
+            mbWriteBaseDataItem(oclientinfo,oTrns,"101","1",1);                        //SachKontoNr
+            mbWriteBaseDataItem(oclientinfo,oTrns,"102",s,9);                          //DebitorNr
+            mbWriteBaseDataItem(oclientinfo,oTrns,"104",rsCustomer.get_Fields("CustomerNumber").sValue,15);              //Matchcode
+            mbWriteBaseDataItem(oclientinfo,oTrns,"106",rsCustomer.get_Fields("PostalCode").sValue,10);                //PLZ
+            mbWriteBaseDataItem(oclientinfo,oTrns,"107",rsCustomer.get_Fields("City").sValue,30);                    //Ort
+            mbWriteBaseDataItem(oclientinfo,oTrns,"108",rsCustomer.get_Fields("Street").sValue,36);                  //Strasse
+            mbWriteBaseDataItem(oclientinfo,oTrns,"109","1",1);                        //Währungskennung
                                 
-            mbWriteBaseDataItem(oclientinfo,xdoc,"203",s2,20);
+            mbWriteBaseDataItem(oclientinfo,oTrns,"203",s2,20);
                 
             // Format 2 adds fields named by their layout keys instead of numeric codes. The name
             // in item 103 may be the matchcode instead (MatchcodeToName), with up to 50
             // characters. The older layout limits the name to 40.
-            if(xdoc.lFormatType==2) {
+            if(oTrns.lFormatType==2) {
                 //neue Felder (Datev-Format 700)
-                mbWriteBaseDataItem(oclientinfo,xdoc,"DefaultShipmentAddress",rsCustomer.get_Fields("DefaultShipmentAddress").lValue);
-                mbWriteBaseDataItem(oclientinfo,xdoc,"IsPrivateAddress",rsCustomer.get_Fields("IsPrivateAddress").lValue);
-                mbWriteBaseDataItem(oclientinfo,xdoc,"AddrTitle",rsCustomer.get_Fields("AddrTitle").sValue,30);
-                mbWriteBaseDataItem(oclientinfo,xdoc,"AddrContactTitle",rsCustomer.get_Fields("AddrContactTitle").sValue,25);
-                mbWriteBaseDataItem(oclientinfo,xdoc,"Name2",rsCustomer.get_Fields("Name2").sValue,30);
-                mbWriteBaseDataItem(oclientinfo,xdoc,"POBox",rsCustomer.get_Fields("POBox").sValue,10);
-                mbWriteBaseDataItem(oclientinfo,xdoc,"POPostalCode",rsCustomer.get_Fields("POPostalCode").sValue,10);
-                mbWriteBaseDataItem(oclientinfo,xdoc,"POCity",rsCustomer.get_Fields("POCity").sValue,30);
-                mbWriteBaseDataItem(oclientinfo,xdoc,"Matchcode",rsCustomer.get_Fields("Matchcode").sValue,100);
-                mbWriteBaseDataItem(oclientinfo,xdoc,"TaxNumber",rsCustomer.get_Fields("TaxNumber").sValue,20);
-                mbWriteBaseDataItem(oclientinfo,xdoc,"CreditLimit",rsCustomer.get_Fields("CreditLimit").cValue);
+                mbWriteBaseDataItem(oclientinfo,oTrns,"DefaultShipmentAddress",rsCustomer.get_Fields("DefaultShipmentAddress").lValue);
+                mbWriteBaseDataItem(oclientinfo,oTrns,"IsPrivateAddress",rsCustomer.get_Fields("IsPrivateAddress").lValue);
+                mbWriteBaseDataItem(oclientinfo,oTrns,"AddrTitle",rsCustomer.get_Fields("AddrTitle").sValue,30);
+                mbWriteBaseDataItem(oclientinfo,oTrns,"AddrContactTitle",rsCustomer.get_Fields("AddrContactTitle").sValue,25);
+                mbWriteBaseDataItem(oclientinfo,oTrns,"Name2",rsCustomer.get_Fields("Name2").sValue,30);
+                mbWriteBaseDataItem(oclientinfo,oTrns,"POBox",rsCustomer.get_Fields("POBox").sValue,10);
+                mbWriteBaseDataItem(oclientinfo,oTrns,"POPostalCode",rsCustomer.get_Fields("POPostalCode").sValue,10);
+                mbWriteBaseDataItem(oclientinfo,oTrns,"POCity",rsCustomer.get_Fields("POCity").sValue,30);
+                mbWriteBaseDataItem(oclientinfo,oTrns,"Matchcode",rsCustomer.get_Fields("Matchcode").sValue,100);
+                mbWriteBaseDataItem(oclientinfo,oTrns,"TaxNumber",rsCustomer.get_Fields("TaxNumber").sValue,20);
+                mbWriteBaseDataItem(oclientinfo,oTrns,"CreditLimit",rsCustomer.get_Fields("CreditLimit").cValue);
 
                 int lAddressID=rsCustomer.get_Fields("AddressID").lValue;
                 // Only the first active contact is written. Contacts are sorted by UseForReminders
                 // and then MainContact.
                 FastRecordset frs=DataMethods.gfrsGetFastRecordset(oclientinfo,"Matchcode", "tdContacts", "InActive=0 AND AddressID="+lAddressID, string.Empty,"UseForReminders,MainContact",PublicEnums.wfEnumDataSources.wfDBDataSource);
                 if(!frs.EOF) {
-                    mbWriteBaseDataItem(oclientinfo, xdoc, "Contact", frs.get_Fields(0).sValue,40);
+                    mbWriteBaseDataItem(oclientinfo, oTrns, "Contact", frs.get_Fields(0).sValue,40);
                     frs=null;
                 }
 
-                if(xdoc.bMatchcodeToName) {
-                    mbWriteBaseDataItem(oclientinfo, xdoc, "103",rsCustomer.get_Fields("Matchcode").sValue  ,50);
+                if(oTrns.bMatchcodeToName) {
+                    mbWriteBaseDataItem(oclientinfo, oTrns, "103",rsCustomer.get_Fields("Matchcode").sValue  ,50);
                 } else {
-                    mbWriteBaseDataItem(oclientinfo, xdoc, "103",sName ,50);
+                    mbWriteBaseDataItem(oclientinfo, oTrns, "103",sName ,50);
                 }
             }
             else 
-                mbWriteBaseDataItem(oclientinfo,xdoc,"103",sName,40);
+                mbWriteBaseDataItem(oclientinfo,oTrns,"103",sName,40);
 
             // The VAT ID is written with all spaces removed. Without a VAT ID, a tax EU country
             // other than "DE" or "D" is written in the same item 500 instead, unless NoEUCountry
@@ -595,16 +595,16 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             s=rsCustomer.get_Fields("EUVATNumber").sValue;
             s=Replace(s," ","",true);
             if(Extensions.bIsNotNullOrEmpty(s))
-                mbWriteBaseDataItem(oclientinfo,xdoc,"500",s,15);                   //EU-USt-Id
-            else if(!xdoc.bNoEUCountry && Extensions.bIsNotNullOrEmpty(rsCustomer.get_Item("TaxEUCountry").sValue) && rsCustomer.get_Item("TaxEUCountry").sValue!="DE" && rsCustomer.get_Item("TaxEUCountry").sValue!="D") 
-                mbWriteBaseDataItem(oclientinfo,xdoc,"500",rsCustomer.get_Fields("TaxEUCountry").sValue,2);    //EU-Land
+                mbWriteBaseDataItem(oclientinfo,oTrns,"500",s,15);                   //EU-USt-Id
+            else if(!oTrns.bNoEUCountry && Extensions.bIsNotNullOrEmpty(rsCustomer.get_Item("TaxEUCountry").sValue) && rsCustomer.get_Item("TaxEUCountry").sValue!="DE" && rsCustomer.get_Item("TaxEUCountry").sValue!="D") 
+                mbWriteBaseDataItem(oclientinfo,oTrns,"500",rsCustomer.get_Fields("TaxEUCountry").sValue,2);    //EU-Land
 
-            mbWriteBaseDataItem(oclientinfo,xdoc,"700",rsCustomer.get_Fields("POBox").sValue,10);
-            mbWriteBaseDataItem(oclientinfo,xdoc,"701",rsCustomer.get_Fields("Street2").sValue,30);
-            mbWriteBaseDataItem(oclientinfo,xdoc,"710",rsCustomer.get_Fields("PhoneNr").sValue,20);
-            mbWriteBaseDataItem(oclientinfo,xdoc,"711",rsCustomer.get_Fields("FaxNr").sValue,20);
-            mbWriteBaseDataItem(oclientinfo,xdoc,"712",rsCustomer.get_Fields("EMail").sValue,40);
-            mbWriteBaseDataItem(oclientinfo,xdoc,"803",rsCustomer.get_Fields("Homepage").sValue,40);
+            mbWriteBaseDataItem(oclientinfo,oTrns,"700",rsCustomer.get_Fields("POBox").sValue,10);
+            mbWriteBaseDataItem(oclientinfo,oTrns,"701",rsCustomer.get_Fields("Street2").sValue,30);
+            mbWriteBaseDataItem(oclientinfo,oTrns,"710",rsCustomer.get_Fields("PhoneNr").sValue,20);
+            mbWriteBaseDataItem(oclientinfo,oTrns,"711",rsCustomer.get_Fields("FaxNr").sValue,20);
+            mbWriteBaseDataItem(oclientinfo,oTrns,"712",rsCustomer.get_Fields("EMail").sValue,40);
+            mbWriteBaseDataItem(oclientinfo,oTrns,"803",rsCustomer.get_Fields("Homepage").sValue,40);
 
             String sCountry,sLanguage;
             // Country and language are written as their ExternalID values. A language ID that is
@@ -616,9 +616,9 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                 sLanguage="";
 
             if(Extensions.bIsNotNullOrEmpty(sCountry))
-                mbWriteBaseDataItem(oclientinfo,xdoc,"702",sCountry,3);                         //Land
+                mbWriteBaseDataItem(oclientinfo,oTrns,"702",sCountry,3);                         //Land
             if(Extensions.bIsNotNullOrEmpty(sLanguage))
-                mbWriteBaseDataItem(oclientinfo,xdoc,"703",sLanguage,2);                        //Sprache
+                mbWriteBaseDataItem(oclientinfo,oTrns,"703",sLanguage,2);                        //Sprache
 
             // Payment terms are written only through a numeric ExternalID. For customers, unlike
             // suppliers, no cash discount or net days items are written.
@@ -628,7 +628,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                 if(Extensions.bIsNotNullOrEmpty(rs.get_Item("ExternalID").sValue)) {
                     s3=rs.get_Item("ExternalID").sValue;
                     if(IsNumeric(s3))
-                        mbWriteBaseDataItem(oclientinfo,xdoc,"123",s3,3);                   //Zahlungsbedingung ID
+                        mbWriteBaseDataItem(oclientinfo,oTrns,"123",s3,3);                   //Zahlungsbedingung ID
                 }
             }
 
@@ -640,7 +640,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                 String sDBName="tdAddresses inner join tdRepresentatives on tdAddresses.AddressID=tdRepresentatives.AddressID";
                 String sMcRep=DataMethods.gsGetDBValue(oclientinfo,"Matchcode",sDBName,"RepresentativeID=" + lRepID.ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
                 if(Extensions.bIsNotNullOrEmpty(sMcRep))
-                    mbWriteBaseDataItem(oclientinfo,xdoc,"731",sMcRep,40);
+                    mbWriteBaseDataItem(oclientinfo,oTrns,"731",sMcRep,40);
             }
 
             // Fill Account Data
@@ -653,11 +653,11 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             if(rs==null)
                 rs=DataMethods.grsGetDBRecordset(oclientinfo,"*","tdBankData","CustomerID=" + lCustomerID.ToString(),"","DefaultBank",PublicEnums.wfEnumDataSources.wfDBDataSource);
 
-            mWriteBankDataItems(oclientinfo,xdoc,rs);
+            mWriteBankDataItems(oclientinfo,oTrns,rs);
 
             oDynMember=new DynamicObject();
             oDynMember.set_Prop("CustomerID",lCustomerID);
-            oDynMember.set_Prop("Transfer",xdoc);
+            oDynMember.set_Prop("Transfer",oTrns);
             SysEvents.gbRaiseAfterEventObject(oclientinfo,"TransferAccountingDatev","TransferCustomer","",oDynMember);
 
             return true;
@@ -673,7 +673,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             Recordset rsSupplier,rs;
             String s;
             Int32 lError;
-            clsTransfer xdoc=(clsTransfer)oTransfer;
+            clsTransfer oTrns=(clsTransfer)oTransfer;
 
             String sName, s2,s3;
 
@@ -692,34 +692,34 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             }
 
             //Kontonummerntransformation
-            s=Tools.gsTransformAccountNumber(oclientinfo,rsSupplier.get_Fields("SupplierNumber").sValue,xdoc.lTransformLength,xdoc.lTransformMethod,false,0,lSupplierID);
+            s=Tools.gsTransformAccountNumber(oclientinfo,rsSupplier.get_Fields("SupplierNumber").sValue,oTrns.lTransformLength,oTrns.lTransformMethod,false,0,lSupplierID);
             if(Extensions.bIsNullOrEmpty(s)) {
                 oclientinfo.oErrors.bAdd(0,Replace(gsTranslate(oclientinfo, "Fehler bei der Kontentransformation von Konto '$1'"),"$1",rsSupplier.get_Fields("SupplierNumber").sValue,true),"",PublicEnums.wfEnumErrorTypes.wfAppErrors);
                 return false;
             }
 
-            if(xdoc.bKNE)
-                lError=xdoc.oWrite.CreateTempSet("Datev-Stammsatz-KNE");
+            if(oTrns.bKNE)
+                lError=oTrns.oWrite.CreateTempSet("Datev-Stammsatz-KNE");
             else
-                lError=xdoc.oWrite.CreateTempSet("Datev-Stammsatz");
+                lError=oTrns.oWrite.CreateTempSet("Datev-Stammsatz");
             if(lError!=0) {
                 return false;
             }
 
             //Felder für Stammsatz
-            mbWriteBaseDataItem(oclientinfo,xdoc,"101","1",1);      //SachKontoNr
+            mbWriteBaseDataItem(oclientinfo,oTrns,"101","1",1);      //SachKontoNr
 
-            mbWriteBaseDataItem(oclientinfo,xdoc,"102",s,9);        //KreditorNr
+            mbWriteBaseDataItem(oclientinfo,oTrns,"102",s,9);        //KreditorNr
 
             s=rsSupplier.get_Item("ReferenceNumber").sValue;
             if(Extensions.bIsNullOrEmpty(s))
                 s=rsSupplier.get_Fields("SupplierNumber").sValue;
-            mbWriteBaseDataItem(oclientinfo, xdoc, "104", s,15);      //Matchcode
+            mbWriteBaseDataItem(oclientinfo, oTrns, "104", s,15);      //Matchcode
 
-            mbWriteBaseDataItem(oclientinfo, xdoc, "106", rsSupplier.get_Fields("PostalCode").sValue,10);   //PLZ
-            mbWriteBaseDataItem(oclientinfo, xdoc, "107", rsSupplier.get_Fields("City").sValue,30);         //Ort
-            mbWriteBaseDataItem(oclientinfo, xdoc, "108", rsSupplier.get_Fields("Street").sValue,36);       //Strasse
-            mbWriteBaseDataItem(oclientinfo, xdoc, "109", "1",1);                //Währungskennung
+            mbWriteBaseDataItem(oclientinfo, oTrns, "106", rsSupplier.get_Fields("PostalCode").sValue,10);   //PLZ
+            mbWriteBaseDataItem(oclientinfo, oTrns, "107", rsSupplier.get_Fields("City").sValue,30);         //Ort
+            mbWriteBaseDataItem(oclientinfo, oTrns, "108", rsSupplier.get_Fields("Street").sValue,36);       //Strasse
+            mbWriteBaseDataItem(oclientinfo, oTrns, "109", "1",1);                //Währungskennung
 
             sName=rsSupplier.get_Item("Name1").sValue;
             s2=rsSupplier.get_Item("Name2").sValue;
@@ -727,42 +727,42 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                 sName=s2;
                 s2="";
             }
-            mbWriteBaseDataItem(oclientinfo,xdoc,"203",s2,20);                      //Name2
+            mbWriteBaseDataItem(oclientinfo,oTrns,"203",s2,20);                      //Name2
 
-            if(xdoc.lFormatType==2) {
+            if(oTrns.lFormatType==2) {
                 //neue Felder (Datev-Format 700)
-                mbWriteBaseDataItem(oclientinfo, xdoc, "DefaultShipmentAddress",rsSupplier.get_Fields("DefaultShipmentAddress").lValue);
-                mbWriteBaseDataItem(oclientinfo, xdoc, "IsPrivateAddress",rsSupplier.get_Fields("IsPrivateAddress").lValue);
-                mbWriteBaseDataItem(oclientinfo, xdoc, "AddrTitle",rsSupplier.get_Fields("AddrTitle").sValue,30);
-                mbWriteBaseDataItem(oclientinfo, xdoc, "AddrContactTitle",rsSupplier.get_Fields("AddrContactTitle").sValue,25);
-                mbWriteBaseDataItem(oclientinfo, xdoc, "Name2",rsSupplier.get_Fields("Name2").sValue,30);
-                mbWriteBaseDataItem(oclientinfo, xdoc, "POBox", rsSupplier.get_Fields("POBox").sValue,10);
-                mbWriteBaseDataItem(oclientinfo, xdoc, "POPostalCode",rsSupplier.get_Fields("POPostalCode").sValue,10);
-                mbWriteBaseDataItem(oclientinfo, xdoc, "POCity",rsSupplier.get_Fields("POCity").sValue,30);
-                mbWriteBaseDataItem(oclientinfo, xdoc, "Matchcode",rsSupplier.get_Fields("Matchcode").sValue,100);
-                mbWriteBaseDataItem(oclientinfo, xdoc, "TaxNumber",rsSupplier.get_Fields("TaxNumber").sValue,20);
+                mbWriteBaseDataItem(oclientinfo, oTrns, "DefaultShipmentAddress",rsSupplier.get_Fields("DefaultShipmentAddress").lValue);
+                mbWriteBaseDataItem(oclientinfo, oTrns, "IsPrivateAddress",rsSupplier.get_Fields("IsPrivateAddress").lValue);
+                mbWriteBaseDataItem(oclientinfo, oTrns, "AddrTitle",rsSupplier.get_Fields("AddrTitle").sValue,30);
+                mbWriteBaseDataItem(oclientinfo, oTrns, "AddrContactTitle",rsSupplier.get_Fields("AddrContactTitle").sValue,25);
+                mbWriteBaseDataItem(oclientinfo, oTrns, "Name2",rsSupplier.get_Fields("Name2").sValue,30);
+                mbWriteBaseDataItem(oclientinfo, oTrns, "POBox", rsSupplier.get_Fields("POBox").sValue,10);
+                mbWriteBaseDataItem(oclientinfo, oTrns, "POPostalCode",rsSupplier.get_Fields("POPostalCode").sValue,10);
+                mbWriteBaseDataItem(oclientinfo, oTrns, "POCity",rsSupplier.get_Fields("POCity").sValue,30);
+                mbWriteBaseDataItem(oclientinfo, oTrns, "Matchcode",rsSupplier.get_Fields("Matchcode").sValue,100);
+                mbWriteBaseDataItem(oclientinfo, oTrns, "TaxNumber",rsSupplier.get_Fields("TaxNumber").sValue,20);
 
-                if(xdoc.bMatchcodeToName)
-                    mbWriteBaseDataItem(oclientinfo, xdoc, "103",sName + " " + rsSupplier.get_Fields("Matchcode").sValue,50);
+                if(oTrns.bMatchcodeToName)
+                    mbWriteBaseDataItem(oclientinfo, oTrns, "103",sName + " " + rsSupplier.get_Fields("Matchcode").sValue,50);
                 else
-                    mbWriteBaseDataItem(oclientinfo, xdoc, "103",sName,50);
+                    mbWriteBaseDataItem(oclientinfo, oTrns, "103",sName,50);
             }
             else
-                mbWriteBaseDataItem(oclientinfo, xdoc, "103",sName,40);
+                mbWriteBaseDataItem(oclientinfo, oTrns, "103",sName,40);
 
             s=rsSupplier.get_Fields("EUVATNumber").sValue;
             s=Replace(s," ","",true);
             if(Extensions.bIsNotNullOrEmpty(s))
-                mbWriteBaseDataItem(oclientinfo,xdoc,"500",s,15);                   //EU-USt-Id
-            else if(!xdoc.bNoEUCountry && Extensions.bIsNotNullOrEmpty(rsSupplier.get_Item("TaxEUCountry").sValue) && rsSupplier.get_Item("TaxEUCountry").sValue!="DE" && rsSupplier.get_Item("TaxEUCountry").sValue!="D") 
-                mbWriteBaseDataItem(oclientinfo,xdoc,"500",rsSupplier.get_Fields("TaxEUCountry").sValue,2);    //EU-Land
+                mbWriteBaseDataItem(oclientinfo,oTrns,"500",s,15);                   //EU-USt-Id
+            else if(!oTrns.bNoEUCountry && Extensions.bIsNotNullOrEmpty(rsSupplier.get_Item("TaxEUCountry").sValue) && rsSupplier.get_Item("TaxEUCountry").sValue!="DE" && rsSupplier.get_Item("TaxEUCountry").sValue!="D") 
+                mbWriteBaseDataItem(oclientinfo,oTrns,"500",rsSupplier.get_Fields("TaxEUCountry").sValue,2);    //EU-Land
 
-            mbWriteBaseDataItem(oclientinfo,xdoc,"700",rsSupplier.get_Fields("POBox").sValue,10);
-            mbWriteBaseDataItem(oclientinfo,xdoc,"701",rsSupplier.get_Fields("Street2").sValue,30);
-            mbWriteBaseDataItem(oclientinfo,xdoc,"710",rsSupplier.get_Fields("PhoneNr").sValue,20);
-            mbWriteBaseDataItem(oclientinfo,xdoc,"711",rsSupplier.get_Fields("FaxNr").sValue,20);
-            mbWriteBaseDataItem(oclientinfo,xdoc,"712",rsSupplier.get_Fields("EMail").sValue,40);
-            mbWriteBaseDataItem(oclientinfo,xdoc,"803",rsSupplier.get_Fields("Homepage").sValue,40);
+            mbWriteBaseDataItem(oclientinfo,oTrns,"700",rsSupplier.get_Fields("POBox").sValue,10);
+            mbWriteBaseDataItem(oclientinfo,oTrns,"701",rsSupplier.get_Fields("Street2").sValue,30);
+            mbWriteBaseDataItem(oclientinfo,oTrns,"710",rsSupplier.get_Fields("PhoneNr").sValue,20);
+            mbWriteBaseDataItem(oclientinfo,oTrns,"711",rsSupplier.get_Fields("FaxNr").sValue,20);
+            mbWriteBaseDataItem(oclientinfo,oTrns,"712",rsSupplier.get_Fields("EMail").sValue,40);
+            mbWriteBaseDataItem(oclientinfo,oTrns,"803",rsSupplier.get_Fields("Homepage").sValue,40);
 
             String sCountry,sLanguage;
             sCountry=DataMethods.gsGetDBValueCache(oclientinfo,"ExternalID","tdCountries","CountryID=" + gsStr2Sql(rsSupplier.get_Item("Country").sValue),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
@@ -772,9 +772,9 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                 sLanguage="";
             
             if(Extensions.bIsNotNullOrEmpty(sCountry))
-                mbWriteBaseDataItem(oclientinfo,xdoc,"702",sCountry,3);                         //Land Lieferant
+                mbWriteBaseDataItem(oclientinfo,oTrns,"702",sCountry,3);                         //Land Lieferant
             if(Extensions.bIsNotNullOrEmpty(sLanguage))
-                mbWriteBaseDataItem(oclientinfo,xdoc,"703",sLanguage,2);                        //Sprache
+                mbWriteBaseDataItem(oclientinfo,oTrns,"703",sLanguage,2);                        //Sprache
 
             rs=DataMethods.grsGetDBRecordset(oclientinfo,"*","tdPaymentConditions","ConditionID=" + rsSupplier.get_Item("PaymentConditions").lValue.ToString(),"","",PublicEnums.wfEnumDataSources.wfDBDataSource);
 
@@ -782,23 +782,23 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                 //Nachkomma lt. DATEV:= x.10
                 if(rs.get_Item("CashDiscountDuration1").lValue!=0 && rs.get_Item("CashDiscountPercent1").cValue!=0) {
                     s3=Right("00" + rs.get_Item("CashDiscountDuration1").lValue.ToString(),2) +  Right(Convert.ToString(Convert.ToInt32(10*rs.get_Item("CashDiscountPercent1").cValue)),2);
-                    mbWriteBaseDataItem(oclientinfo,xdoc,"120",s3,4);                               //Skonto 1
+                    mbWriteBaseDataItem(oclientinfo,oTrns,"120",s3,4);                               //Skonto 1
                 }
                 if(rs.get_Item("CashDiscountDuration2").lValue!=0 && rs.get_Item("CashDiscountPercent2").cValue!=0) {
                     //Nachkomma lt. DATEV:= x.10
                     s3=Right("00" + rs.get_Item("CashDiscountDuration2").lValue.ToString(),2) +  Right(Convert.ToString(Convert.ToInt32(10*rs.get_Item("CashDiscountPercent2").cValue)),2);
-                    mbWriteBaseDataItem(oclientinfo,xdoc,"121",s3,4);                               //Skonto 2
+                    mbWriteBaseDataItem(oclientinfo,oTrns,"121",s3,4);                               //Skonto 2
                 }
                 // Net days are written with three digits, for example 30 gives "030".
                 if(rs.get_Item("PaymentTarget").lValue!=0) {
                     s3=Right("000" + rs.get_Item("PaymentTarget").lValue.ToString(),3);
-                    mbWriteBaseDataItem(oclientinfo,xdoc,"122",s3,3);                               //Nettotage
+                    mbWriteBaseDataItem(oclientinfo,oTrns,"122",s3,3);                               //Nettotage
                 }
 
                 if(Extensions.bIsNotNullOrEmpty(rs.get_Item("ExternalID").sValue)) {
                     s3=rs.get_Item("ExternalID").sValue;
                     if(IsNumeric(s3))
-                        mbWriteBaseDataItem(oclientinfo,xdoc,"123",s3,3);                   //Zahlungsbedingung ID
+                        mbWriteBaseDataItem(oclientinfo,oTrns,"123",s3,3);                   //Zahlungsbedingung ID
                 }
             }
 
@@ -811,11 +811,11 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             if(rs==null)
                 rs=DataMethods.grsGetDBRecordset(oclientinfo,"*","tdBankDataS","SupplierID=" + lSupplierID.ToString(),"","DefaultBank",PublicEnums.wfEnumDataSources.wfDBDataSource);
 
-            mWriteBankDataItems(oclientinfo,xdoc,rs);
+            mWriteBankDataItems(oclientinfo,oTrns,rs);
 
             oDynMember=new DynamicObject();
             oDynMember.set_Prop("SupplierID",lSupplierID);
-            oDynMember.set_Prop("Transfer",xdoc);
+            oDynMember.set_Prop("Transfer",oTrns);
             SysEvents.gbRaiseAfterEventObject(oclientinfo,"TransferAccountingDatev","TransferSupplier","",oDynMember);
 
             return true;
