@@ -215,15 +215,15 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
         /// counters, so each call uses up numbers even if a later step fails.
         /// </summary>
         public override Boolean gbStartTransfer(ClientInfo oClientinfo,Object oTransfer,DynamicObject oProperties, Boolean bFirstBatch) {
-            Int32 lError,lCount,lDisk;
-            DateTime dt1,dt2;
-            Int32 lNr;
+            Int32 lError,lTransferType,lDisk;
+            DateTime dtFrom,dtTo;
+            Int32 lTransferNumber;
             clsTransfer oTrns=(clsTransfer)oTransfer;
 
             String sDFVNR, sBerater, sMandant, sPasswort;
 
-            lCount=oProperties.get_lProp("TransferType",0);
-            oTrns.lTransferType=lCount;
+            lTransferType=oProperties.get_lProp("TransferType",0);
+            oTrns.lTransferType=lTransferType;
             oTrns.lBatchID=oProperties.get_lProp("BatchID",0);
 
             // An empty path means msGetFilePath has already logged why the folder could not be
@@ -234,21 +234,21 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
 
             // Booking runs take their range from the DateFrom and DateTo properties. Master data
             // runs use the client's booking date for both ends.
-            if(lCount==1 || lCount==2 || lCount==13) {
-                dt1=oProperties.get_dtProp("DateFrom",new DateTime(0L));
-                dt2=oProperties.get_dtProp("DateTo",new DateTime(0L));
+            if(lTransferType==1 || lTransferType==2 || lTransferType==13) {
+                dtFrom=oProperties.get_dtProp("DateFrom",new DateTime(0L));
+                dtTo=oProperties.get_dtProp("DateTo",new DateTime(0L));
             }
             else {
-                dt1=oClientinfo.oClientProperties.dtBookingDate;
-                dt2=dt1;
+                dtFrom=oClientinfo.oClientProperties.dtBookingDate;
+                dtTo=dtFrom;
             }
 
             // Both dates must lie in the same calendar year, because the counters below are kept
             // per year in tdTransferAccountingDatevNumbers.
-            if(!gbDate(dt1) || !gbDate(dt2)) {
+            if(!gbDate(dtFrom) || !gbDate(dtTo)) {
                 oClientinfo.oErrors.bAdd(0,gsTranslate(oClientinfo, "Keine gültige Datumsangabe."),"",PublicEnums.wfEnumErrorTypes.wfAppErrors);
                 return false;
-            } else if (Year(dt1)!=Year(dt2)) {
+            } else if (Year(dtFrom)!=Year(dtTo)) {
                 oClientinfo.oErrors.bAdd(0, gsTranslate(oClientinfo, "Datev-Übergaben können nicht jahresübergreifend vorgenommen werden."),"",PublicEnums.wfEnumErrorTypes.wfAppErrors);
                 return false;
             }
@@ -256,9 +256,9 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             // -1 means there is no row for this year yet. The row is inserted with DiskNumber 1
             // and the local value starts from 0, so the increment below gives the first run of a
             // year disk number 1.
-            lDisk=(int)DataMethods.glGetDBValue(oClientinfo,"DiskNumber","tdTransferAccountingDatevNumbers","FiscalYear=" + Year(dt1).ToString(),-1,PublicEnums.wfEnumDataSources.wfDBDataSource);
+            lDisk=(int)DataMethods.glGetDBValue(oClientinfo,"DiskNumber","tdTransferAccountingDatevNumbers","FiscalYear=" + Year(dtFrom).ToString(),-1,PublicEnums.wfEnumDataSources.wfDBDataSource);
             if(lDisk==-1) {
-                DataMethods2.glDBExecute(oClientinfo,"INSERT INTO tdTransferAccountingDatevNumbers(DiskNumber,FiscalYear) VALUES (1," + Year(dt1).ToString() + ")");
+                DataMethods2.glDBExecute(oClientinfo,"INSERT INTO tdTransferAccountingDatevNumbers(DiskNumber,FiscalYear) VALUES (1," + Year(dtFrom).ToString() + ")");
                 lDisk=0;
             }
 
@@ -267,7 +267,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             lDisk++;
             if(lDisk>999)
                 lDisk=1; 
-            DataMethods2.glDBUpdate(oClientinfo,"tdTransferAccountingDatevNumbers","DiskNumber=" + lDisk.ToString(),"FiscalYear=" + Year(dt1).ToString());
+            DataMethods2.glDBUpdate(oClientinfo,"tdTransferAccountingDatevNumbers","DiskNumber=" + lDisk.ToString(),"FiscalYear=" + Year(dtFrom).ToString());
             
             oTrns.lDiskNumber=lDisk;
 
@@ -275,13 +275,13 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             // header.
             if(oTrns.lFormatType==2) {
                 oTrns.sCurrentUser=User.gsGetUserLoginName(oClientinfo);
-                oTrns.dtDateFrom=dt1;
-                oTrns.dtDateTo=dt2;
-                oTrns.dtFYBegin=mGetFYBegin(oClientinfo,dt1);
+                oTrns.dtDateFrom=dtFrom;
+                oTrns.dtDateTo=dtTo;
+                oTrns.dtFYBegin=mGetFYBegin(oClientinfo,dtFrom);
             }
 
             //FBOP-Datei
-            if(lCount==1 || lCount==2 || lCount==13)  {
+            if(lTransferType==1 || lTransferType==2 || lTransferType==13)  {
                 if(oTrns.bKNE)
                     lError=oTrns.oWrite.Open("Datev-FBOP-BW-KNE","",oTrns.sFilePath,2,99999);
                 else
@@ -321,17 +321,17 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                 if(Extensions.bIsNotNullOrEmpty(sPasswort))
                     oTrns.oWrite.SetField("Passwort",sPasswort,ref oTrns.lErrCount);
                 oTrns.oWrite.SetField("PN-Seite",Format(DataMethods.glGetDBValue(oClientinfo,"SettingValue","tdTransferAccountingSettings","Setting='PNPage' AND DivisionNr=" + oTrns.lDivisionNr.ToString(),0,PublicEnums.wfEnumDataSources.wfDBDataSource),"000"),ref oTrns.lErrCount);
-                oTrns.oWrite.SetField("Datum-von", Format(dt1,"ddmmyy"), ref oTrns.lErrCount);
-                oTrns.oWrite.SetField("Datum-bis", Format(dt2,"ddmmyy"), ref oTrns.lErrCount);
+                oTrns.oWrite.SetField("Datum-von", Format(dtFrom,"ddmmyy"), ref oTrns.lErrCount);
+                oTrns.oWrite.SetField("Datum-bis", Format(dtTo,"ddmmyy"), ref oTrns.lErrCount);
                 // The transfer number is kept per fiscal year next to the disk number. Once the
                 // disk number is above 69 it is reset to 1. It is written as four digits plus the
-                // two-digit year of dt2, for example 0007 and 24.
-                lNr=(int)DataMethods.glGetDBValue(oClientinfo,"TransferNumber","tdTransferAccountingDatevNumbers","FiscalYear=" + Year(dt1).ToString(),0,PublicEnums.wfEnumDataSources.wfDBDataSource);
-                lNr++;
+                // two-digit year of dtTo, for example 0007 and 24.
+                lTransferNumber=(int)DataMethods.glGetDBValue(oClientinfo,"TransferNumber","tdTransferAccountingDatevNumbers","FiscalYear=" + Year(dtFrom).ToString(),0,PublicEnums.wfEnumDataSources.wfDBDataSource);
+                lTransferNumber++;
                 if(lDisk>69)
-                    lNr=1;
-                DataMethods2.glDBUpdate(oClientinfo,"tdTransferAccountingDatevNumbers","TransferNumber=" + lNr.ToString(),"FiscalYear=" + Year(dt1).ToString());
-                oTrns.oWrite.SetField("Abrechnungsnummer", Format(lNr,"0000") + Format(dt2,"yy"), ref oTrns.lErrCount);
+                    lTransferNumber=1;
+                DataMethods2.glDBUpdate(oClientinfo,"tdTransferAccountingDatevNumbers","TransferNumber=" + lTransferNumber.ToString(),"FiscalYear=" + Year(dtFrom).ToString());
+                oTrns.oWrite.SetField("Abrechnungsnummer", Format(lTransferNumber,"0000") + Format(dtTo,"yy"), ref oTrns.lErrCount);
 
                 lError = oTrns.oWrite.WriteTempSet(ref oTrns.lErrCount);
                 if(lError!=0)
@@ -356,7 +356,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             }
 
             //OPOS-Datei
-            if((lCount>1 && lCount<7) || lCount==12)  {
+            if((lTransferType>1 && lTransferType<7) || lTransferType==12)  {
                 if(oTrns.bKNE)
                     lError=oTrns.oWrite.Open("Datev-OPOS-ST-KNE","",oTrns.sFilePath,2,99999);
                 else
@@ -505,7 +505,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             Int32 lError;
             clsTransfer oTrns=(clsTransfer)oTransfer;
 
-            String sName, s2,s3;
+            String sName, sName2,s3;
 
             DynamicObject oDynMember=new DynamicObject();
             oDynMember.set_Prop("CustomerID",lCustomerID);
@@ -538,10 +538,10 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             // If Name1 is empty, Name2 takes its place and item 203 is written empty.
             // mbWriteBaseDataItem then skips it, so the same name is never written twice.
             sName=rsCustomer.get_Item("Name1").sValue;
-            s2=rsCustomer.get_Item("Name2").sValue;
+            sName2=rsCustomer.get_Item("Name2").sValue;
             if(Extensions.bIsNullOrEmpty(sName)) {
-                sName=s2;
-                s2="";
+                sName=sName2;
+                sName2="";
             }
 
             mbWriteBaseDataItem(oclientinfo,oTrns,"101","1",1);                        //SachKontoNr
@@ -552,7 +552,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             mbWriteBaseDataItem(oclientinfo,oTrns,"108",rsCustomer.get_Fields("Street").sValue,36);                  //Strasse
             mbWriteBaseDataItem(oclientinfo,oTrns,"109","1",1);                        //Währungskennung
                                 
-            mbWriteBaseDataItem(oclientinfo,oTrns,"203",s2,20);
+            mbWriteBaseDataItem(oclientinfo,oTrns,"203",sName2,20);
                 
             // Format 2 adds fields named by their layout keys instead of numeric codes. The name
             // in item 103 may be the matchcode instead (MatchcodeToName), with up to 50
@@ -675,7 +675,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             Int32 lError;
             clsTransfer oTrns=(clsTransfer)oTransfer;
 
-            String sName, s2,s3;
+            String sName, sName2,s3;
 
             DynamicObject oDynMember=new DynamicObject();
             oDynMember.set_Prop("SupplierID",lSupplierID);
@@ -722,12 +722,12 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             mbWriteBaseDataItem(oclientinfo, oTrns, "109", "1",1);                //Währungskennung
 
             sName=rsSupplier.get_Item("Name1").sValue;
-            s2=rsSupplier.get_Item("Name2").sValue;
+            sName2=rsSupplier.get_Item("Name2").sValue;
             if(Extensions.bIsNullOrEmpty(sName)) {
-                sName=s2;
-                s2="";
+                sName=sName2;
+                sName2="";
             }
-            mbWriteBaseDataItem(oclientinfo,oTrns,"203",s2,20);                      //Name2
+            mbWriteBaseDataItem(oclientinfo,oTrns,"203",sName2,20);                      //Name2
 
             if(oTrns.lFormatType==2) {
                 //neue Felder (Datev-Format 700)
@@ -1076,10 +1076,10 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             // The order type's Fincancials column decides the sign. Positive values (credit note
             // 1, cancellation 2) negate all amounts. Values of 0 or less mark an invoice, and only
             // invoices without direct payment get a due date in dtDueDate (bPINV).
-            Int32 lSrc=(int)DataMethods.glGetDBValue(oClientinfo,"Fincancials","tdSalesOrderTypes","OrderType=" + oSalesOrder.oMember.get_lProp("OrderType",0).ToString(),0,PublicEnums.wfEnumDataSources.wfDBDataSource);
+            Int32 lFinancials=(int)DataMethods.glGetDBValue(oClientinfo,"Fincancials","tdSalesOrderTypes","OrderType=" + oSalesOrder.oMember.get_lProp("OrderType",0).ToString(),0,PublicEnums.wfEnumDataSources.wfDBDataSource);
             Int32 lDirectPayment=(int)DataMethods.glGetDBValue(oClientinfo,"DirectPayment","tdSalesOrderTypes","OrderType=" + oSalesOrder.oMember.get_lProp("OrderType",0).ToString(),0,PublicEnums.wfEnumDataSources.wfDBDataSource);
 
-            if(lSrc>0) {
+            if(lFinancials>0) {
                 bReduce=true;
             } else {
                 bReduce=false;
@@ -1089,7 +1089,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             }
 
             string sText;
-            switch(lSrc) {
+            switch(lFinancials) {
                 case 1:
                     sText=gsTranslate(oClientinfo,"Gutschrift");
                     break;
@@ -1485,14 +1485,14 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                 oPos.sAccount=sTmp;
                 oPos.sAccount2=sCustNumber;
 
-                Decimal c=oSalesOrder.oMember.get_cProp("OrderSumGross",Decimal.Zero);
+                Decimal cAmount=oSalesOrder.oMember.get_cProp("OrderSumGross",Decimal.Zero);
                 if(!oTransfer.bTransferExternalCurr)
-                    c=gcCurrConvert(oClientinfo,c,oSalesOrder.oMember.get_dtProp("BookingDate",new DateTime(0L)),oSalesOrder.oMember.get_sProp("CurrUnit",""),oSalesOrder.oMember.get_dProp("CurrRate",0d));
+                    cAmount=gcCurrConvert(oClientinfo,cAmount,oSalesOrder.oMember.get_dtProp("BookingDate",new DateTime(0L)),oSalesOrder.oMember.get_sProp("CurrUnit",""),oSalesOrder.oMember.get_dProp("CurrRate",0d));
 
                 if(bReduce)
-                    c=-c;
+                    cAmount=-cAmount;
 
-                oPos.sTurnover=Format(c * 100,"0");
+                oPos.sTurnover=Format(cAmount * 100,"0");
                 colOut.Add(oPos);
 
                 foreach(SalesOrderPayment oPayment in oSalesOrder.Payments) {
@@ -1511,14 +1511,14 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                         oPos2.dtDueDate=dt;
 
 
-                    c=oPayment.oMember.get_cProp("PaymentSum",Decimal.Zero);
+                    cAmount=oPayment.oMember.get_cProp("PaymentSum",Decimal.Zero);
                     if(!oTransfer.bTransferExternalCurr)
-                        c=gcCurrConvert(oClientinfo,c,oSalesOrder.oMember.get_dtProp("BookingDate",new DateTime(0L)),oSalesOrder.oMember.get_sProp("CurrUnit",""),oSalesOrder.oMember.get_dProp("CurrRate",0d));
+                        cAmount=gcCurrConvert(oClientinfo,cAmount,oSalesOrder.oMember.get_dtProp("BookingDate",new DateTime(0L)),oSalesOrder.oMember.get_sProp("CurrUnit",""),oSalesOrder.oMember.get_dProp("CurrRate",0d));
 
                     if(bReduce)
-                        c=-c;
+                        cAmount=-cAmount;
 
-                    oPos2.sTurnover=Format(c * 100,"0");
+                    oPos2.sTurnover=Format(cAmount * 100,"0");
                     colOut.Add(oPos2);
                 }
             }
@@ -1538,7 +1538,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
 
             Boolean bReduce;
 
-            Int32 lSrc;
+            Int32 lFinancials;
             String sOrderNr;
             DateTime dtDeliveryDate, dtBookingDate;
             String sTmp;
@@ -1605,8 +1605,8 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
 
             bool bPINV=false;
 
-            lSrc=(int)DataMethods.glGetDBValue(oClientinfo,"Fincancials","tdPurchaseOrderTypes","OrderType=" + oPurchaseOrder.oMember.get_lProp("OrderType",0).ToString(),0,PublicEnums.wfEnumDataSources.wfDBDataSource);
-            if(lSrc<0) {
+            lFinancials=(int)DataMethods.glGetDBValue(oClientinfo,"Fincancials","tdPurchaseOrderTypes","OrderType=" + oPurchaseOrder.oMember.get_lProp("OrderType",0).ToString(),0,PublicEnums.wfEnumDataSources.wfDBDataSource);
+            if(lFinancials<0) {
                 bReduce=true;
                 bPINV=true;
             } else {
@@ -1614,7 +1614,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             }
 
             String sText;
-            switch(lSrc) {
+            switch(lFinancials) {
                 case 1:
                     sText=gsTranslate(oClientinfo,"Gutschrift");
                     break;
@@ -1966,14 +1966,14 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                 oPos.sAccount=sTmp;
                 oPos.sAccount2=sSupplierNumber;
 
-                Decimal c=oPurchaseOrder.oMember.get_cProp("OrderSumGross",Decimal.Zero);
+                Decimal cAmount=oPurchaseOrder.oMember.get_cProp("OrderSumGross",Decimal.Zero);
                 if(!oTransfer.bTransferExternalCurr)
-                    c=gcCurrConvert(oClientinfo,c,oPurchaseOrder.oMember.get_dtProp("BookingDate",new DateTime(0L)),oPurchaseOrder.oMember.get_sProp("CurrUnit",""),oPurchaseOrder.oMember.get_dProp("CurrRate",0d));
+                    cAmount=gcCurrConvert(oClientinfo,cAmount,oPurchaseOrder.oMember.get_dtProp("BookingDate",new DateTime(0L)),oPurchaseOrder.oMember.get_sProp("CurrUnit",""),oPurchaseOrder.oMember.get_dProp("CurrRate",0d));
 
                 if(bReduce)
-                    c=-c;
+                    cAmount=-cAmount;
 
-                oPos.sTurnover=Format(c * 100,"0");
+                oPos.sTurnover=Format(cAmount * 100,"0");
                 colOut.Add(oPos);
 
                 foreach(PurchaseOrderPayment oPayment in oPurchaseOrder.Payments) {
@@ -1991,14 +1991,14 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                     if(bPINV)
                         oPos2.dtDueDate=dt;
 
-                    c=oPayment.oMember.get_cProp("PaymentSum",Decimal.Zero);
+                    cAmount=oPayment.oMember.get_cProp("PaymentSum",Decimal.Zero);
                     if(!oTransfer.bTransferExternalCurr)
-                        c=gcCurrConvert(oClientinfo,c,oPurchaseOrder.oMember.get_dtProp("BookingDate",new DateTime(0L)),oPurchaseOrder.oMember.get_sProp("CurrUnit",""),oPurchaseOrder.oMember.get_dProp("CurrRate",0d));
+                        cAmount=gcCurrConvert(oClientinfo,cAmount,oPurchaseOrder.oMember.get_dtProp("BookingDate",new DateTime(0L)),oPurchaseOrder.oMember.get_sProp("CurrUnit",""),oPurchaseOrder.oMember.get_dProp("CurrRate",0d));
 
                     if(bReduce)
-                        c=-c;
+                        cAmount=-cAmount;
 
-                    oPos2.sTurnover=Format(c * 100,"0");
+                    oPos2.sTurnover=Format(cAmount * 100,"0");
                     colOut.Add(oPos2);
                 }
             }
@@ -2072,7 +2072,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                 
                 //SEPA Mandat
                 if(oTransfer.lFormatType==2) {
-                    mbWriteBaseDataItem(oClientinfo, oTransfer,("SEPAMandat" + lCount.ToString()).ToString(), rs.get_Item("SEPAMandat").sValue, 35);
+                    mbWriteBaseDataItem(oClientinfo, oTransfer,"SEPAMandat" + lCount.ToString(), rs.get_Item("SEPAMandat").sValue, 35);
                 }
 
                 // Item 140 is written only for the first row: "6" if that row is the default bank,
@@ -2112,7 +2112,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
         /// Returns "" after logging when a folder cannot be created.
         /// </summary>
         private String msGetFilePath(ClientInfo oclientinfo,clsTransfer oTransfer,DynamicObject oProperties) {
-            Folder oFile=null;
+            Folder oFolder=null;
  
             //Ausgabepfad
             String sTmpPath = GeneralProperties.gsGetGeneralProperty(oclientinfo,"DatevTempPath");
@@ -2122,10 +2122,10 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
                     sTmpPath = sTmpPath + "\\";
                 sTmpPath=sTmpPath + "DTV" + glCInt(BasicFunctions.Rnd() * 100000).ToString();
 
-                oFile=FileSystem.GetFolder(sTmpPath);
-                if(oFile==null) {
-                    oFile=FileSystem.CreateFolder(sTmpPath);
-                    if(oFile==null) {
+                oFolder=FileSystem.GetFolder(sTmpPath);
+                if(oFolder==null) {
+                    oFolder=FileSystem.CreateFolder(sTmpPath);
+                    if(oFolder==null) {
                         oclientinfo.oErrors.bAdd(0,gsTranslate(oclientinfo,"Fehler beim Erstellen des Ausgabe-Pfads."),"",PublicEnums.wfEnumErrorTypes.wfAppErrors);
                         return "";
                     }
@@ -2141,43 +2141,43 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             sTmpPathBase=oclientinfo.sDocPath + "\\" + oclientinfo.oClientProperties.get_sCurrentDatabase(true);
             sTmpPath2=sTmpPathBase + "\\" + sPath;
 
-            oFile=null;
+            oFolder=null;
             try {
-                oFile=FileSystem.GetFolder(sTmpPath2);
+                oFolder=FileSystem.GetFolder(sTmpPath2);
             }catch {
             }
 
-            if(oFile!=null) {
+            if(oFolder!=null) {
                 try {
-                    oFile.Delete(true);
+                    oFolder.Delete(true);
                 }catch {
                 }
             }
 
-            oFile=null;
+            oFolder=null;
             try {
-                oFile=FileSystem.GetFolder(sTmpPathBase);
+                oFolder=FileSystem.GetFolder(sTmpPathBase);
             } catch {
             }
 
-            if(oFile==null) {
+            if(oFolder==null) {
                 try {
-                    oFile=FileSystem.CreateFolder(sTmpPathBase);
+                    oFolder=FileSystem.CreateFolder(sTmpPathBase);
                 } catch {
                 }
-                if(oFile==null) {
+                if(oFolder==null) {
                     oclientinfo.oErrors.bAdd(0,gsTranslate(oclientinfo,"Fehler beim Erstellen des Ausgabe-Pfads."),"",PublicEnums.wfEnumErrorTypes.wfAppErrors);
                     return "";
                 }
             }
 
-            oFile=null;
+            oFolder=null;
             try {
-                oFile=FileSystem.CreateFolder(sTmpPath2);
+                oFolder=FileSystem.CreateFolder(sTmpPath2);
             } catch {
 
             }
-            if(oFile==null) {
+            if(oFolder==null) {
                 oclientinfo.oErrors.bAdd(0, gsTranslate(oclientinfo, "Fehler beim Erstellen des Ausgabe-Pfads."),"",PublicEnums.wfEnumErrorTypes.wfAppErrors);
                 return "";
             }
@@ -2191,26 +2191,26 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
         /// balances, B for bookings.
         /// </summary>
         private Boolean mbStoreFiles(ClientInfo oclientinfo,clsTransfer oTransfer) {
-            String s,s2;
-            Folder oFile;
+            String sDesc,sShortDesc;
+            Folder oFolder;
 
-            oFile=FileSystem.GetFolder(oTransfer.sFilePath);
+            oFolder=FileSystem.GetFolder(oTransfer.sFilePath);
 
             if((oTransfer.lTransferType>2 && oTransfer.lTransferType<7) || oTransfer.lTransferType==12) {
-                s2="S" + Format(DateTime.Today,"ddmmyy");
-                s=gsTranslate(oclientinfo,"Stammdatenübergabe Datev");
+                sShortDesc="S" + Format(DateTime.Today,"ddmmyy");
+                sDesc=gsTranslate(oclientinfo,"Stammdatenübergabe Datev");
             }
             else if(oTransfer.lTransferType==13) {
-                s2="K" + Format(DateTime.Today,"ddmmyy");
-                s=gsTranslate(oclientinfo,"Kontensaldenübergabe Datev");
+                sShortDesc="K" + Format(DateTime.Today,"ddmmyy");
+                sDesc=gsTranslate(oclientinfo,"Kontensaldenübergabe Datev");
             }
             else {
-                s2="B" + Format(DateTime.Today,"ddmmyy");
-                s=gsTranslate(oclientinfo,"Bewegungsdatenübergabe Datev");
+                sShortDesc="B" + Format(DateTime.Today,"ddmmyy");
+                sDesc=gsTranslate(oclientinfo,"Bewegungsdatenübergabe Datev");
             }
 
             //Nummernkreis prüfen
-            String sEnd=DataMethods.gsGetDBValue(oclientinfo,"MAX(FileGroupShortDesc)","tdTransferAccountingFileGroups","FileGroupShortDesc Like " + Extensions.gs2Sql(s2 +"%") ,"",PublicEnums.wfEnumDataSources.wfDBDataSource);
+            String sEnd=DataMethods.gsGetDBValue(oclientinfo,"MAX(FileGroupShortDesc)","tdTransferAccountingFileGroups","FileGroupShortDesc Like " + Extensions.gs2Sql(sShortDesc +"%") ,"",PublicEnums.wfEnumDataSources.wfDBDataSource);
 
             // Later groups of the same day get a letter suffix. A 7-character base gets "A"
             // appended. A last letter gets incremented, for example "…A" becomes "…B". After "Z",
@@ -2218,20 +2218,20 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             Int32 lLen=Len(sEnd);
             if(lLen>6) {
                 if(lLen==7 || sEnd.EndsWith("Z")) {
-                    s2=sEnd  + "A";
+                    sShortDesc=sEnd  + "A";
                 } else
-                    s2=sEnd.Substring(0,lLen - 1) + Chr(Asc(Right(sEnd,1)) + 1).ToString();
+                    sShortDesc=sEnd.Substring(0,lLen - 1) + Chr(Asc(Right(sEnd,1)) + 1).ToString();
             }
                 
-            s= s + " " + s2;
+            sDesc= sDesc + " " + sShortDesc;
 
-            s=s + " " + User.gsGetUserDesc(oclientinfo);
+            sDesc=sDesc + " " + User.gsGetUserDesc(oclientinfo);
 
             String sDBGroups= "tdTransferAccountingFileGroups";
             Int32 lID=RecordID.glGetNextRecordID(oclientinfo, sDBGroups);
             String sSQL;
             
-            sSQL="INSERT INTO tdTransferAccountingFileGroups(FileGroupID,DivisionNr,CreationDate, CreationUser,FileGroupShortDesc,FileGroupDesc,ApplicationID,BatchID,DatevBatchID)  VALUES (" + lID.ToString() +"," + oclientinfo.oClientProperties.lDivisionNr.ToString() +"," + Extensions.gs2Sql(DateTime.Now,true) + "," + Extensions.gs2Sql(oclientinfo.oClientProperties.sCurrentUser) + "," + Extensions.gs2Sql(s2) + "," + Extensions.gs2Sql(s) + ",5," + oTransfer.lBatchID.ToString() + "," + oTransfer.lDatevBatchID.ToString() + ")";
+            sSQL="INSERT INTO tdTransferAccountingFileGroups(FileGroupID,DivisionNr,CreationDate, CreationUser,FileGroupShortDesc,FileGroupDesc,ApplicationID,BatchID,DatevBatchID)  VALUES (" + lID.ToString() +"," + oclientinfo.oClientProperties.lDivisionNr.ToString() +"," + Extensions.gs2Sql(DateTime.Now,true) + "," + Extensions.gs2Sql(oclientinfo.oClientProperties.sCurrentUser) + "," + Extensions.gs2Sql(sShortDesc) + "," + Extensions.gs2Sql(sDesc) + ",5," + oTransfer.lBatchID.ToString() + "," + oTransfer.lDatevBatchID.ToString() + ")";
             DataMethods2.glDBExecute(oclientinfo,sSQL);
             
             sSQL="INSERT INTO tdTransferAccountingFiles(FileID,FileGroupID,FileName,Binary) VALUES(@File,@FileGroup,@FileName,-1)";
@@ -2240,25 +2240,25 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
 
             // File content is read whole and saved as a memo after the row insert, because the row
             // has to exist first. The same parameter object is reused for each file.
-            foreach(File oFI in oFile.Files) {
-                BinReader BR=FileSystem.OpenBinaryFile(oFI.Path);
+            foreach(File oFI in oFolder.Files) {
+                BinReader oReader=FileSystem.OpenBinaryFile(oFI.Path);
 
-                String sContent=BR.ReadAll(false);
+                String sContent=oReader.ReadAll(false);
 
-                BR.Close();
+                oReader.Close();
 
-                Int32 lID2=RecordID.glGetNextRecordID(oclientinfo, "tdTransferAccountingFiles");
+                Int32 lFileID=RecordID.glGetNextRecordID(oclientinfo, "tdTransferAccountingFiles");
 
-                qp.AddParamInt("File",lID2);
+                qp.AddParamInt("File",lFileID);
                 qp.AddParamInt("FileGroup",lID);
                 qp.AddParamString("FileName",oFI.Name);
 
                 DataMethods2.glDBExecutePQ(oclientinfo,sSQL,qp);
 
-                DataMethods2.gbUpdateMemo(oclientinfo,"tdTransferAccountingFiles","FileContent",sContent,"FileID=" + lID2.ToString());
+                DataMethods2.gbUpdateMemo(oclientinfo,"tdTransferAccountingFiles","FileContent",sContent,"FileID=" + lFileID.ToString());
             }
 
-            oFile.Delete(true);
+            oFolder.Delete(true);
 
             return true;
         }
@@ -2275,7 +2275,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             GroupedPos oGroupedPos=null, oOldBiggestGroupedPos=null;
             Collection colOut=new Collection();
             String sTmpAccount=String.Empty;
-            String sTmpObjective,sTmpCostCenter,sTmpExtra=String.Empty;
+            String sOrderCostObjective,sTmpCostCenter,sTmpCostObjective=String.Empty;
             Decimal cNetCmp=0,cTaxCmp=0,cDiffVal;
             Boolean bCostObjectives;
             Boolean bSplitByDelivery;
@@ -2289,9 +2289,9 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
 
             bCostObjectives=oTransfer.bCostObjectives;
             if(bCostObjectives) 
-                sTmpObjective=DataMethods.gsGetDBValue(oClientinfo,"CostObjectiveNumber","tdCostObjectives","CostObjectiveID=" + oSalesOrder.oMember.get_lProp("CostObjective",0).ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
+                sOrderCostObjective=DataMethods.gsGetDBValue(oClientinfo,"CostObjectiveNumber","tdCostObjectives","CostObjectiveID=" + oSalesOrder.oMember.get_lProp("CostObjective",0).ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
             else
-                sTmpObjective="";
+                sOrderCostObjective="";
 
             Int32 lTaxKey=oSalesTax.lTaxKey;
             Int32 lDefaultSalesAcc=TaxKeysTaxCodes.glGetDefaultAccount(oClientinfo,true,lTaxKey,oSalesOrder.oMember.get_lProp("DivisionNr",0));
@@ -2313,9 +2313,9 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
 
                     if(bCostObjectives) {
                         if(oPos.oMember.get_lProp("CostObjective",0)==0)
-                            sTmpExtra=sTmpObjective;
+                            sTmpCostObjective=sOrderCostObjective;
                         else
-                            sTmpExtra=DataMethods.gsGetDBValue(oClientinfo,"CostObjectiveNumber","tdCostObjectives","CostObjectiveID=" + oPos.oMember.get_lProp("CostObjective",0).ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
+                            sTmpCostObjective=DataMethods.gsGetDBValue(oClientinfo,"CostObjectiveNumber","tdCostObjectives","CostObjectiveID=" + oPos.oMember.get_lProp("CostObjective",0).ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
                     }
 
                     //find sales account number for this position
@@ -2353,7 +2353,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
 
                     Boolean bFound=false;
                     foreach(GroupedPos oPos2 in colOut) {
-                        if(oPos2.sAccount==sTmpAccount && oPos2.sCostCenter==sTmpCostCenter && oPos2.sCostObjective==sTmpExtra && oPos2.dtDeliveryDate==dtPosDeliveryDate) {
+                        if(oPos2.sAccount==sTmpAccount && oPos2.sCostCenter==sTmpCostCenter && oPos2.sCostObjective==sTmpCostObjective && oPos2.dtDeliveryDate==dtPosDeliveryDate) {
                             bFound=true;
                             oGroupedPos=oPos2;
                             break;
@@ -2365,7 +2365,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
 
                         oGroupedPos.sAccount=sTmpAccount;
                         oGroupedPos.sCostCenter=sTmpCostCenter;
-                        oGroupedPos.sCostObjective=sTmpExtra;
+                        oGroupedPos.sCostObjective=sTmpCostObjective;
                         oGroupedPos.dtDeliveryDate=dtPosDeliveryDate;
                         oGroupedPos.sPosIDs=oPos.oMember.get_sProp("OrderPosID","");
 
@@ -2438,7 +2438,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             GroupedPos oGroupedPos=null, oOldBiggestGroupedPos=null;
             Collection colOut=new Collection();
             String sTmpAccount=String.Empty;
-            String sTmpObjective,sTmpCostCenter,sTmpExtra=String.Empty;
+            String sOrderCostObjective,sTmpCostCenter,sTmpCostObjective=String.Empty;
             Decimal cNetCmp=0,cTaxCmp=0,cDiffVal;
             Boolean bCostObjectives;
             Boolean bSplitByDelivery;
@@ -2452,9 +2452,9 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
 
             bCostObjectives=oTransfer.bCostObjectives;
             if(bCostObjectives) 
-                sTmpObjective=DataMethods.gsGetDBValue(oClientinfo,"CostObjectiveNumber","tdCostObjectives","CostObjectiveID=" + oPurchaseOrder.oMember.get_lProp("CostObjective",0).ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
+                sOrderCostObjective=DataMethods.gsGetDBValue(oClientinfo,"CostObjectiveNumber","tdCostObjectives","CostObjectiveID=" + oPurchaseOrder.oMember.get_lProp("CostObjective",0).ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
             else
-                sTmpObjective="";
+                sOrderCostObjective="";
 
             Int32 lTaxKey=oPurchaseTax.lTaxKey;
             Int32 lDefaultPurchaseAcc=TaxKeysTaxCodes.glGetDefaultAccount(oClientinfo,false,lTaxKey,oPurchaseOrder.oMember.get_lProp("DivisionNr",0));
@@ -2476,9 +2476,9 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
 
                     if(bCostObjectives) {
                         if(oPos.oMember.get_lProp("CostObjective",0)==0)
-                            sTmpExtra=sTmpObjective;
+                            sTmpCostObjective=sOrderCostObjective;
                         else
-                            sTmpExtra=DataMethods.gsGetDBValue(oClientinfo,"CostObjectiveNumber","tdCostObjectives","CostObjectiveID=" + oPos.oMember.get_lProp("CostObjective",0).ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
+                            sTmpCostObjective=DataMethods.gsGetDBValue(oClientinfo,"CostObjectiveNumber","tdCostObjectives","CostObjectiveID=" + oPos.oMember.get_lProp("CostObjective",0).ToString(),"",PublicEnums.wfEnumDataSources.wfDBDataSource);
                     }
 
                     //find purchase account number for this position
@@ -2511,7 +2511,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
 
                     Boolean bFound=false;
                     foreach(GroupedPos oPos2 in colOut) {
-                        if(oPos2.sAccount==sTmpAccount && oPos2.sCostCenter==sTmpCostCenter && oPos2.sCostObjective==sTmpExtra && oPos2.dtDeliveryDate==dtPosDeliveryDate) {
+                        if(oPos2.sAccount==sTmpAccount && oPos2.sCostCenter==sTmpCostCenter && oPos2.sCostObjective==sTmpCostObjective && oPos2.dtDeliveryDate==dtPosDeliveryDate) {
                             bFound=true;
                             oGroupedPos=oPos2;
                             break;
@@ -2523,7 +2523,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
 
                         oGroupedPos.sAccount=sTmpAccount;
                         oGroupedPos.sCostCenter=sTmpCostCenter;
-                        oGroupedPos.sCostObjective=sTmpExtra;
+                        oGroupedPos.sCostObjective=sTmpCostObjective;
                         oGroupedPos.dtDeliveryDate=dtPosDeliveryDate;
                         oGroupedPos.sPosIDs=oPos.oMember.get_sProp("OrderPosID","");
 
@@ -2681,7 +2681,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
         /// the cash discount is passed in cents. Returns null after logging an error.
         /// </summary>
         private BookingPos moGetPaymentBookingPos(ClientInfo oclientinfo,Boolean bReceived,clsTransfer oTransfer,Int32 lPaymentID) {
-            Recordset rs,rs1;
+            Recordset rs,rsAccount;
             string sSQL;
 
             if(bReceived) {
@@ -2712,16 +2712,16 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             oPos.dtBookingDate=dt;
             oPos.dtDueDate=rs.get_Fields("DueDate").dtValue;
 
-            Int32 lTransType;
+            Int32 lCustomerSupplierID;
             if(bReceived) {
                 sTmp=DataMethods.gsGetDBValue(oclientinfo,"CustomerNumber", "tdCustomers", "CustomerID=" + rs.get_Fields("CustomerID").lValue.ToString(), "",PublicEnums.wfEnumDataSources.wfDBDataSource);
-                lTransType=rs.get_Fields("CustomerID").lValue;
+                lCustomerSupplierID=rs.get_Fields("CustomerID").lValue;
             } else {
                 sTmp=DataMethods.gsGetDBValue(oclientinfo,"SupplierNumber", "tdSuppliers", "SupplierID=" + rs.get_Fields("SupplierID").lValue.ToString(), "",PublicEnums.wfEnumDataSources.wfDBDataSource);
-                lTransType=rs.get_Fields("SupplierID").lValue;
+                lCustomerSupplierID=rs.get_Fields("SupplierID").lValue;
             }
 
-            sAccountNr=Tools.gsTransformAccountNumber(oclientinfo,sTmp,oTransfer.lTransformLength,oTransfer.lTransformMethod,bReceived,0,lTransType);
+            sAccountNr=Tools.gsTransformAccountNumber(oclientinfo,sTmp,oTransfer.lTransformLength,oTransfer.lTransformMethod,bReceived,0,lCustomerSupplierID);
             if(Extensions.bIsNullOrEmpty(sAccountNr)) {
                 oclientinfo.oErrors.bAdd(0,Replace(gsTranslate(oclientinfo, "Fehler bei der Kontentransformation von Konto '$1'"),"$1",sTmp,true),"",PublicEnums.wfEnumErrorTypes.wfAppErrors);
                 return null;
@@ -2778,16 +2778,16 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             else
                 lAccountID=(int)rs.get_Fields("AccountID").lValue;
 
-            rs1=DataMethods.grsGetDBRecordset(oclientinfo,"*","tdImpersonalAccounts","AccountID=" + lAccountID.ToString(),"","",PublicEnums.wfEnumDataSources.wfDBDataSource);
+            rsAccount=DataMethods.grsGetDBRecordset(oclientinfo,"*","tdImpersonalAccounts","AccountID=" + lAccountID.ToString(),"","",PublicEnums.wfEnumDataSources.wfDBDataSource);
             
-            if(rs1.EOF) {
+            if(rsAccount.EOF) {
                 oclientinfo.oErrors.bAdd(0, gsTranslate(oclientinfo, "Kein Standardkonto für die Verbuchung der Zahlung angegeben."),"",PublicEnums.wfEnumErrorTypes.wfAppErrors);
                 return null;
             }
-            if(IsDBNull(rs1.get_Fields("DatevAccount").Value))
-                sTmp=rs1.get_Fields("AccountNumber").sValue;
+            if(IsDBNull(rsAccount.get_Fields("DatevAccount").Value))
+                sTmp=rsAccount.get_Fields("AccountNumber").sValue;
             else
-                sTmp=rs1.get_Fields("DatevAccount").sValue;
+                sTmp=rsAccount.get_Fields("DatevAccount").sValue;
             oPos.sAccount=Left(sTmp + "000000000",oTransfer.lTransformLength - 1);
 
             cVal=rs.get_Fields("Payed").cValue;
@@ -2816,9 +2816,9 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
         /// Writes the rate as an integer in millionths after rounding to four decimals, for example
         /// 1.23456 gives "1234600".
         /// </summary>
-        private String msGetCurrRate(ClientInfo oclientinfo,Decimal dVal) {
-            dVal=gcRound(dVal,4,DataTypeFunctions.wfEnumRoundMode.wfRoundEvenUp);
-            return Format(dVal * 1000000,"0");
+        private String msGetCurrRate(ClientInfo oclientinfo,Decimal cRate) {
+            cRate=gcRound(cRate,4,DataTypeFunctions.wfEnumRoundMode.wfRoundEvenUp);
+            return Format(cRate * 1000000,"0");
         }
 
         /// <summary>
@@ -2826,14 +2826,14 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
         /// internal amount is 0, it stays 1, written as "1000000".
         /// </summary>
         private static String msGetCurrRatePayment(ClientInfo oClientInfo,Recordset rs) {
-            Decimal dVal=1;
-            Decimal c1=rs.get_Item("PayedExternal").cValue;
-            Decimal c2=rs.get_Item("PayedInternal").cValue;
-            if(c2!=0) {
-                dVal=c1 / c2;
-                dVal=gcRound(dVal,4,DataTypeFunctions.wfEnumRoundMode.wfRoundEvenUp);
+            Decimal cRate=1;
+            Decimal cPayedExternal=rs.get_Item("PayedExternal").cValue;
+            Decimal cPayedInternal=rs.get_Item("PayedInternal").cValue;
+            if(cPayedInternal!=0) {
+                cRate=cPayedExternal / cPayedInternal;
+                cRate=gcRound(cRate,4,DataTypeFunctions.wfEnumRoundMode.wfRoundEvenUp);
             }
-            return Format(dVal * 1000000,"0");
+            return Format(cRate * 1000000,"0");
         }
 
     }
