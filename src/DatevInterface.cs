@@ -291,9 +291,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
 			oNewTempSet = moCreateTempSet(moActiveTempSet.get_sProp("SetKind" , ""), true);
 
 			for (lCounter = 0; lCounter <= moActiveTempSet.lPropertyCount - 1; lCounter++) {
-				// This compares against "SettKind", so the SetKind property is not excluded by
-				// this test. It is skipped only because its value is never empty.
-				if (moActiveTempSet.get_oProperty(lCounter).sName != "SettKind" && string.IsNullOrEmpty(gsCStr(moActiveTempSet.get_oProperty(lCounter).vntValue))) {
+				if (moActiveTempSet.get_oProperty(lCounter).sName != "SetKind" && string.IsNullOrEmpty(gsCStr(moActiveTempSet.get_oProperty(lCounter).vntValue))) {
 					bExists = false;
 
 					for (lCounter2 = 0; lCounter2 <= oNewTempSet.lPropertyCount - 1; lCounter2++) {
