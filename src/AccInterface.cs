@@ -356,7 +356,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
             }
 
             //OPOS-Datei
-            if((lTransferType>1 && lTransferType<7) || lTransferType==12)  {
+            if((lTransferType>1 && lTransferType<7) || lTransferType==(int)PublicEnums.wfEnumOpenItemJournalTransferTypes.ACC_LEDGER_LABELS)  {
                 if(oTrns.bKNE)
                     lError=oTrns.oWrite.Open("Datev-OPOS-ST-KNE","",oTrns.sFilePath,2,99999);
                 else
@@ -2196,7 +2196,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv {
 
             oFolder=FileSystem.GetFolder(oTransfer.sFilePath);
 
-            if((oTransfer.lTransferType>2 && oTransfer.lTransferType<7) || oTransfer.lTransferType==12) {
+            if((oTransfer.lTransferType>2 && oTransfer.lTransferType<7) || oTransfer.lTransferType==(int)PublicEnums.wfEnumOpenItemJournalTransferTypes.ACC_LEDGER_LABELS) {
                 sShortDesc="S" + Format(DateTime.Today,"ddmmyy");
                 sDesc=gsTranslate(oclientinfo,"Stammdatenübergabe Datev");
             }

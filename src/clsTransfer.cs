@@ -120,7 +120,7 @@ namespace dorrador.BusinessTasks.OpenItems.TransferAccounting.Dtv
                         return moDatevInterface.glCreateBookingAsciiFile(oTransfer);
                     case 3:
                     case 4:
-                    case 12:
+                    case (int)PublicEnums.wfEnumOpenItemJournalTransferTypes.ACC_LEDGER_LABELS:
                         return moDatevInterface.mlCreateBaseDataAsciiFile(oTransfer);
                     default:
                         return moDatevInterface.Close();
